@@ -1,0 +1,1 @@
+public sealed record NamePair(string Name, string Value);

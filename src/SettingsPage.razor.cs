@@ -1,0 +1,862 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Storage;
+
+[Route("/settings")]
+public sealed partial class SettingsPage : ComponentBase, IDisposable
+{
+    /// <summary>
+    /// Each entry is key, title and icon. The key is compared with _activeTab to pick both the
+    /// highlighted button and the section that renders.
+    /// </summary>
+    private static readonly (string Key, string Title, string Icon)[] Tabs =
+    {
+        (ResourceStrings.Get(1651059321), ResourceStrings.Get(1651059307), ResourceStrings.Get(1651064054)),
+        (ResourceStrings.Get(1651092983), ResourceStrings.Get(1651101870), ResourceStrings.Get(1651076293)),
+        (ResourceStrings.Get(1651092967), ResourceStrings.Get(1651103638), ResourceStrings.Get(1651103655)),
+        (ResourceStrings.Get(1651092955), ResourceStrings.Get(1651103434), ResourceStrings.Get(1651055402)),
+        (ResourceStrings.Get(1651059224), ResourceStrings.Get(1651103148), ResourceStrings.Get(1651063661)),
+        (ResourceStrings.Get(1651092935), ResourceStrings.Get(1651102843), ResourceStrings.Get(1651059246)),
+        (ResourceStrings.Get(1651092529), ResourceStrings.Get(1651104573), ResourceStrings.Get(1651076116)),
+        (ResourceStrings.Get(1651071581), ResourceStrings.Get(1651059587), ResourceStrings.Get(1651054362)),
+    };
+
+    /// <summary>
+    /// Volume presets run from full (1.0) down to 0.4 in steps of 0.15, in display order.
+    /// </summary>
+    private static readonly (double Value, string Label)[] VolumeLevels =
+    {
+        (1d, ResourceStrings.Get(1651092518)),
+        (0.85, ResourceStrings.Get(1651092498)),
+        (0.7, ResourceStrings.Get(1651092504)),
+        (0.55, ResourceStrings.Get(1651092486)),
+        (0.4, ResourceStrings.Get(1651092492)),
+    };
+
+    /// <summary>
+    /// The default tab key is the key of the second entry in Tabs, so the page opens on that tab
+    /// unless Tab says otherwise.
+    /// </summary>
+    private string _activeTab = ResourceStrings.Get(1651092983);
+    private string? _statusText;
+    private bool _disposed;
+    private string _keyInput = string.Empty;
+    private bool _isActivating;
+    private string? _keyStatusMessage;
+    private bool _keyStatusIsError;
+    private string _chatKeyInput = string.Empty;
+    private string _accountKeyInput = string.Empty;
+    private bool _showChatKey;
+    private bool _showAccountKey;
+    private bool _hasChatKey;
+    private bool _hasAccountKey;
+    private bool _isTestingChat;
+    private bool _isLoadingSession;
+    private ChatResult? _chatTestResult;
+    private AuthToken? _sessionToken;
+    private bool _isDownloading;
+    private bool _isCheckingModel;
+    private bool _downloadFailed;
+    private string? _downloadMessage;
+    private DownloadProgress? _downloadProgress;
+    private AuthToken? _modelCheckResult;
+    private List<AudioTrack> _microphones = new List<AudioTrack>();
+    private AudioTrack? _selectedTrack;
+    private List<AudioTrack> _systemTracks = new List<AudioTrack>();
+    private bool _showHeaderBadge;
+    private System.Threading.Timer? _pollTimer;
+    private System.Threading.Timer? _hideTimer;
+    private int _historyCount;
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<PageTitle>(0);
+        builder.AddAttribute(1, ResourceStrings.Get(1651077023), (RenderFragment)(title =>
+        {
+            title.AddMarkupContent(2, "Settings");
+        }));
+        builder.CloseComponent();
+        builder.AddMarkupContent(3, ResourceStrings.Get(1651092602));
+        builder.OpenElement(4, ResourceStrings.Get(1651111217));
+        builder.AddAttribute(5, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651111202));
+        builder.AddMarkupContent(6, ResourceStrings.Get(1651092577));
+        builder.OpenElement(7, ResourceStrings.Get(1651075987));
+        builder.AddAttribute(8, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651004220));
+        if (_showHeaderBadge)
+        {
+            builder.OpenElement(9, ResourceStrings.Get(1651076514));
+            builder.AddAttribute(10, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651004166));
+            builder.OpenComponent<IconComponent>(11);
+            builder.AddComponentParameter(12, ResourceStrings.Get(1651076137), ResourceStrings.Get(1651055641));
+            builder.AddComponentParameter(13, ResourceStrings.Get(1651076108), 13);
+            builder.CloseComponent();
+            builder.AddMarkupContent(14, ResourceStrings.Get(1651004236));
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(15, ResourceStrings.Get(1651092602));
+        builder.OpenElement(16, ResourceStrings.Get(1651075987));
+        builder.AddAttribute(17, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651004312));
+        builder.OpenElement(18, ResourceStrings.Get(1651075987));
+        builder.AddAttribute(19, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651004415));
+        builder.OpenElement(20, ResourceStrings.Get(1651075987));
+        builder.AddAttribute(21, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651003963));
+        var tabs = Tabs;
+        for (var i = 0; i < tabs.Length; i++)
+        {
+            // Each iteration gets its own TabCapture, so every button's click callback selects its
+            // own tab rather than the last one in the loop.
+            var tab = new TabCapture { Owner = this, Entry = tabs[i] };
+            builder.OpenElement(22, ResourceStrings.Get(1651075815));
+            builder.AddAttribute(23, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651083080));
+            builder.AddAttribute(24, ResourceStrings.Get(1651109352), _activeTab == tab.Entry.Key);
+            builder.AddAttribute(25, ResourceStrings.Get(1651098776), EventCallback.Factory.Create<MouseEventArgs>(this, tab.Select));
+            builder.OpenComponent<IconComponent>(26);
+            builder.AddComponentParameter(27, ResourceStrings.Get(1651076137), tab.Entry.Icon);
+            builder.AddComponentParameter(28, ResourceStrings.Get(1651076108), 13);
+            builder.CloseComponent();
+            builder.AddMarkupContent(29, ResourceStrings.Get(1651108361));
+            builder.AddContent(30, tab.Entry.Title);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(31, ResourceStrings.Get(1651004018));
+        builder.OpenElement(32, ResourceStrings.Get(1651075987));
+        builder.AddAttribute(33, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651004029));
+        // The license section is tested with its own if, outside the else-if chain below, so its
+        // key must stay different from every other tab key, or two sections would render.
+        if (_activeTab == ResourceStrings.Get(1651059321))
+        {
+            // The license status is fetched on every render of this tab, so it reflects the latest
+            // Updated event.
+            var license = new SessionRouteCapture { Owner = this, Info = ConversationClient.GetLicenseStatus() };
+            builder.OpenComponent<SectionHeader>(34);
+            builder.AddComponentParameter(35, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651059307));
+            builder.AddComponentParameter(36, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003978));
+            builder.AddAttribute(37, ResourceStrings.Get(1651077023), new RenderFragment(license.Render));
+            builder.CloseComponent();
+        }
+        if (_activeTab == ResourceStrings.Get(1651092983))
+        {
+            // Sequence numbers are fixed per source position and only have to be unique and
+            // stable. Gaps between branches are allowed, so do not renumber them by hand.
+            builder.OpenComponent<SectionHeader>(119);
+            builder.AddComponentParameter(120, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651003719));
+            builder.AddComponentParameter(121, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003833));
+            builder.AddAttribute(122, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab1));
+            builder.CloseComponent();
+        }
+        else if (_activeTab == ResourceStrings.Get(1651092967))
+        {
+            builder.OpenComponent<SectionHeader>(283);
+            builder.AddComponentParameter(284, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651003427));
+            builder.AddComponentParameter(285, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003412));
+            builder.AddAttribute(286, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab2));
+            builder.CloseComponent();
+        }
+        else if (_activeTab == ResourceStrings.Get(1651092955))
+        {
+            builder.OpenComponent<SectionHeader>(516);
+            builder.AddComponentParameter(517, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651003522));
+            builder.AddComponentParameter(518, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003638));
+            builder.AddAttribute(519, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab3));
+            builder.CloseComponent();
+        }
+        else if (_activeTab == ResourceStrings.Get(1651059224))
+        {
+            builder.OpenComponent<SectionHeader>(704);
+            builder.AddComponentParameter(705, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651103148));
+            builder.AddComponentParameter(706, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651005209));
+            builder.AddAttribute(707, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab4));
+            builder.CloseComponent();
+        }
+        else if (_activeTab == ResourceStrings.Get(1651092935))
+        {
+            builder.OpenComponent<SectionHeader>(867);
+            builder.AddComponentParameter(868, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651005338));
+            builder.AddComponentParameter(869, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651005426));
+            builder.AddAttribute(870, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab5));
+            builder.CloseComponent();
+        }
+        else if (_activeTab == ResourceStrings.Get(1651092529))
+        {
+            builder.OpenComponent<SectionHeader>(922);
+            builder.AddComponentParameter(923, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651104573));
+            builder.AddComponentParameter(924, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651004979));
+            builder.AddAttribute(925, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab6));
+            builder.CloseComponent();
+        }
+        else if (_activeTab == ResourceStrings.Get(1651071581))
+        {
+            builder.OpenComponent<SectionHeader>(970);
+            builder.AddComponentParameter(971, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651004929));
+            builder.AddComponentParameter(972, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651005054));
+            builder.AddAttribute(973, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab7));
+            builder.CloseComponent();
+        }
+        builder.CloseElement();
+        builder.CloseElement();
+    }
+
+    protected override async Task OnInitializedAsync()
+    {
+        // A non-blank Tab parameter overrides the default tab. A blank one keeps the default.
+        if (!string.IsNullOrWhiteSpace(Tab))
+            _activeTab = Tab;
+
+        // These subscriptions are undone in Dispose. They are made before the awaits, so updates
+        // that arrive during initialization still reach the page.
+        ConversationClient.Updated += OnLicenseUpdated;
+        AppEvents.ProgressChanged += OnSettingsChanged;
+        await AppEvents.StartAsync(default);
+        await RefreshAccountsAsync();
+        await ConversationClient.RefreshAsync(default);
+        // The device lists are copied into Lists once at startup. Devices added later do not
+        // appear until the page is rebuilt.
+        _microphones = ChatSession.GetTracks(AudioSource.Microphone).ToList();
+        _selectedTrack = ChatSession.GetCurrentTrack();
+        _systemTracks = ChatSession.GetTracks(AudioSource.System).ToList();
+        var history = await RequestSender.ListAsync(default);
+        _historyCount = history.Count;
+    }
+
+    public void Dispose()
+    {
+        // _disposed is set before unsubscribing and disposing the timers, so a callback already in
+        // flight sees it and returns early in InvokeSafe or RequestRender.
+        _disposed = true;
+        ConversationClient.Updated -= OnLicenseUpdated;
+        AppEvents.ProgressChanged -= OnSettingsChanged;
+        _pollTimer?.Dispose();
+        _hideTimer?.Dispose();
+    }
+
+    private async Task ReloadSettingsAsync()
+    {
+        await AppEvents.StopAsync(default);
+        NotifyStateChanged();
+    }
+
+    /// <summary>
+    /// The token is cleared and a render is forced before the await, so the old session is not
+    /// shown while the new one loads.
+    /// </summary>
+    private async Task LoadSessionAsync()
+    {
+        _isLoadingSession = true;
+        _sessionToken = null;
+        StateHasChanged();
+        try
+        {
+            var session = await AccountProvider.GetSessionAsync(default);
+            _sessionToken = await session.RefreshSessionAsync(default);
+        }
+        finally
+        {
+            // Reset in finally, so an exception from the provider does not leave the page stuck in
+            // the loading state.
+            _isLoadingSession = false;
+        }
+    }
+
+    private static async Task OpenDataFolderAsync()
+    {
+        try
+        {
+            // Windows-style backslashes become forward slashes so the path forms a valid URI after
+            // the prefix. A failure to open the folder is ignored and the page stays usable.
+            await Launcher.Default.OpenAsync(new Uri(ResourceStrings.Get(1651092802) + FileSystem.AppDataDirectory.Replace('\\', '/')));
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    /// <summary>
+    /// _isActivating is a re-entrancy guard shared with RefreshKeyStatusAsync, so a second click,
+    /// or an activate and a refresh together, cannot run two license calls at once.
+    /// </summary>
+    private async Task ActivateKeyAsync()
+    {
+        if (_isActivating)
+            return;
+        _isActivating = true;
+        _keyStatusMessage = null;
+        try
+        {
+            var result = await ConversationClient.ParseAsync(_keyInput, default);
+            _keyStatusMessage = result.GetMessage();
+            _keyStatusIsError = !result.IsValid();
+            // The key input is cleared only on success, so a rejected key stays in the box for
+            // correction. The session is recorded only for a valid result.
+            if (result.IsValid())
+            {
+                _keyInput = string.Empty;
+                await SessionSource.RecordAsync(default);
+            }
+        }
+        finally
+        {
+            // The flag is reset in finally, so a thrown license call does not leave the buttons
+            // disabled for good.
+            _isActivating = false;
+        }
+    }
+
+    private async Task ApplyProviderAsync(bool enabled)
+    {
+        var capture = new FlagCaptureF { Flag = enabled };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task RefreshSettingsAsync()
+    {
+        await AppEvents.StopAsync(default);
+        NotifyStateChanged();
+    }
+
+    private async Task ApplyForcedProviderAsync(bool forced)
+    {
+        var capture = new ForcedEnabledCapture { Forced = forced };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    private async Task DownloadVoskModelAsync()
+    {
+        var model = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+        _isDownloading = true;
+        _downloadFailed = false;
+        _downloadMessage = null;
+        _modelCheckResult = null;
+        // Progress starts in the Downloading phase at 0 bytes out of the model's full size. Size
+        // comes from the catalog entry, not from the server response.
+        _downloadProgress = new DownloadProgress(DownloadPhase.Downloading, 0L, model.GetSize());
+        StateHasChanged();
+
+        try
+        {
+            var progress = new Progress<DownloadProgress>(OnDownloadProgress);
+            await FileDownloader.DownloadAsync(model.GetId(), progress, default);
+            _downloadMessage = ResourceStrings.Get(1651093190) + model.GetName() + ResourceStrings.Get(1651092791);
+        }
+        catch (OperationCanceledException)
+        {
+            _downloadFailed = true;
+            _downloadMessage = ResourceStrings.Get(1651092740);
+        }
+        catch (Exception ex)
+        {
+            _downloadFailed = true;
+            _downloadMessage = ResourceStrings.Get(1651092842) + ex.Message;
+        }
+        finally
+        {
+            // Runs on success and on failure alike, so the download button is re-enabled and the
+            // final message is rendered either way.
+            _isDownloading = false;
+            StateHasChanged();
+        }
+    }
+
+    private async Task ResetSettingsAsync()
+    {
+        // A fresh AppSettings carries the type's defaults. It is written through the same update
+        // path as the individual toggles, and the session is recorded afterwards.
+        var capture = new AudioCapture { Chunk = new AppSettings() };
+        await AppEvents.StartAsync(capture.Apply, default);
+        await SessionSource.RecordAsync(default);
+        NotifyStateChanged();
+    }
+
+    private async Task RemoveAccountKeyAsync()
+    {
+        await ConnectionProbe.RemoveAsync(ResourceStrings.Get(1651111906), default);
+        _sessionToken = null;
+        await RefreshAccountsAsync();
+        NotifyStateChanged();
+    }
+
+    private async Task HandleModelChangeAsync(ChangeEventArgs args)
+    {
+        var capture = new TextCapture2 { Text = args.Value?.ToString() };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task ApplyRecordingAsync(JobState recording)
+    {
+        var capture = new RecordingCapture { Recording = recording };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task ApplyFlagAsync(bool flag)
+    {
+        var capture = new FlagCaptureB { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task ApplyForcedFlagAsync(bool forced)
+    {
+        var capture = new ForcedCapture { Forced = forced };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    private async Task SaveChatKeyAsync()
+    {
+        // The test result is cleared because it was obtained with the previous key.
+        await ConnectionProbe.ConnectAsync(ResourceStrings.Get(1651076003), _chatKeyInput, default);
+        _chatKeyInput = string.Empty;
+        _chatTestResult = null;
+        await RefreshAccountsAsync();
+        NotifyStateChanged();
+    }
+
+    /// <summary>
+    /// Event handlers and timer callbacks can fire after the page is torn down, so this returns at
+    /// once once Dispose has set _disposed. It is async void so callers on other threads can fire
+    /// and forget it. Any exception other than the two caught ones escapes to the synchronization
+    /// context, not to a caller.
+    /// </summary>
+    private async void InvokeSafe(Func<Task> action)
+    {
+        if (_disposed)
+            return;
+        try
+        {
+            // InvokeAsync moves the work onto the renderer's dispatcher, because component state
+            // must not be touched from a background thread. Cancellation and disposal during
+            // teardown are swallowed here because nothing is left to update.
+            await InvokeAsync(action);
+        }
+        catch (TaskCanceledException)
+        {
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+    }
+
+    private async Task HandleVoskModelChangedAsync(ChangeEventArgs e)
+    {
+        // The raw select value is passed through Find, and only the returned id is stored, so the
+        // setting always holds an id that the catalog resolved.
+        var modelId = ModelCatalog2.Find(e.Value?.ToString()).GetId();
+        AppEvents.GetSettings().Transcription.VoskModelId = modelId;
+        var model = ModelCatalog2.Find(modelId);
+        // The transcription language is overwritten only when the chosen model declares one.
+        // Otherwise the user's language setting is left untouched.
+        if (!string.IsNullOrWhiteSpace(model.GetLanguage()))
+            AppEvents.GetSettings().Transcription.Language = model.GetLanguage();
+        _modelCheckResult = null;
+        _downloadMessage = null;
+
+        await ReinitializeSpeechToTextProviderAsync();
+    }
+
+    private async Task TestChatAsync()
+    {
+        _isTestingChat = true;
+        _chatTestResult = null;
+        StateHasChanged();
+        try
+        {
+            _chatTestResult = await StreamingClient.CompleteChatAsync(default);
+        }
+        finally
+        {
+            _isTestingChat = false;
+        }
+    }
+
+    private async Task ApplyEnabledAsync(bool flag)
+    {
+        var capture = new AsyncFlagCapture { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    private async Task ApplyOverlayAsync(bool flag)
+    {
+        var capture = new OverlayCapture { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    private async Task RefreshKeyStatusAsync()
+    {
+        if (_isActivating)
+            return;
+        _isActivating = true;
+        _keyStatusMessage = null;
+        try
+        {
+            var result = await ConversationClient.GetStatusAsync(default);
+            _keyStatusMessage = result.GetMessage();
+            _keyStatusIsError = !result.IsValid();
+            if (result.IsValid())
+                await SessionSource.RecordAsync(default);
+        }
+        finally
+        {
+            _isActivating = false;
+        }
+    }
+
+    private async Task ClearHistoryAsync()
+    {
+        await RequestSender.ClearAsync(default);
+        // After a clear the count is set to zero directly instead of listing again.
+        _historyCount = 0;
+        NotifyStateChanged();
+    }
+
+    private async Task ApplySpeakerAsync(bool enabled)
+    {
+        var capture = new EnabledCapture { Enabled = enabled };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task SwitchProviderAsync(TranscriptionProvider newProvider)
+    {
+        AppEvents.GetSettings().Transcription.Provider = newProvider;
+        // Session, model-check and download results belong to the previous provider, so they are
+        // cleared before the new provider is set up.
+        _sessionToken = null;
+        _modelCheckResult = null;
+        _downloadMessage = null;
+
+        if (newProvider == TranscriptionProvider.Vosk)
+        {
+            var voskModel = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+            var language = AppEvents.GetSettings().Transcription.Language;
+            // The model is swapped for the language's default only when the current one is not
+            // installed and a language is set. An installed model is kept even if its language
+            // differs.
+            if (!FileDownloader.IsInstalled(voskModel.GetId()) && !string.IsNullOrWhiteSpace(language))
+                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog2.ForLanguage(language).GetId();
+        }
+
+        await ReinitializeSpeechToTextProviderAsync();
+    }
+
+    private async Task HandleTrackChangedAsync(ChangeEventArgs args)
+    {
+        var capture = new TextCapture { Text = args.Value?.ToString() };
+        await SaveSettingsAsync(capture.Apply, false);
+        // The current track is read back after saving, because the stored selection may not match
+        // the raw text the user picked.
+        _selectedTrack = ChatSession.GetCurrentTrack();
+    }
+
+    private async Task ApplyCaptureFlagAsync(bool flag)
+    {
+        var capture = new FlagCapture { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    /// <summary>
+    /// Any failure during the check is turned into an error AuthToken instead of propagating, so
+    /// the page always has a result to show.
+    /// </summary>
+    private async Task CheckModelAsync()
+    {
+        _isCheckingModel = true;
+        _modelCheckResult = null;
+        _downloadMessage = null;
+        StateHasChanged();
+        try
+        {
+            _modelCheckResult = await Transcriber.RefreshSessionAsync(default);
+        }
+        catch (Exception ex)
+        {
+            _modelCheckResult = AuthToken.FromError(ex.Message);
+        }
+        finally
+        {
+            _isCheckingModel = false;
+        }
+    }
+
+    /// <summary>
+    /// History older than the retention days is purged first, then the list is re-read. The shown
+    /// count reflects what actually remains rather than a computed guess.
+    /// </summary>
+    private async Task PurgeHistoryAsync()
+    {
+        await RequestSender.ReadCountAsync(AppEvents.GetSettings().Session.RetentionDays, default);
+        var entries = await RequestSender.ListAsync(default);
+        _historyCount = entries.Count;
+        NotifyStateChanged();
+    }
+
+    private async Task RestoreDefaultsAsync()
+    {
+        await AppEvents.StopAsync(default);
+        await SessionSource.RecordAsync(default);
+        NotifyStateChanged();
+    }
+
+    private async Task ToggleAsync(bool flag)
+    {
+        var capture = new SwitchCapture { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task SaveAccountKeyAsync()
+    {
+        // The entered key is cleared right after it is stored, so it is not kept in page state.
+        // The session token is reset so the next load uses the new key.
+        await ConnectionProbe.ConnectAsync(ResourceStrings.Get(1651111906), _accountKeyInput, default);
+        _accountKeyInput = string.Empty;
+        _sessionToken = null;
+        await RefreshAccountsAsync();
+        NotifyStateChanged();
+    }
+
+    private async Task ApplyPostProcessAsync(bool flag)
+    {
+        var capture = new FlagCaptureE { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    /// <summary>
+    /// Single path for settings edits. The update delegate is applied through AppEvents first.
+    /// record=true then also records the session, which the callers use for options that affect it.
+    /// A re-render is requested in every case.
+    /// </summary>
+    private async Task SaveSettingsAsync(Action<AppSettings> update, bool record)
+    {
+        await AppEvents.StartAsync(update, default);
+        if (record)
+            await SessionSource.RecordAsync(default);
+        NotifyStateChanged();
+    }
+
+    private async Task LoadKeyFlagsAsync()
+    {
+        _hasChatKey = await ConnectionProbe.ExistsAsync(ResourceStrings.Get(1651076003), default);
+        _hasAccountKey = await ConnectionProbe.ExistsAsync(ResourceStrings.Get(1651111906), default);
+    }
+
+    private async Task RemoveChatKeyAsync()
+    {
+        await ConnectionProbe.RemoveAsync(ResourceStrings.Get(1651076003), default);
+        _chatTestResult = null;
+        await RefreshAccountsAsync();
+        NotifyStateChanged();
+    }
+
+    private async Task ToggleFlagAsync(bool flag)
+    {
+        var capture = new EnabledFlagCapture { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task ApplyDensityAsync(DensityMode mode)
+    {
+        var capture = new ExportCapture { Record = mode };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task SyncProviderAsync()
+    {
+        if (AppEvents.GetSettings().Transcription.Provider == TranscriptionProvider.Vosk)
+        {
+            var language = AppEvents.GetSettings().Transcription.Language;
+            var model = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+            // Only the first two characters of the language are compared with the model language,
+            // so "en-US" is checked as "en". Math.Min keeps a one-character value such as "e" from
+            // making Substring throw. An empty or whitespace language skips the check entirely.
+            if (!string.IsNullOrWhiteSpace(language) && !model.GetLanguage().Equals(language.Substring(0, Math.Min(2, language.Length)), StringComparison.OrdinalIgnoreCase))
+            {
+                // The model is replaced only when its language differs, and the cached check and
+                // download results are cleared with it, because they described the previous model.
+                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog2.ForLanguage(language).GetId();
+                _modelCheckResult = null;
+                _downloadMessage = null;
+            }
+        }
+
+        await ReinitializeSpeechToTextProviderAsync();
+    }
+
+    private async Task ToggleOptionAsync(bool flag)
+    {
+        var capture = new FlagCaptureD { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    /// <summary>
+    /// Same shape as InvokeSafe, but it only asks for a re-render. It is meant for callbacks that
+    /// arrive off the UI thread, and it does nothing after Dispose.
+    /// </summary>
+    private async void RequestRender()
+    {
+        if (_disposed)
+            return;
+        try
+        {
+            await InvokeAsync(StateHasChanged);
+        }
+        catch (TaskCanceledException)
+        {
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+    }
+
+    private async Task DownloadSelectedModelAsync()
+    {
+        var model = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+        await FileDownloader.DownloadAsync(model.GetId(), default);
+        _modelCheckResult = null;
+        _downloadFailed = false;
+        _downloadMessage = ResourceStrings.Get(1651093207) + model.GetName() + ResourceStrings.Get(1651070457);
+        StateHasChanged();
+    }
+
+    private async Task ApplyMuteAsync(bool flag)
+    {
+        var capture = new MuteCapture { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, false);
+    }
+
+    private async Task InitializeLicenseAsync()
+    {
+        await ConversationClient.InitializeAsync(default);
+        await SessionSource.RecordAsync(default);
+        _keyStatusMessage = ResourceStrings.Get(1651092813);
+        _keyStatusIsError = false;
+    }
+
+    private async Task ApplyVolumeAsync(double volume)
+    {
+        var capture = new VolumeCapture { Volume = volume };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    private async Task ApplyOptionAsync(bool flag)
+    {
+        var capture = new FlagCaptureC { Flag = flag };
+        await SaveSettingsAsync(capture.Apply, true);
+    }
+
+    private sealed partial class EnabledCapture
+    {
+        public bool Enabled;
+    }
+
+    private sealed partial class ForcedCapture
+    {
+        public bool Forced;
+    }
+
+    private sealed partial class ForcedEnabledCapture
+    {
+        public bool Forced;
+    }
+
+    private sealed partial class TextCapture
+    {
+        public string? Text;
+    }
+
+    private sealed partial class FlagCapture
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class VolumeCapture
+    {
+        public double Volume;
+    }
+
+    private sealed partial class AudioCapture
+    {
+        public AppSettings Chunk = null!;
+    }
+
+    private sealed partial class EnabledFlagCapture
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class SessionRouteCapture
+    {
+        public LicenseStatusHolder Info = null!;
+        public SettingsPage Owner = null!;
+    }
+
+    private sealed partial class OverlayCapture
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class RecordingCapture
+    {
+        public JobState Recording = null!;
+    }
+
+    private sealed partial class MuteCapture
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class SwitchCapture
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class AsyncFlagCapture
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class FlagCaptureB
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class TabCapture
+    {
+        public (string Key, string Title, string Icon) Entry;
+        public SettingsPage Owner = null!;
+    }
+
+    private sealed partial class FlagCaptureC
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class ExportCapture
+    {
+        public DensityMode Record;
+    }
+
+    private sealed partial class FlagCaptureD
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class FlagCaptureE
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class TextCapture2
+    {
+        public string? Text;
+    }
+
+    private sealed partial class FlagCaptureF
+    {
+        public bool Flag;
+    }
+}
