@@ -31,4 +31,38 @@ public sealed record CacheEntryKey
         _count = count;
         _version = version;
     }
+
+    /// <summary>The session's id.</summary>
+    public string Id => _key;
+
+    public string Title => _scope;
+
+    public string PlaybookName => _variant;
+
+    public DateTimeOffset StartedAt => _timestamp;
+
+    public TimeSpan Duration => _duration;
+
+    /// <summary>The number of transcript segments.</summary>
+    public int TurnCount => _index;
+
+    public int ExchangeCount => _count;
+
+    public int WordCount => _version;
+
+    public string GetId() => _key;
+
+    public string GetTitle() => _scope;
+
+    /// <summary>The playbook's name.</summary>
+    public string GetSubtitle() => _variant;
+
+    /// <summary>The number of AI exchanges.</summary>
+    public int GetCueCount() => _count;
+
+    public int GetWordCount() => _version;
+
+    public TimeSpan GetDuration() => _duration;
+
+    public DateTimeOffset GetStartedAt() => _timestamp;
 }

@@ -43,7 +43,7 @@ public sealed partial class CloudTranscriber(
 
         // Failures pass through unchanged; on success the recognized text is replaced with a fixed
         // message.
-        return !result.Success
+        return !result.IsSuccess
             ? result
             : result with { Text = "Connection test succeeded." };
     }

@@ -43,6 +43,9 @@ public sealed partial class FileDownloadService : IFileDownloader
             await Task.Run(() =>
             {
                 System.IO.Compression.ZipFile.ExtractToDirectory(extractPath, backupPath, true);
+                // The archive's top folder becomes the model folder, replacing an older copy.
+                TryDeleteDirectory(targetPath);
+                Directory.Move(Path.Combine(backupPath, model.FolderName), targetPath);
             }, cancellationToken).ConfigureAwait(false);
 
             progress?.Report(new DownloadProgress(DownloadPhase.Complete, 0L, 0L));

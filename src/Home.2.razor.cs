@@ -267,7 +267,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
         __builder.AddAttribute(104, "class", "home-v2-row home-v2-row-head");
         __builder.AddMarkupContent(105, "<span class=\"home-v2-eyebrow\">Grammar archives</span>");
         __builder.OpenElement(106, "a");
-        __builder.AddAttribute(107, "href", "/grammar-libraries");
+        __builder.AddAttribute(107, "href", "/playbooks");
         __builder.AddAttribute(108, "class", "home-v2-link");
         __builder.AddMarkupContent(109, "Open archives");
         __builder.OpenComponent<IconComponent>(110);
@@ -330,7 +330,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.AddAttribute(143, "class", "home-v2-row home-v2-row-head");
             __builder.AddMarkupContent(144, "<span class=\"home-v2-eyebrow\">Recent Activity</span>");
             __builder.OpenElement(145, "a");
-            __builder.AddAttribute(146, "href", "/runhistory");
+            __builder.AddAttribute(146, "href", "/sessions");
             __builder.AddAttribute(147, "class", "home-v2-link");
             __builder.AddMarkupContent(148, "Output Logs");
             __builder.OpenComponent<IconComponent>(149);
@@ -347,7 +347,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
                 __builder.OpenElement(155, "a");
                 // The detail link is built by appending GetId() directly to the path with no
                 // encoding, so the id must already be valid as a URL path segment.
-                __builder.AddAttribute(156, "href", "/runhistory/" + run.GetId());
+                __builder.AddAttribute(156, "href", "/sessions/" + run.GetId());
                 __builder.AddAttribute(157, "class", "home-v2-recent-run");
                 __builder.OpenElement(158, "span");
                 __builder.AddAttribute(159, "class", "home-v2-recent-glyph");

@@ -13,7 +13,7 @@ public sealed record PersonaPreset
   /// </summary>
   public IReadOnlyList<QuickAction> QuickActions { get; init; }
   public ResponseTarget AutoRespondOn { get; init; }
-  public bool IsBuiltIn { get; init; }
+  public bool IsBuiltIn { get; set; }
 
   /// <summary>
   /// Only the first eight values are required; presets answer the interviewer side and count as
@@ -42,6 +42,23 @@ public sealed record PersonaPreset
     this.AutoRespondOn = AutoRespondOn;
     this.IsBuiltIn = IsBuiltIn;
   }
+
+  /// <summary>The playbook a home-page row opens: the preset itself.</summary>
+  [System.Text.Json.Serialization.JsonIgnore]
+  public PersonaPreset Library => this;
+
+  /// <summary>A copy with blank text trimmed or filled, a fresh id when none is set, and its own quick-action list.</summary>
+  public PersonaPreset Normalize() => this with
+  {
+    Id = string.IsNullOrWhiteSpace(Id) ? "custom-" + Guid.NewGuid().ToString("N")[..8] : Id.Trim(),
+    Name = string.IsNullOrWhiteSpace(Name) ? "Untitled playbook" : Name.Trim(),
+    Tagline = Tagline?.Trim() ?? string.Empty,
+    Description = Description?.Trim() ?? string.Empty,
+    Icon = string.IsNullOrWhiteSpace(Icon) ? "💬" : Icon,
+    SystemPrompt = SystemPrompt?.Trim() ?? string.Empty,
+    QuickActions = (QuickActions ?? []).Where(action => !string.IsNullOrWhiteSpace(action.Label) || !string.IsNullOrWhiteSpace(action.Prompt))
+      .Select(action => new QuickAction(action.Label.Trim(), action.Prompt.Trim(), action.Icon)).ToList(),
+  };
 
   /// <summary>Human friendly category label.</summary>
   public string CategoryLabel => Category switch

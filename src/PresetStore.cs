@@ -23,6 +23,17 @@ public sealed class PresetStore : IFileCatalog
         _path = Path.Combine(FileSystem.AppDataDirectory, "custom-profiles.json");
     }
 
+    public IReadOnlyList<PersonaPreset> GetItems() => [.. BuiltInPresets.BuiltInProfiles, .. _profiles];
+
+    public PersonaPreset FindItem(string? id) =>
+        GetItems().FirstOrDefault(profile => string.Equals(profile.Id, id, StringComparison.OrdinalIgnoreCase)) ?? BuiltInPresets.BuiltInProfiles[0];
+
+    public Task RefreshAsync(CancellationToken cancellationToken = default) => LoadAsync(cancellationToken);
+
+    public Task OpenItemAsync(PersonaPreset playbook, CancellationToken cancellationToken = default) => UpsertAsync(playbook, cancellationToken);
+
+    public Task RemoveItemAsync(string id, CancellationToken cancellationToken = default) => RemoveAsync(id, cancellationToken);
+
     public async Task UpsertAsync(PersonaPreset profile, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(profile, nameof(profile));

@@ -1,4 +1,6 @@
 /// <summary>
+/// One Markdown block: its kind and lines (Options); Index is the heading level or the list number,
+/// Language the code block's language.
 /// Index defaults to 0, and Model, Language and Prompt default to null.
 /// </summary>
 public sealed record TranscriptionRequest(
@@ -7,4 +9,25 @@ public sealed record TranscriptionRequest(
     int Index = 0,
     string? Model = null,
     string? Language = null,
-    string? Prompt = null);
+    string? Prompt = null)
+{
+    public string Text => string.Join(Kind == BlockKind.Code ? "\n" : " ", Options.Select(option => option.Text));
+
+    public string? Code => Kind == BlockKind.Code ? Text : null;
+
+    public string Marker => Kind == BlockKind.Numbered ? Index + "." : "•";
+}
+
+/// <summary>One source line of a Markdown block.</summary>
+public sealed record RequestOptions(string Text);
+
+public enum BlockKind
+{
+    Paragraph,
+    Heading,
+    Divider,
+    Quote,
+    Bullet,
+    Numbered,
+    Code
+}

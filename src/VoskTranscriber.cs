@@ -65,7 +65,7 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
                     int count = (int)Math.Min(chunk, capture.Length - offset);
                     rec.AcceptWaveform(capture.PcmBytes, offset, count);
                 }
-                var text = rec.FinalResult() ?? "";
+                var text = System.Text.Json.Nodes.JsonNode.Parse(rec.FinalResult())?["text"]?.GetValue<string>() ?? "";
                 sw.Stop();
                 return AuthToken.Success(text, sw.Elapsed);
             }, cancellationToken).ConfigureAwait(false);

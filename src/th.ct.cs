@@ -219,7 +219,7 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
             builder.OpenElement(136, container);
             builder.AddAttribute(137, classAttribute, ResourceStrings.Get(1651053143));
             // Reads the model name anew on every render; nothing here caches it.
-            builder.AddContent(138, AppEvents.StartAsync().Ai.Model);
+            builder.AddContent(138, AppEvents.GetCurrent().Ai.Model);
             builder.CloseElement();
             builder.CloseElement();
 

@@ -1,0 +1,28 @@
+public sealed partial class HomePage
+{
+    /// <summary>The playbooks the home page lists: every named one, built-in or custom.</summary>
+    private static bool ItemFilter(PersonaPreset preset) => !string.IsNullOrWhiteSpace(preset.Name);
+
+    /// <summary>A session's transcribed words.</summary>
+    private static int ResultCount(CacheEntryKey run) => run.WordCount;
+
+    /// <summary>A session's AI exchanges.</summary>
+    private static int ResultTotal(CacheEntryKey run) => run.ExchangeCount;
+
+    private static TimeSpan TotalDuration(TimeSpan total, CacheEntryKey run) => total + run.Duration;
+
+    private static string FormatDuration(TimeSpan duration) =>
+        duration.TotalHours >= 1 ? $"{(int)duration.TotalHours}h {duration.Minutes:00}m" : $"{duration.Minutes}m {duration.Seconds:00}s";
+
+    private static string GateMark(bool done) => done ? "✓" : "•";
+
+    /// <summary>Opens the session history.</summary>
+    private void OnOpenPickerRequested() => NavigationManager.NavigateTo("/sessions");
+
+    private void OpenGrammarLibraries() => NavigationManager.NavigateTo("/playbooks");
+
+    private void OpenSourcePicker() => NavigationManager.NavigateTo("/sources");
+
+    /// <summary>Opens the live page on the playbook.</summary>
+    private void OpenGrammarSequence(string playbookId) => NavigationManager.NavigateTo("/live?playbook=" + Uri.EscapeDataString(playbookId));
+}

@@ -1,0 +1,51 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
+public sealed partial class NavigationMenu
+{
+    [Inject] private NavigationManager Navigation { get => _navigation; set => _navigation = value; }
+    [Inject] private VoiceSession VoiceSession { get => _voiceSession; set => _voiceSession = value; }
+    [Inject] private ISessionSource Session { get => _session; set => _session = value; }
+    [Inject] private IConnectionProbe ConnectionProbe { get => _connectionProbe; set => _connectionProbe = value; }
+    [Inject] private IAppEventSource AppEvents { get => _appEvents; set => _appEvents = value; }
+
+    private string GetNavLinkClass() => Compact ? "nav-link nav-link-compact" : "nav-link";
+
+    /// <summary>Loads the settings and reads whether the chat key is set, which the footer shows as connected.</summary>
+    private async Task InitializeLanguageAsync()
+    {
+        await AppEvents.StartAsync();
+        _isConnected = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651076003));
+    }
+
+    private void LinkContent1(RenderTreeBuilder builder) => Link(builder, "home", "Home");
+
+    private void LinkContent2(RenderTreeBuilder builder) => Link(builder, "mic", "Live session");
+
+    private void LinkContent3(RenderTreeBuilder builder) => Link(builder, "menu_book", "Playbooks");
+
+    private void LinkContent4(RenderTreeBuilder builder) => Link(builder, "description", "Sources");
+
+    private void LinkContent5(RenderTreeBuilder builder) => Link(builder, "history", "Sessions");
+
+    private void LinkContent6(RenderTreeBuilder builder) => Link(builder, "settings", "Settings");
+
+    private void LinkContent7(RenderTreeBuilder builder) => Link(builder, "key", "Licence");
+
+    private void Link(RenderTreeBuilder builder, string icon, string label)
+    {
+        builder.OpenComponent<IconComponent>(0);
+        builder.AddComponentParameter(1, "IconName", icon);
+        builder.AddComponentParameter(2, "Size", 15);
+        builder.CloseComponent();
+        if (!Compact) builder.AddContent(3, " " + label);
+    }
+
+    private void OnAppStateChanged(object? sender, EventArgs e) => _ = InvokeAsync(async () =>
+    {
+        await InitializeLanguageAsync();
+        StateHasChanged();
+    });
+
+    private void OnInterviewStateChanged(object? sender, EventArgs e) => _ = InvokeAsync(StateHasChanged);
+}

@@ -1,0 +1,36 @@
+/// <summary>
+///     The recording (privacy) state: recording follows the RecordingEnabled setting until RecordAsync(bool) sets
+///     it, and RecordAsync(ct) reloads it after a settings or licence change. The alert is on while others'
+///     voices (system audio) are recorded and the indicator is wanted.
+/// </summary>
+public sealed class PrivacyStore(IAppEventSource settings) : ISessionSource
+{
+    private bool? _recording;
+
+    public event EventHandler? StateChanged;
+
+    public PrivacyState GetState()
+    {
+        var current = settings.GetCurrent();
+        var recording = _recording ?? current.RecordingEnabled;
+        return new PrivacyState(recording, recording && current.Privacy.ShowIndicator && current.Privacy.RecordSystemAudio && current.Audio.CaptureSystem);
+    }
+
+    public PrivacyState GetCurrent() => GetState();
+
+    public PrivacyState RecordAsync() => GetState();
+
+    public Task RecordAsync(bool enabled, CancellationToken cancellationToken = default)
+    {
+        _recording = enabled;
+        StateChanged?.Invoke(this, EventArgs.Empty);
+        return Task.CompletedTask;
+    }
+
+    public async Task RecordAsync(CancellationToken cancellationToken)
+    {
+        await settings.StartAsync(cancellationToken).ConfigureAwait(false);
+        _recording = null;
+        StateChanged?.Invoke(this, EventArgs.Empty);
+    }
+}

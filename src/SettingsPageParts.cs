@@ -1,0 +1,349 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Maui.Storage;
+
+public sealed partial class SettingsPage
+{
+    [Inject] private IConversationClient ConversationClient { get; set; } = default!;
+    [Inject] private IAppEventSource AppEvents { get; set; } = default!;
+    [Inject] private IChatSession ChatSession { get; set; } = default!;
+    [Inject] private IRequestSender RequestSender { get; set; } = default!;
+    [Inject] private SpeechEngineSelector AccountProvider { get; set; } = default!;
+    [Inject] private IConnectionProbe ConnectionProbe { get; set; } = default!;
+    [Inject] private IStreamingClient StreamingClient { get; set; } = default!;
+    [Inject] private VoskTranscriber Transcriber { get; set; } = default!;
+    [Inject] private IFileDownloader FileDownloader { get; set; } = default!;
+    [Inject] private ISessionSource SessionSource { get; set; } = default!;
+
+    /// <summary>The tab to open on, from the query string (?tab=...).</summary>
+    [Parameter, SupplyParameterFromQuery]
+    public string? Tab { get; set; }
+
+    private void NotifyStateChanged() => RequestRender();
+
+    /// <summary>The licence section reads the status on each render, so an update only needs a render.</summary>
+    private void OnLicenseUpdated(object? sender, EventArgs e) => RequestRender();
+
+    /// <summary>The tabs read the settings on each render, so a save or reload only needs a render.</summary>
+    private void OnSettingsChanged(object? sender, EventArgs e) => RequestRender();
+
+    private Task RefreshAccountsAsync() => LoadKeyFlagsAsync();
+
+    /// <summary>
+    /// Saves the transcription settings that the caller changed in place, so the engine picks them up, and drops the
+    /// session of the previous engine.
+    /// </summary>
+    private async Task ReinitializeSpeechToTextProviderAsync()
+    {
+        await AppEvents.StartAsync(_ => { }, default);
+        _sessionToken = null;
+        NotifyStateChanged();
+    }
+
+    private void OnDownloadProgress(DownloadProgress progress)
+    {
+        _downloadProgress = progress;
+        RequestRender();
+    }
+
+    private void RenderTab1(RenderTreeBuilder builder)
+    {
+        var ai = AppEvents.GetSettings().Ai;
+        builder.AddContent(0, Line("h3", "Chat key"));
+        builder.AddContent(1, Line("p", _hasChatKey ? "A chat key is saved." : "No chat key is saved."));
+        builder.AddContent(2, Input(_showChatKey ? "text" : "password", _chatKeyInput, value => _chatKeyInput = value ?? string.Empty));
+        builder.AddContent(3, Button("Save key", SaveChatKeyAsync, string.IsNullOrWhiteSpace(_chatKeyInput)));
+        builder.AddContent(4, Button("Remove key", RemoveChatKeyAsync, !_hasChatKey));
+        builder.AddContent(5, Toggle("Show key", _showChatKey, show =>
+        {
+            _showChatKey = show;
+            return Task.CompletedTask;
+        }));
+        builder.AddContent(6, Line("h3", "Model"));
+        builder.OpenElement(7, "input");
+        builder.AddAttribute(8, "type", "text");
+        builder.AddAttribute(9, "value", ai.Model);
+        builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleModelChangeAsync));
+        builder.CloseElement();
+        builder.AddContent(11, Line("h3", "Answer length"));
+        foreach (var length in JobState.All)
+            builder.AddContent(12, Button($"{length.Name} ({length.MaxTokens} tokens)", () => ApplyRecordingAsync(length), ai.Length == length));
+        builder.AddContent(13, Toggle("Send the Sources documents as context", ai.UseSources, ApplyProviderAsync));
+        builder.AddContent(14, Button(_isTestingChat ? "Testing…" : "Test chat", TestChatAsync, _isTestingChat));
+        if (_chatTestResult is { } result)
+            builder.AddContent(15, Line("p", (result.Success ? "OK: " : "Failed: ") + result.Message + $" ({result.ElapsedMs} ms)"));
+    }
+
+    private void RenderTab2(RenderTreeBuilder builder)
+    {
+        var transcription = AppEvents.GetSettings().Transcription;
+        builder.AddContent(0, Line("h3", "Provider"));
+        foreach (var provider in Enum.GetValues<TranscriptionProvider>())
+            builder.AddContent(1, Button(provider.ToString(), () => SwitchProviderAsync(provider), transcription.Provider == provider));
+        builder.AddContent(2, Line("h3", "Transcription key"));
+        builder.AddContent(3, Line("p", _hasAccountKey ? "A transcription key is saved." : "No transcription key is saved."));
+        builder.AddContent(4, Input(_showAccountKey ? "text" : "password", _accountKeyInput, value => _accountKeyInput = value ?? string.Empty));
+        builder.AddContent(5, Button("Save key", SaveAccountKeyAsync, string.IsNullOrWhiteSpace(_accountKeyInput)));
+        builder.AddContent(6, Button("Remove key", RemoveAccountKeyAsync, !_hasAccountKey));
+        builder.AddContent(7, Toggle("Show key", _showAccountKey, show =>
+        {
+            _showAccountKey = show;
+            return Task.CompletedTask;
+        }));
+        builder.AddContent(8, Button(_isLoadingSession ? "Testing…" : "Test transcription", LoadSessionAsync, _isLoadingSession));
+        if (_sessionToken is { } token)
+            builder.AddContent(9, Line("p", token.IsSuccess ? $"OK ({token.ElapsedMs} ms) {token.Text}" : "Failed: " + token.Error));
+
+        builder.AddContent(10, Line("h3", "Offline model"));
+        var model = ModelCatalog2.Find(transcription.VoskModelId);
+        builder.OpenElement(11, "select");
+        builder.AddAttribute(12, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleVoskModelChangedAsync));
+        foreach (var entry in ModelCatalog2.All)
+        {
+            builder.OpenElement(13, "option");
+            builder.AddAttribute(14, "value", entry.Id);
+            builder.AddAttribute(15, "selected", entry.Id == model.Id);
+            builder.AddContent(16, $"{entry.DisplayName} ({entry.SizeBytes / 1_000_000} MB)");
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.AddContent(17, Line("p", $"Language: {transcription.Language}"));
+        builder.AddContent(18, Button("Match the model to the language", SyncProviderAsync));
+        if (FileDownloader.IsInstalled(model.Id))
+            builder.AddContent(19, Button("Download again", DownloadSelectedModelAsync));
+        else
+            builder.AddContent(20, Button(_isDownloading ? "Downloading…" : "Download", DownloadVoskModelAsync, _isDownloading));
+        if (_isDownloading && _downloadProgress is { } progress)
+            builder.AddContent(21, Line("p", $"{progress.Phase}: {progress.BytesDone / 1_000_000} of {progress.TotalBytes / 1_000_000} MB"));
+        builder.AddContent(22, Line("p", _downloadFailed ? "Failed: " + _downloadMessage : _downloadMessage));
+        builder.AddContent(23, Button(_isCheckingModel ? "Checking…" : "Check model", CheckModelAsync, _isCheckingModel));
+        if (_modelCheckResult is { } check)
+            builder.AddContent(24, Line("p", check.IsSuccess ? $"The model works ({check.ElapsedMs} ms)." : "Failed: " + check.Error));
+    }
+
+    private void RenderTab3(RenderTreeBuilder builder)
+    {
+        var audio = AppEvents.GetSettings().Audio;
+        builder.AddContent(0, Line("h3", "Microphone"));
+        builder.OpenElement(1, "select");
+        builder.AddAttribute(2, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleTrackChangedAsync));
+        foreach (var track in _microphones)
+        {
+            builder.OpenElement(3, "option");
+            builder.AddAttribute(4, "value", track.Id);
+            builder.AddAttribute(5, "selected", track.Id == _selectedTrack?.Id);
+            builder.AddContent(6, track.Name);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+        builder.AddContent(7, Line("h3", "System audio"));
+        builder.OpenElement(8, "ul");
+        foreach (var track in _systemTracks)
+            builder.AddContent(9, Line("li", track.Name));
+        builder.CloseElement();
+        builder.AddContent(10, Line("h3", "Volume"));
+        foreach (var level in VolumeLevels)
+            builder.AddContent(11, Button($"{level.Value * 100:0}%", () => ApplyVolumeAsync(level.Value), audio.Volume == level.Value));
+        builder.AddContent(12, Toggle("Capture the microphone", audio.CaptureMicrophone, ApplyCaptureFlagAsync));
+        builder.AddContent(13, Toggle("Capture the system audio", audio.CaptureSystem, ApplySpeakerAsync));
+        builder.AddContent(14, Toggle("Mute the microphone", audio.MuteMicrophone, ApplyMuteAsync));
+    }
+
+    private void RenderTab4(RenderTreeBuilder builder)
+    {
+        var session = AppEvents.GetSettings().Session;
+        builder.AddContent(0, Toggle("Answer automatically", session.AutoRespond, ToggleAsync));
+        builder.AddContent(1, Toggle("Save sessions to the history", session.PersistSessions, ToggleOptionAsync));
+        builder.AddContent(2, Line("p", $"{_historyCount} saved sessions"));
+        builder.AddContent(3, Button($"Remove sessions older than {session.RetentionDays} days", PurgeHistoryAsync));
+        builder.AddContent(4, Button("Delete all sessions", ClearHistoryAsync, _historyCount == 0));
+    }
+
+    private void RenderTab5(RenderTreeBuilder builder)
+    {
+        var settings = AppEvents.GetSettings();
+        builder.AddContent(0, Toggle("Record speech into the transcript", settings.RecordingEnabled, ApplyForcedFlagAsync));
+        builder.AddContent(1, Toggle("Keep speech on this machine", settings.Privacy.LocalOnly, ApplyForcedProviderAsync));
+        builder.AddContent(2, Toggle("Record the microphone", settings.Privacy.RecordMicrophone, ApplyEnabledAsync));
+        builder.AddContent(3, Toggle("Record the system audio", settings.Privacy.RecordSystemAudio, ApplyOptionAsync));
+        builder.AddContent(4, Toggle("Show the recording indicator", settings.Privacy.ShowIndicator, ApplyOverlayAsync));
+        builder.AddContent(5, Toggle("Send the transcript with chat requests", settings.Privacy.SendTranscript, ApplyPostProcessAsync));
+    }
+
+    private void RenderTab6(RenderTreeBuilder builder)
+    {
+        var appearance = AppEvents.GetSettings().Appearance;
+        builder.AddContent(0, Toggle("Show audio meters", appearance.ShowAudioMeters, ToggleFlagAsync));
+        builder.AddContent(1, Toggle("Compact navigation", appearance.CompactNavigation, ApplyFlagAsync));
+        builder.AddContent(2, Line("h3", "Density"));
+        foreach (var mode in Enum.GetValues<DensityMode>())
+            builder.AddContent(3, Button(mode.ToString(), () => ApplyDensityAsync(mode), appearance.Density == mode));
+    }
+
+    private void RenderTab7(RenderTreeBuilder builder)
+    {
+        builder.AddContent(0, Line("p", "Data folder: " + FileSystem.AppDataDirectory));
+        builder.AddContent(1, Button("Open the data folder", OpenDataFolderAsync));
+        builder.AddContent(2, Button("Reload settings from disk", ReloadSettingsAsync));
+        builder.AddContent(3, Button("Refresh", RefreshSettingsAsync));
+        builder.AddContent(4, Button("Reload settings and recording state", RestoreDefaultsAsync));
+        builder.AddContent(5, Button("Reset all settings", ResetSettingsAsync));
+    }
+
+    private static RenderFragment Line(string element, string? text) => builder =>
+    {
+        builder.OpenElement(0, element);
+        builder.AddContent(1, text);
+        builder.CloseElement();
+    };
+
+    private RenderFragment Button(string text, Func<Task> onClick, bool disabled = false) => builder =>
+    {
+        builder.OpenElement(0, "button");
+        builder.AddAttribute(1, "type", "button");
+        builder.AddAttribute(2, "disabled", disabled);
+        builder.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, onClick));
+        builder.AddContent(4, text);
+        builder.CloseElement();
+    };
+
+    private RenderFragment Toggle(string label, bool value, Func<bool, Task> onChange) => builder =>
+    {
+        builder.OpenComponent<ToggleSwitch>(0);
+        builder.AddComponentParameter(1, nameof(ToggleSwitch.Label), label);
+        builder.AddComponentParameter(2, nameof(ToggleSwitch.Value), value);
+        builder.AddComponentParameter(3, nameof(ToggleSwitch.ValueChanged), EventCallback.Factory.Create(this, onChange));
+        builder.CloseComponent();
+    };
+
+    private RenderFragment Input(string type, string value, Action<string?> change) => builder =>
+    {
+        builder.OpenElement(0, "input");
+        builder.AddAttribute(1, "type", type);
+        builder.AddAttribute(2, "value", value);
+        builder.AddAttribute(3, "oninput", EventCallback.Factory.CreateBinder(this, change, value));
+        builder.CloseElement();
+    };
+
+    private sealed partial class TabCapture
+    {
+        public void Select() => Owner._activeTab = Entry.Key;
+    }
+
+    private sealed partial class EnabledCapture
+    {
+        public void Apply(AppSettings settings) => settings.Audio.CaptureSystem = Enabled;
+    }
+
+    private sealed partial class FlagCapture
+    {
+        public void Apply(AppSettings settings) => settings.Audio.CaptureMicrophone = Flag;
+    }
+
+    private sealed partial class TextCapture
+    {
+        public void Apply(AppSettings settings) => settings.Audio.MicrophoneId = Text;
+    }
+
+    private sealed partial class VolumeCapture
+    {
+        public void Apply(AppSettings settings) => settings.Audio.Volume = Volume;
+    }
+
+    private sealed partial class MuteCapture
+    {
+        public void Apply(AppSettings settings) => settings.Audio.MuteMicrophone = Flag;
+    }
+
+    private sealed partial class SwitchCapture
+    {
+        public void Apply(AppSettings settings) => settings.Session.AutoRespond = Flag;
+    }
+
+    private sealed partial class FlagCaptureD
+    {
+        public void Apply(AppSettings settings) => settings.Session.PersistSessions = Flag;
+    }
+
+    private sealed partial class EnabledFlagCapture
+    {
+        public void Apply(AppSettings settings) => settings.Appearance.ShowAudioMeters = Flag;
+    }
+
+    private sealed partial class FlagCaptureB
+    {
+        public void Apply(AppSettings settings) => settings.Appearance.CompactNavigation = Flag;
+    }
+
+    private sealed partial class ExportCapture
+    {
+        public void Apply(AppSettings settings) => settings.Appearance.Density = Record;
+    }
+
+    private sealed partial class TextCapture2
+    {
+        /// <summary>A blank model name is ignored, so the chat keeps a usable model.</summary>
+        public void Apply(AppSettings settings)
+        {
+            if (!string.IsNullOrWhiteSpace(Text))
+                settings.Ai.Model = Text.Trim();
+        }
+    }
+
+    private sealed partial class RecordingCapture
+    {
+        public void Apply(AppSettings settings) => settings.Ai.Length = Recording;
+    }
+
+    private sealed partial class FlagCaptureF
+    {
+        public void Apply(AppSettings settings) => settings.Ai.UseSources = Flag;
+    }
+
+    private sealed partial class ForcedCapture
+    {
+        public void Apply(AppSettings settings) => settings.RecordingEnabled = Forced;
+    }
+
+    private sealed partial class ForcedEnabledCapture
+    {
+        public void Apply(AppSettings settings) => settings.Privacy.LocalOnly = Forced;
+    }
+
+    private sealed partial class AsyncFlagCapture
+    {
+        public void Apply(AppSettings settings) => settings.Privacy.RecordMicrophone = Flag;
+    }
+
+    private sealed partial class FlagCaptureC
+    {
+        public void Apply(AppSettings settings) => settings.Privacy.RecordSystemAudio = Flag;
+    }
+
+    private sealed partial class OverlayCapture
+    {
+        public void Apply(AppSettings settings) => settings.Privacy.ShowIndicator = Flag;
+    }
+
+    private sealed partial class FlagCaptureE
+    {
+        public void Apply(AppSettings settings) => settings.Privacy.SendTranscript = Flag;
+    }
+
+    /// <summary>The reset: every top-level member of Chunk replaces the current one.</summary>
+    private sealed partial class AudioCapture
+    {
+        public void Apply(AppSettings settings)
+        {
+            settings.Transcription = Chunk.Transcription;
+            settings.Session = Chunk.Session;
+            settings.Ai = Chunk.Ai;
+            settings.Appearance = Chunk.Appearance;
+            settings.Audio = Chunk.Audio;
+            settings.Privacy = Chunk.Privacy;
+            settings.DefaultPlaybookId = Chunk.DefaultPlaybookId;
+            settings.RecordingEnabled = Chunk.RecordingEnabled;
+        }
+    }
+}

@@ -1,0 +1,97 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Extensions.Logging;
+using Microsoft.Maui.Storage;
+
+/// <summary>
+///     The settings store: one <see cref="AppSettings"/> loaded from and saved to settings.json in the app
+///     data folder. StartAsync(ct) loads once, StartAsync(update) applies a change and saves, StopAsync reloads.
+/// </summary>
+public interface IAppEventSource
+{
+    event EventHandler? ProgressChanged;
+
+    AppSettings Current { get; }
+
+    AppSettings GetSettings();
+
+    AppSettings GetCurrent();
+
+    AppSettings GetConfig();
+
+    Task StartAsync(CancellationToken cancellationToken = default);
+
+    Task StartAsync(Action<AppSettings> update, CancellationToken cancellationToken = default);
+
+    Task StopAsync(CancellationToken cancellationToken = default);
+}
+
+public sealed class SettingsStore(ILogger<SettingsStore> logger) : IAppEventSource
+{
+    private static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() }
+    };
+
+    private readonly string _path = Path.Combine(FileSystem.AppDataDirectory, "settings.json");
+    private readonly SemaphoreSlim _gate = new(1, 1);
+    private bool _loaded;
+
+    public event EventHandler? ProgressChanged;
+
+    public AppSettings Current { get; private set; } = new();
+
+    public AppSettings GetSettings() => Current;
+
+    public AppSettings GetCurrent() => Current;
+
+    public AppSettings GetConfig() => Current;
+
+    public async Task StartAsync(CancellationToken cancellationToken = default)
+    {
+        if (_loaded) return;
+        await LoadAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task StartAsync(Action<AppSettings> update, CancellationToken cancellationToken = default)
+    {
+        await StartAsync(cancellationToken).ConfigureAwait(false);
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            update(Current);
+            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            await File.WriteAllTextAsync(_path, JsonSerializer.Serialize(Current, JsonOptions), cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+        ProgressChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken = default) => LoadAsync(cancellationToken);
+
+    private async Task LoadAsync(CancellationToken cancellationToken)
+    {
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            Current = File.Exists(_path)
+                ? JsonSerializer.Deserialize<AppSettings>(await File.ReadAllTextAsync(_path, cancellationToken).ConfigureAwait(false), JsonOptions) ?? new AppSettings()
+                : new AppSettings();
+        }
+        catch (JsonException exception)
+        {
+            logger.LogWarning(exception, "Settings file is unreadable; defaults are used.");
+            Current = new AppSettings();
+        }
+        finally
+        {
+            _loaded = true;
+            _gate.Release();
+        }
+        ProgressChanged?.Invoke(this, EventArgs.Empty);
+    }
+}

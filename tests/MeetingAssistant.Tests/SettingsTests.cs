@@ -1,0 +1,180 @@
+using System.Text.Json.Nodes;
+using AngleSharp.Dom;
+using Bunit;
+using Bunit.Rendering;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+/// <summary>
+///     The settings page's jobs started from its own tab controls: each tab fragment is rendered through bUnit while the
+///     page itself is attached to <see cref="PageRenderer"/>, because rendering the page whole throws on its hidden
+///     PageTitle name.
+/// </summary>
+public sealed class SettingsTests
+{
+    private static readonly string ChatKeyName = ResourceStrings.Get(1651076003);
+
+    [Fact]
+    public async Task ChatKeyIsSavedAndRemovedThroughTheAiTab()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Tab(context, page, 1).Find("input[type=password]").InputAsync(new ChangeEventArgs { Value = "sk-test" });
+        await Button(Tab(context, page, 1), "Save key").ClickAsync(new());
+        Assert.Equal("sk-test", await host.Get<IConnectionProbe>().ReadAsync(ChatKeyName));
+        Assert.Contains("A chat key is saved.", Tab(context, page, 1).Markup);
+
+        await Button(Tab(context, page, 1), "Remove key").ClickAsync(new());
+        Assert.False(await host.Get<IConnectionProbe>().ExistsAsync(ChatKeyName));
+    }
+
+    [Fact]
+    public async Task ToggleIsSavedToTheSettingsFile()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Toggle(Tab(context, page, 3), "Capture the microphone").ClickAsync(new());
+
+        Assert.False(ReadFile(host)["Audio"]!["CaptureMicrophone"]!.GetValue<bool>());
+        await host.Get<IAppEventSource>().StartAsync();
+        Assert.False(host.Get<IAppEventSource>().Current.Audio.CaptureMicrophone);
+    }
+
+    [Fact]
+    public async Task ChosenMicrophoneBecomesTheCurrentTrack()
+    {
+        var devices = Directory.CreateTempSubdirectory("settings-devices-").FullName;
+        var (first, second) = (Path.Combine(devices, "first.wav"), Path.Combine(devices, "second.wav"));
+        File.WriteAllBytes(first, []);
+        File.WriteAllBytes(second, []);
+        await using var host = await TestHost.StartAsync(("Devices:Microphone", first + ";" + second));
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Tab(context, page, 3).Find("select").ChangeAsync(new ChangeEventArgs { Value = second });
+
+        Assert.Equal(second, ReadFile(host)["Audio"]!["MicrophoneId"]!.GetValue<string>());
+        Assert.Equal(second, context.Services.GetRequiredService<IChatSession>().GetCurrentTrack()!.Id);
+        Assert.Equal("second", Tab(context, page, 3).Find("option[selected]").TextContent);
+        Directory.Delete(devices, true);
+    }
+
+    [Fact]
+    public async Task ModelNameIsTrimmedBlankIgnoredAndResetRestoresDefaults()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Tab(context, page, 1).Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  local-model " });
+        await Tab(context, page, 1).Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  " });
+        Assert.Equal("local-model", ReadFile(host)["Ai"]!["Model"]!.GetValue<string>());
+
+        await Button(Tab(context, page, 7), "Reset all settings").ClickAsync(new());
+        Assert.Equal(new AppSettings().Ai.Model, ReadFile(host)["Ai"]!["Model"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task ReloadReadsTheFileChangedOnDisk()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+        await Toggle(Tab(context, page, 6), "Compact navigation").ClickAsync(new());
+        var file = ReadFile(host);
+        file["Ai"]!["Model"] = "edited-on-disk";
+        File.WriteAllText(Path.Combine(host.DataDirectory, "settings.json"), file.ToJsonString());
+
+        await Button(Tab(context, page, 7), "Reload settings from disk").ClickAsync(new());
+
+        Assert.Equal("edited-on-disk", context.Services.GetRequiredService<IAppEventSource>().Current.Ai.Model);
+        Assert.Equal("edited-on-disk", Tab(context, page, 1).Find("input[type=text]").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task OfflineModelChoiceSavesModelAndLanguage()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Tab(context, page, 2).Find("select").ChangeAsync(new ChangeEventArgs { Value = "de-small" });
+
+        var transcription = ReadFile(host)["Transcription"]!;
+        Assert.Equal("de-small", transcription["VoskModelId"]!.GetValue<string>());
+        Assert.Equal("de", transcription["Language"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task ChatTestShowsTheStandInAnswer()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Button(Tab(context, page, 1), "Test chat").ClickAsync(new());
+
+        Assert.Contains("OK: Stand-in answer to: Reply with OK.", Tab(context, page, 1).Markup);
+    }
+
+    [Fact]
+    public async Task ChatFailuresCarryTheServerOrNetworkError()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+        var settings = context.Services.GetRequiredService<IAppEventSource>();
+        var chat = context.Services.GetRequiredService<IStreamingClient>();
+
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => chat.SendMessagesAsync([new ChatMessage("system", "Be brief.")]));
+        Assert.Equal("Chat request failed with HTTP 400 (BadRequest): no user message", refused.Message);
+
+        await settings.StartAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
+        Assert.Equal(new ChatResult(false, "Chat request failed with HTTP 404 (NotFound).", 0), await chat.CompleteChatAsync() with { ElapsedMs = 0 });
+
+        await settings.StartAsync(current => current.Ai.BaseUrl = "http://127.0.0.1:1/v1");
+        await Button(Tab(context, page, 1), "Test chat").ClickAsync(new());
+        Assert.Contains("Failed: ", Tab(context, page, 1).Markup);
+    }
+
+    private static IRenderedComponent<ContainerFragment> Tab(BunitContext context, SettingsPage page, int number) =>
+        context.Render((RenderFragment)Delegate.CreateDelegate(typeof(RenderFragment), page, "RenderTab" + number));
+
+    private static IElement Button(IRenderedComponent<ContainerFragment> tab, string text) =>
+        tab.FindAll("button").Single(button => button.TextContent == text);
+
+    private static IElement Toggle(IRenderedComponent<ContainerFragment> tab, string label) => tab.Find($"button[title='{label}']");
+
+    private static JsonNode ReadFile(TestHost host) => JsonNode.Parse(File.ReadAllText(Path.Combine(host.DataDirectory, "settings.json")))!;
+
+    /// <summary>
+    ///     Attaches a SettingsPage, injected from the bUnit context's services, to a renderer sharing that context's
+    ///     dispatcher, so the page's handlers and re-renders run as in the app; its whole-page renders fail on the hidden
+    ///     PageTitle name and are dropped here.
+    /// </summary>
+    private sealed class PageRenderer(BunitContext context) : Renderer(context.Services, NullLoggerFactory.Instance)
+    {
+        public override Dispatcher Dispatcher => context.Renderer.Dispatcher;
+
+        public static async Task<SettingsPage> OpenAsync(BunitContext context)
+        {
+            var renderer = new PageRenderer(context);
+            var page = (SettingsPage)renderer.InstantiateComponent(typeof(SettingsPage));
+            renderer.AssignRootComponentId(page);
+            await renderer.Dispatcher.InvokeAsync(() => page.SetParametersAsync(ParameterView.Empty));
+            return page;
+        }
+
+        protected override void HandleException(Exception exception)
+        {
+        }
+
+        protected override Task UpdateDisplayAsync(in RenderBatch batch) => Task.CompletedTask;
+    }
+}
