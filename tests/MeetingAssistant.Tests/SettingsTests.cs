@@ -66,6 +66,39 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public async Task RecordingSwitchOverridesTheLiveRecordingState()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var page = await PageRenderer.OpenAsync(context);
+        var privacy = context.Services.GetRequiredService<ISessionSource>();
+        await privacy.RecordAsync(true);
+
+        await Toggle(Tab(context, page, 5), "Record speech into the transcript").ClickAsync(new());
+
+        Assert.False(ReadFile(host)["RecordingEnabled"]!.GetValue<bool>());
+        Assert.False(privacy.GetState().IsRecording());
+    }
+
+    [Fact]
+    public async Task HistoryIsPurgedByRetentionThenCleared()
+    {
+        await using var host = await TestHost.StartAsync();
+        await using var context = host.CreateRenderer();
+        var history = context.Services.GetRequiredService<IRequestSender>();
+        await history.SaveAsync(new ExchangeRecord { Title = "old", StartedAt = DateTimeOffset.Now.AddDays(-100) });
+        await history.SaveAsync(new ExchangeRecord { Title = "recent" });
+        var page = await PageRenderer.OpenAsync(context);
+
+        await Button(Tab(context, page, 4), "Remove sessions older than 90 days").ClickAsync(new());
+        Assert.Equal("recent", Assert.Single(await history.ListAsync()).Title);
+        Assert.Contains("1 saved sessions", Tab(context, page, 4).Markup);
+
+        await Button(Tab(context, page, 4), "Delete all sessions").ClickAsync(new());
+        Assert.Empty(await history.ListAsync());
+    }
+
+    [Fact]
     public async Task ModelNameIsTrimmedBlankIgnoredAndResetRestoresDefaults()
     {
         await using var host = await TestHost.StartAsync();
@@ -153,6 +186,7 @@ public sealed class SettingsTests
 
     private static JsonNode ReadFile(TestHost host) => JsonNode.Parse(File.ReadAllText(Path.Combine(host.DataDirectory, "settings.json")))!;
 
+#pragma warning disable BL0006 // Renderer is the one way to attach the page without rendering it whole.
     /// <summary>
     ///     Attaches a SettingsPage, injected from the bUnit context's services, to a renderer sharing that context's
     ///     dispatcher, so the page's handlers and re-renders run as in the app; its whole-page renders fail on the hidden
@@ -177,4 +211,5 @@ public sealed class SettingsTests
 
         protected override Task UpdateDisplayAsync(in RenderBatch batch) => Task.CompletedTask;
     }
+#pragma warning restore BL0006
 }

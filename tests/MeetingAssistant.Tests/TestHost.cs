@@ -68,6 +68,13 @@ public sealed class TestHost : IAsyncDisposable
         return wav;
     }
 
+    /// <summary>Waits up to a minute for what background work (capture, engines, saves) brings about.</summary>
+    public static async Task WaitAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 600 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+
     private static void Run(string program, params string[] arguments)
     {
         using var process = System.Diagnostics.Process.Start(program, arguments);
@@ -88,4 +95,20 @@ public sealed class TestHost : IAsyncDisposable
         await _server.DisposeAsync();
         Directory.Delete(Path.GetDirectoryName(DataDirectory)!, true);
     }
+}
+
+/// <summary>Reaches a component's private handlers and state, as its own markup would through its controls.</summary>
+public static class Private
+{
+    private const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+
+    public static async Task CallAsync(object target, string method, params object?[] arguments)
+    {
+        if (target.GetType().GetMethod(method, Flags)!.Invoke(target, arguments) is Task task) await task;
+    }
+
+    public static T Get<T>(object target, string member) =>
+        (T)(target.GetType().GetField(member, Flags) is { } field ? field.GetValue(target) : target.GetType().GetProperty(member, Flags)!.GetValue(target))!;
+
+    public static void Set(object target, string field, object? value) => target.GetType().GetField(field, Flags)!.SetValue(target, value);
 }
