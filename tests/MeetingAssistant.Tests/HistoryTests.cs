@@ -1,17 +1,14 @@
-using System.Reflection;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 /// <summary>
-///     The session history through HistoryStore as the host joins it, the home page (rendered) and the sessions
-///     page, which passes a hidden name to PageTitle: it is created with its [Inject] properties set and its
-///     handlers are invoked, none of which calls StateHasChanged.
+///     The session history through HistoryStore as the host joins it, the home page and the sessions page, both
+///     rendered with the program's services and driven through their own handlers.
 /// </summary>
 public sealed class HistoryTests
 {
-    private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static;
-
     [Fact]
     public async Task HomePage_CountsEverySavedSession_AndListsTheFourNewest()
     {
@@ -39,14 +36,13 @@ public sealed class HistoryTests
         await store.SaveAsync(Record("Standup", "General", -2, "hello there"));
         await store.SaveAsync(Record("Design review", "System Design", -1, "caching layer"));
         await using var renderer = host.CreateRenderer();
-        var page = Page(renderer.Services);
+        var page = Render(renderer, null);
 
-        await Call(page, "OnParametersSetAsync");
-        Call(page, "SetFilterValue", "sYSTEM");
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetFilterValue", "sYSTEM"));
 
-        Assert.Equal(["Design review", "Standup"], Get<IReadOnlyList<CacheEntryKey>>(page, "sessions").Select(entry => entry.Title));
-        Assert.Equal(4, Get<int>(page, "TotalCount"));
-        Assert.Equal(["Design review"], Get<IEnumerable<CacheEntryKey>>(page, "FilteredSessions").Select(entry => entry.Title));
+        Assert.Equal(["Design review", "Standup"], Private.Get<IReadOnlyList<CacheEntryKey>>(page.Instance, "sessions").Select(entry => entry.Title));
+        Assert.Equal(4, Private.Get<int>(page.Instance, "TotalCount"));
+        Assert.Equal(["Design review"], Private.Get<IEnumerable<CacheEntryKey>>(page.Instance, "FilteredSessions").Select(entry => entry.Title));
     }
 
     [Fact]
@@ -58,21 +54,20 @@ public sealed class HistoryTests
         await store.SaveAsync(record);
         await store.SaveAsync(Record("Other", "General", 0, "later"));
         await using var renderer = host.CreateRenderer();
-        var page = Page(renderer.Services);
-        page.Id = record.Id;
+        var page = Render(renderer, record.Id);
 
-        await Call(page, "OnParametersSetAsync");
-        await Call(page, "HandleCopyAsync");
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "HandleCopyAsync"));
 
         var text = (string)renderer.JSInterop.Invocations["coderCue.copyText"].Single().Arguments[0]!;
         Assert.Contains($"[{record.Transcript[0].Timestamp:HH:mm:ss}] SystemAudio: tell me about yourself", text);
         Assert.Contains("Answer: what to say\nSay it well.", text.ReplaceLineEndings("\n"));
 
-        await Call(page, "HandleDeleteAsync");
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "HandleDeleteAsync"));
 
         Assert.Null(await store.GetAsync(record.Id));
         Assert.EndsWith("/sessions", renderer.Services.GetRequiredService<NavigationManager>().Uri);
-        await store.ClearAsync();
+        var list = Render(renderer, null);
+        await list.InvokeAsync(() => Private.CallAsync(list.Instance, "HandleClearAsync"));
         Assert.Empty(await store.ListAsync());
     }
 
@@ -104,20 +99,12 @@ public sealed class HistoryTests
         };
     }
 
-    private static SessionsPage Page(IServiceProvider services)
+    /// <summary>The page rendered with the program's services; PageTitle is stubbed because its parameter name is a hidden string.</summary>
+    private static IRenderedComponent<SessionsPage> Render(BunitContext renderer, string? id)
     {
-        var page = new SessionsPage();
-        foreach (var property in typeof(SessionsPage).GetProperties(Private).Where(property => property.IsDefined(typeof(InjectAttribute))))
-        {
-            property.SetValue(page, services.GetRequiredService(property.PropertyType));
-        }
+        renderer.ComponentFactories.AddStub<PageTitle>();
+        var page = renderer.Render<SessionsPage>(parameters => parameters.Add(p => p.Id, id));
+        page.WaitForAssertion(() => Assert.False(Private.Get<bool>(page.Instance, "isLoading")));
         return page;
     }
-
-    private static async Task Call(SessionsPage page, string name) => await (Task)typeof(SessionsPage).GetMethod(name, Private)!.Invoke(page, null)!;
-
-    private static void Call(SessionsPage page, string name, string value) => typeof(SessionsPage).GetMethod(name, Private)!.Invoke(page, [value]);
-
-    private static T Get<T>(SessionsPage page, string name) =>
-        (T)(typeof(SessionsPage).GetField(name, Private)?.GetValue(page) ?? typeof(SessionsPage).GetProperty(name, Private)!.GetValue(page)!);
 }

@@ -3,14 +3,12 @@ using AngleSharp.Dom;
 using Bunit;
 using Bunit.Rendering;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.RenderTree;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 
 /// <summary>
-///     The settings page's jobs started from its own tab controls: each tab fragment is rendered through bUnit while the
-///     page itself is attached to <see cref="PageRenderer"/>, because rendering the page whole throws on its hidden
-///     PageTitle name.
+///     The settings page's jobs started from its own tab controls: each tab fragment is rendered through bUnit beside the
+///     page, whose tab container hands the fragment on under a hidden parameter name.
 /// </summary>
 public sealed class SettingsTests
 {
@@ -21,7 +19,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Tab(context, page, 1).Find("input[type=password]").InputAsync(new ChangeEventArgs { Value = "sk-test" });
         await Button(Tab(context, page, 1), "Save key").ClickAsync(new());
@@ -37,7 +35,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Toggle(Tab(context, page, 3), "Capture the microphone").ClickAsync(new());
 
@@ -55,7 +53,7 @@ public sealed class SettingsTests
         File.WriteAllBytes(second, []);
         await using var host = await TestHost.StartAsync(("Devices:Microphone", first + ";" + second));
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Tab(context, page, 3).Find("select").ChangeAsync(new ChangeEventArgs { Value = second });
 
@@ -70,7 +68,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
         var privacy = context.Services.GetRequiredService<ISessionSource>();
         await privacy.RecordAsync(true);
 
@@ -88,7 +86,7 @@ public sealed class SettingsTests
         var history = context.Services.GetRequiredService<IRequestSender>();
         await history.SaveAsync(new ExchangeRecord { Title = "old", StartedAt = DateTimeOffset.Now.AddDays(-100) });
         await history.SaveAsync(new ExchangeRecord { Title = "recent" });
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Button(Tab(context, page, 4), "Remove sessions older than 90 days").ClickAsync(new());
         Assert.Equal("recent", Assert.Single(await history.ListAsync()).Title);
@@ -103,7 +101,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Tab(context, page, 1).Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  local-model " });
         await Tab(context, page, 1).Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  " });
@@ -118,7 +116,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
         await Toggle(Tab(context, page, 6), "Compact navigation").ClickAsync(new());
         var file = ReadFile(host);
         file["Ai"]!["Model"] = "edited-on-disk";
@@ -135,7 +133,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Tab(context, page, 2).Find("select").ChangeAsync(new ChangeEventArgs { Value = "de-small" });
 
@@ -149,7 +147,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
 
         await Button(Tab(context, page, 1), "Test chat").ClickAsync(new());
 
@@ -161,7 +159,7 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var page = await PageRenderer.OpenAsync(context);
+        var page = Open(context);
         var settings = context.Services.GetRequiredService<IAppEventSource>();
         var chat = context.Services.GetRequiredService<IStreamingClient>();
 
@@ -186,30 +184,10 @@ public sealed class SettingsTests
 
     private static JsonNode ReadFile(TestHost host) => JsonNode.Parse(File.ReadAllText(Path.Combine(host.DataDirectory, "settings.json")))!;
 
-#pragma warning disable BL0006 // Renderer is the one way to attach the page without rendering it whole.
-    /// <summary>
-    ///     Attaches a SettingsPage, injected from the bUnit context's services, to a renderer sharing that context's
-    ///     dispatcher, so the page's handlers and re-renders run as in the app; its whole-page renders fail on the hidden
-    ///     PageTitle name and are dropped here.
-    /// </summary>
-    private sealed class PageRenderer(BunitContext context) : Renderer(context.Services, NullLoggerFactory.Instance)
+    /// <summary>The page rendered with the program's services; PageTitle is stubbed because its parameter name is a hidden string.</summary>
+    private static SettingsPage Open(BunitContext context)
     {
-        public override Dispatcher Dispatcher => context.Renderer.Dispatcher;
-
-        public static async Task<SettingsPage> OpenAsync(BunitContext context)
-        {
-            var renderer = new PageRenderer(context);
-            var page = (SettingsPage)renderer.InstantiateComponent(typeof(SettingsPage));
-            renderer.AssignRootComponentId(page);
-            await renderer.Dispatcher.InvokeAsync(() => page.SetParametersAsync(ParameterView.Empty));
-            return page;
-        }
-
-        protected override void HandleException(Exception exception)
-        {
-        }
-
-        protected override Task UpdateDisplayAsync(in RenderBatch batch) => Task.CompletedTask;
+        context.ComponentFactories.AddStub<PageTitle>();
+        return context.Render<SettingsPage>().Instance;
     }
-#pragma warning restore BL0006
 }

@@ -15,7 +15,6 @@ using UglyToad.PdfPig.Writer;
 /// </summary>
 public sealed class SourcesTests : IDisposable
 {
-    private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
     private readonly string _files = Directory.CreateTempSubdirectory("sources-files-").FullName;
 
     public void Dispose() => Directory.Delete(_files, true);
@@ -39,19 +38,19 @@ public sealed class SourcesTests : IDisposable
             Write("broken.pdf", "not a pdf"), Write("blob.bin", "\0\u0001"));
         var page = await OpenPageAsync(host);
 
-        await Call(page, "ImportFilesAsync");
+        await Private.CallAsync(page, "ImportFilesAsync");
 
         var sources = Sources(page);
         Assert.Equal(["Budget is 40k for Q3.", "# Agenda\n- hiring", "Ship on Friday\nSecond", "Latency under 200 ms"], sources.Take(4).Select(source => source.Text.Trim()));
         Assert.Equal([ExportFormat.PlainText, ExportFormat.Markdown, ExportFormat.Docx, ExportFormat.Pdf], sources.Take(4).Select(source => source.Format));
         Assert.Equal(21 / 4, sources[0].EstimatedTokens);
         Assert.All(sources.Take(4), source => Assert.Null(source.ImportError));
-        var errors = Field<string>(page, "importError").Split(Environment.NewLine);
+        var errors = Private.Get<string>(page, "importError").Split(Environment.NewLine);
         Assert.Equal(2, errors.Length);
         Assert.StartsWith("broken.pdf: ", errors[0]);
         Assert.StartsWith("blob.bin: Unsupported file type", errors[1]);
         Assert.Equal(sources[4].ImportError, errors[0]["broken.pdf: ".Length..]);
-        Assert.False(Field<bool>(page, "isImporting"));
+        Assert.False(Private.Get<bool>(page, "isImporting"));
         Assert.True(host.Get<ContentSource>().IsSupported());
 
         var reloaded = await new MemoryRepository(NullLogger<MemoryRepository>.Instance).GetSourcesAsync();
@@ -63,24 +62,24 @@ public sealed class SourcesTests : IDisposable
     {
         await using var host = await StartAsync(Write("notes.txt", "Budget"));
         var page = await OpenPageAsync(host);
-        await Call(page, "ImportFilesAsync");
+        await Private.CallAsync(page, "ImportFilesAsync");
         var content = host.Get<ContentSource>();
         Assert.True(content.IsSupported());
 
-        await Call(page, "ToggleSourceAsync", Sources(page)[0]);
+        await Private.CallAsync(page, "ToggleSourceAsync", Sources(page)[0]);
         Assert.False(content.IsSupported());
-        await Call(page, "UpdateSourcePurposeAsync", Sources(page)[0], SourcePurpose.Playbook);
-        await Call(page, "ToggleSourcePlaybookAsync", Sources(page)[0], "coding");
-        await Call(page, "ToggleSourcePlaybookAsync", Sources(page)[0], "interview");
-        await Call(page, "ToggleSourcePlaybookAsync", Sources(page)[0], "CODING");
+        await Private.CallAsync(page, "UpdateSourcePurposeAsync", Sources(page)[0], SourcePurpose.Playbook);
+        await Private.CallAsync(page, "ToggleSourcePlaybookAsync", Sources(page)[0], "coding");
+        await Private.CallAsync(page, "ToggleSourcePlaybookAsync", Sources(page)[0], "interview");
+        await Private.CallAsync(page, "ToggleSourcePlaybookAsync", Sources(page)[0], "CODING");
 
         var saved = (await new MemoryRepository(NullLogger<MemoryRepository>.Instance).GetSourcesAsync()).Single();
         Assert.False(saved.Enabled);
         Assert.Equal(SourcePurpose.Playbook, saved.Purpose);
         Assert.Equal(["interview"], saved.PlaybookIds);
-        await Call(page, "UpdateSourcePurposeAsync", Sources(page)[0], SourcePurpose.Context);
+        await Private.CallAsync(page, "UpdateSourcePurposeAsync", Sources(page)[0], SourcePurpose.Context);
         Assert.Empty(Sources(page)[0].PlaybookIds);
-        await Call(page, "DeleteSourceAsync", Sources(page)[0]);
+        await Private.CallAsync(page, "DeleteSourceAsync", Sources(page)[0]);
         Assert.Empty(Sources(page));
         Assert.Empty(await new MemoryRepository(NullLogger<MemoryRepository>.Instance).GetSourcesAsync());
     }
@@ -125,19 +124,14 @@ public sealed class SourcesTests : IDisposable
     private static async Task<SourcesPage> OpenPageAsync(TestHost host)
     {
         var page = new SourcesPage();
-        foreach (var property in typeof(SourcesPage).GetProperties(Private).Where(property => property.IsDefined(typeof(InjectAttribute))))
+        foreach (var property in typeof(SourcesPage).GetProperties(BindingFlags.Instance | BindingFlags.NonPublic).Where(property => property.IsDefined(typeof(InjectAttribute))))
         {
             property.SetValue(page, host.Services.GetRequiredService(property.PropertyType));
         }
 
-        await Call(page, "OnInitializedAsync");
+        await Private.CallAsync(page, "OnInitializedAsync");
         return page;
     }
 
-    private static Task Call(SourcesPage page, string name, params object[] arguments) =>
-        (Task)typeof(SourcesPage).GetMethod(name, Private)!.Invoke(page, arguments)!;
-
-    private static T Field<T>(SourcesPage page, string name) => (T)typeof(SourcesPage).GetField(name, Private)!.GetValue(page)!;
-
-    private static IReadOnlyList<DocumentEntry> Sources(SourcesPage page) => Field<IReadOnlyList<DocumentEntry>>(page, "sources");
+    private static IReadOnlyList<DocumentEntry> Sources(SourcesPage page) => Private.Get<IReadOnlyList<DocumentEntry>>(page, "sources");
 }
