@@ -32,12 +32,12 @@ public sealed partial class LiveSessionPage
 
     private void SelectSecondaryMode() => pendingMode = ResourceStrings.Get(1651107807);
 
-    private void SetComposer(string value) => composer = value;
+    private void SetComposer(string? value) => composer = value ?? string.Empty;
 
-    private async Task SetApplyPlaybookAsync(string playbookId)
+    private async Task SetApplyPlaybookAsync(string? playbookId)
     {
-        selectedApplyPlaybookId = playbookId;
-        await SessionManager.ApplyPlaybookAsync(playbookId);
+        selectedApplyPlaybookId = PlaybookCatalog.FindItem(playbookId).Id;
+        await SessionManager.ApplyPlaybookAsync(selectedApplyPlaybookId);
     }
 
     private void StoreDefaultPlaybook(AppSettings settings) => settings.DefaultPlaybookId = selectedPlaybookId;

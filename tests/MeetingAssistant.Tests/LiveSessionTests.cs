@@ -40,6 +40,9 @@ public class LiveSessionTests
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "RunQuickActionAsync", action));
         Assert.Contains(Record().Exchanges, exchange => exchange.Label == action.Label && exchange.Answer.Contains(action.Prompt));
 
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetApplyPlaybookAsync", "CODING"));
+        Assert.Equal(("coding", "Coding interview"), (Record().PlaybookId, Record().PlaybookName));
+
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "TogglePause"));
         Assert.Equal(ExchangeStatus.Paused, session.GetController().GetStatus());
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "StopSessionAsync"));
