@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 
@@ -40,7 +39,7 @@ public sealed class ChatClient(IHttpClientFactory httpClientFactory, IConnection
         using var response = await httpClientFactory.CreateClient("ai-provider").SendAsync(request, cancellationToken).ConfigureAwait(false);
         var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException(DescribeError(response, body), null, response.StatusCode);
+            throw new HttpRequestException(CloudTranscriber.DescribeHttpError("Chat request", response.StatusCode, body), null, response.StatusCode);
         return JsonNode.Parse(body)?["choices"]?[0]?["message"]?["content"]?.GetValue<string>()
                ?? throw new InvalidOperationException("The chat answer holds no message.");
     }
@@ -60,20 +59,5 @@ public sealed class ChatClient(IHttpClientFactory httpClientFactory, IConnection
             logger.LogWarning(exception, "Chat test failed.");
             return new ChatResult(false, exception.Message, (int)stopwatch.ElapsedMilliseconds);
         }
-    }
-
-    /// <summary>The status, plus the message of an OpenAI-style <c>{"error":{"message":...}}</c> body when there is one.</summary>
-    private static string DescribeError(HttpResponseMessage response, string body)
-    {
-        string? message;
-        try
-        {
-            message = (JsonNode.Parse(body) as JsonObject)?["error"] is JsonObject error ? error["message"]?.GetValue<string>() : null;
-        }
-        catch (JsonException)
-        {
-            message = null;
-        }
-        return $"Chat request failed with HTTP {(int)response.StatusCode} ({response.StatusCode})" + (string.IsNullOrWhiteSpace(message) ? "." : ": " + message);
     }
 }

@@ -55,11 +55,13 @@ public sealed partial class CloudTranscriber
     private static string BuildUrl(string baseUrl, string path) =>
         string.IsNullOrWhiteSpace(baseUrl) ? path.TrimStart('/') : baseUrl.TrimEnd('/') + path;
 
+    private static string BuildHttpError(HttpStatusCode status, string body) => DescribeHttpError("Transcription", status, body);
+
     /// <summary>The status, plus the message of an OpenAI-style <c>{"error":{"message":...}}</c> body when there is one.</summary>
-    private static string BuildHttpError(HttpStatusCode status, string body)
+    internal static string DescribeHttpError(string request, HttpStatusCode status, string body)
     {
         var message = ParseObject(body)?["error"] is JsonObject error ? error["message"]?.GetValue<string>() : null;
-        return $"Transcription failed with HTTP {(int)status} ({status})" + (string.IsNullOrWhiteSpace(message) ? "." : ": " + message);
+        return $"{request} failed with HTTP {(int)status} ({status})" + (string.IsNullOrWhiteSpace(message) ? "." : ": " + message);
     }
 
     /// <summary>The "text" of a JSON response, or the body itself when it isn't JSON.</summary>
