@@ -8,6 +8,8 @@ public sealed partial class AudioCaptureService
 
   public bool IsListening => _isListening;
 
+  public string? LastError => _lastError;
+
   /// <summary>The listening session's short id while listening; otherwise a short reason why it isn't.</summary>
   public string SessionId => _isListening ? _sessionId : !IsReady() ? "No microphone found" : _lastError ?? "Not listening";
 

@@ -36,6 +36,9 @@ public interface IChatSession
 
     string SessionId { get; }
 
+    /// <summary>Why the last enabled device that failed to start or stopped did so; null when none did.</summary>
+    string? LastError { get; }
+
     bool IsListening { get; }
 
     bool IsReady();

@@ -16,7 +16,7 @@ public sealed partial class PlaybookListPage
 
   private void NewPlaybook() =>
     _editing = PlaybookEditorState.From(
-      new PersonaPreset(string.Empty, "New playbook", string.Empty, string.Empty, "💬", SessionCategory.Utility, string.Empty, [], ResponseTarget.Never), true);
+      new PersonaPreset(string.Empty, "New playbook", string.Empty, string.Empty, "💬", SessionCategory.Utility, string.Empty, [], ResponseTarget.Never) { IsBuiltIn = false }, true);
 
   /// <summary>Makes General the default playbook again and selects it.</summary>
   private async Task RestoreDefault()

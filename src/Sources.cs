@@ -212,15 +212,18 @@ public sealed class MemoryRepository(ILogger<MemoryRepository> logger)
 ///     The context the enabled Sources documents give the running session. The list is cached until the Sources
 ///     page calls <see cref="Invalidate"/> after a change.
 /// </summary>
-public sealed class ContentSource(MemoryRepository repository, IServiceProvider services) : IProfileSource
+public sealed class ContentSource(MemoryRepository repository, IAppEventSource settings, IServiceProvider services) : IProfileSource
 {
     private IReadOnlyList<DocumentEntry>? _cache;
 
     /// <summary>Drops the cached list so the next call reads the repository again.</summary>
     public void Invalidate() => _cache = null;
 
-    /// <summary>Whether any document is enabled and was read without error. Loads the list when none is cached.</summary>
-    public bool IsSupported() => (_cache ??= repository.GetSourcesAsync().GetAwaiter().GetResult()).Any(document => document.IsUsable());
+    /// <summary>
+    ///     Whether the settings send the Sources documents and any document is enabled and was read without error.
+    ///     Loads the list when none is cached.
+    /// </summary>
+    public bool IsSupported() => settings.GetCurrent().Ai.UseSources && (_cache ??= repository.GetSourcesAsync().GetAwaiter().GetResult()).Any(document => document.IsUsable());
 
     /// <summary>
     ///     The usable documents that fit the running session's playbook: Context ones always, Playbook ones when

@@ -47,12 +47,12 @@ public sealed class VoiceSession(
         var engine = await engines.GetSessionAsync(cancellationToken).ConfigureAwait(false);
         _controller.EngineLabel = engine is VoskTranscriber ? "Offline (Vosk)" : "Cloud";
         _controller.ModelWarning = engine is VoskTranscriber && !vosk.TryGetToken(out var reason) ? reason : null;
-        if (settings.GetCurrent().Ai.UseSources && profiles.IsSupported())
+        if (profiles.IsSupported())
             _context = (await profiles.LoadProfileAsync(cancellationToken).ConfigureAwait(false))?.BuildContext();
         capture.TranscriptReceived += OnUtterance;
         capture.ListeningStateChanged += OnListeningStateChanged;
         await capture.StartAsync(cancellationToken).ConfigureAwait(false);
-        _controller.AudioWarning = capture.IsListening ? null : "No audio device is being captured: " + capture.SessionId;
+        _controller.AudioWarning = capture.LastError ?? (capture.IsListening ? null : "No audio device is being captured: " + capture.SessionId);
         _controller.Status = ExchangeStatus.Listening;
         Notify(true);
     }
@@ -229,6 +229,7 @@ public sealed class VoiceSession(
         try
         {
             exchange.Answer = await chat.SendMessagesAsync(messages).ConfigureAwait(false);
+            _controller.ErrorMessage = null;
         }
         catch (Exception ex)
         {

@@ -36,6 +36,17 @@ public class LiveSessionTests
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
         Assert.Contains(Record().Exchanges, exchange => exchange.Answer.StartsWith("Stand-in answer to: Give me a follow-up"));
         Assert.Contains(Record().Transcript, segment => segment is { Speaker: SpeakerRole.Typed, Text: "Give me a follow-up" });
+
+        // A failed answer shows its error until the next answer comes back.
+        var settings = context.Services.GetRequiredService<IAppEventSource>();
+        await settings.StartAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetComposer", "Anything?"));
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
+        Assert.StartsWith("Chat request failed with HTTP 404", session.GetController().GetErrorMessage());
+        await settings.StartAsync(current => current.Ai.BaseUrl = string.Empty);
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetComposer", "Anything?"));
+        await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
+        Assert.Null(session.GetController().GetErrorMessage());
         var action = context.Services.GetRequiredService<IFileCatalog>().FindItem("interview").QuickActions[0];
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "RunQuickActionAsync", action));
         Assert.Contains(Record().Exchanges, exchange => exchange.Label == action.Label && exchange.Answer.Contains(action.Prompt));
@@ -79,6 +90,19 @@ public class LiveSessionTests
         await Task.Delay(500);
         Assert.Empty(controller.GetActiveRecord()!.Exchanges);
         await session.StopAsync();
+
+        // A system device that fails to open is named in the warning, with or without a microphone that captures.
+        var broken = Path.Combine(host.DataDirectory, "broken.wav");
+        await File.WriteAllTextAsync(broken, "not a wave file");
+        MMDeviceEnumerator.RenderFiles = [broken];
+        foreach (var microphones in new[] { new[] { speech }, [] })
+        {
+            MMDeviceEnumerator.CaptureFiles = microphones;
+            await session.StartAsync("utility", CancellationToken.None);
+            Assert.Equal(microphones.Length > 0, context.Services.GetRequiredService<IChatSession>().IsListening);
+            Assert.StartsWith("Couldn't capture broken: ", controller.GetAudioWarning());
+            await session.StopAsync();
+        }
     }
 
     /// <summary>A renderer with the program's services, a chat key, the cloud engine, quick auto-answers and the speech as system audio.</summary>

@@ -28,6 +28,7 @@ public class PlaybookTests
 
         // Build a new one with a quick action.
         Button("Build a custom playbook").Click();
+        Assert.Equal("New playbook", page.Find("#playbook-name").GetAttribute("value"));
         page.Find("#playbook-name").Change("Standup");
         page.Find("#playbook-prompt").Change("Summarise blockers.");
         Button("Add highlight field").Click();

@@ -28,14 +28,18 @@ public class SurroundingsTests
         await TestHost.WaitAsync(() => session.GetController().GetSkippedSegmentCount() > 0);
         Assert.Empty(session.GetController().GetActiveRecord()!.Transcript);
 
-        // A document imported after the start reaches the next request once the device asks for a context refresh.
+        // A document imported after the start reaches the next request once the device asks for a context refresh,
+        // unless the settings keep the Sources documents out.
         await services.GetRequiredService<MemoryRepository>().ImportSourceAsync(notes);
         services.GetRequiredService<ContentSource>().Invalidate();
-        ((StubDeviceMonitor)services.GetRequiredService<IDeviceMonitor>()).Raise(AudioDeviceInfo.Refresh);
-        await TestHost.WaitAsync(() => !Private.Get<bool>(page.Instance, "isRefreshingProfile"));
-        await page.InvokeAsync(() => session.SendAsync("What is the budget?", "Ask", false));
-        var answer = session.GetController().GetActiveRecord()!.Exchanges.Last().Answer;
-        Assert.Contains("Budget is 42k", answer);
+        foreach (var useSources in new[] { false, true })
+        {
+            await services.GetRequiredService<IAppEventSource>().StartAsync(s => s.Ai.UseSources = useSources);
+            ((StubDeviceMonitor)services.GetRequiredService<IDeviceMonitor>()).Raise(AudioDeviceInfo.Refresh);
+            await TestHost.WaitAsync(() => !Private.Get<bool>(page.Instance, "isRefreshingProfile"));
+            await page.InvokeAsync(() => session.SendAsync("What is the budget?", "Ask", false));
+            Assert.Equal(useSources, session.GetController().GetActiveRecord()!.Exchanges.Last().Answer.Contains("Budget is 42k"));
+        }
         await session.StopAsync();
     }
 
