@@ -87,6 +87,7 @@ public sealed class SettingsTests
         await history.SaveAsync(new ExchangeRecord { Title = "old", StartedAt = DateTimeOffset.Now.AddDays(-100) });
         await history.SaveAsync(new ExchangeRecord { Title = "recent" });
         var page = Open(context);
+        await TestHost.WaitAsync(() => Tab(context, page, 4).Markup.Contains("2 saved sessions"));
 
         await Button(Tab(context, page, 4), "Remove sessions older than 90 days").ClickAsync(new());
         Assert.Equal("recent", Assert.Single(await history.ListAsync()).Title);
