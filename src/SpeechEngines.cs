@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using NAudio.Wave;
 using Vosk;
 
 /// <summary>Picks the speech-to-text engine: offline Vosk when chosen or when speech must stay local, else the cloud.</summary>
@@ -85,26 +86,12 @@ public sealed partial class CloudTranscriber
 
     private static class AudioEncoder
     {
-        /// <summary>A RIFF/WAVE file of the given PCM: a 44-byte header followed by the data.</summary>
+        /// <summary>A RIFF/WAVE file of the given PCM, written by NAudio's WaveFileWriter.</summary>
         public static byte[] BuildWavRequest(byte[] pcm, int sampleRate, int channels, int bits)
         {
-            var blockAlign = channels * bits / 8;
-            using var stream = new MemoryStream(44 + pcm.Length);
-            using var writer = new BinaryWriter(stream);
-            writer.Write("RIFF"u8);
-            writer.Write(36 + pcm.Length);
-            writer.Write("WAVEfmt "u8);
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)channels);
-            writer.Write(sampleRate);
-            writer.Write(sampleRate * blockAlign);
-            writer.Write((short)blockAlign);
-            writer.Write((short)bits);
-            writer.Write("data"u8);
-            writer.Write(pcm.Length);
-            writer.Write(pcm);
-            writer.Flush();
+            var stream = new MemoryStream(44 + pcm.Length);
+            using (var writer = new WaveFileWriter(stream, new WaveFormat(sampleRate, bits, channels)))
+                writer.Write(pcm, 0, pcm.Length);
             return stream.ToArray();
         }
     }
