@@ -140,7 +140,7 @@ public sealed partial class CloudTranscriber(
         {
             return AuthToken.Failure($"Network error: {ex.Message}");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other exception is logged and returned as a failure, never rethrown.
             logger.LogError(ex, "Unexpected transcription failure");

@@ -981,8 +981,9 @@ public sealed partial class LiveSessionPage : ComponentBase,
                     await SessionManager.ApplyProfileAsync(profile.BuildContext(), CancellationToken.None);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SessionManager.GetController().ErrorMessage = ex.Message;
             }
         }
         finally

@@ -58,7 +58,15 @@ public sealed partial class SessionsPage : ComponentBase
         // and it is fetched again when the route returns to the list.
         if (Id is not null)
         {
-            session = await ForgeSessionStore.GetAsync(Id);
+            var id = Id;
+            var loaded = await ForgeSessionStore.GetAsync(id);
+            // A fetch that a later route change has overtaken leaves the page to the newer one.
+            if (id != Id)
+            {
+                return;
+            }
+
+            session = loaded;
         }
         else
         {

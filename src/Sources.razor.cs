@@ -159,6 +159,7 @@ public sealed partial class SourcesPage : ComponentBase
             builder.OpenElement(80, ResourceStrings.Get(1651075815));
             builder.AddAttribute(81, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651091276));
             builder.AddAttribute(82, ResourceStrings.Get(1651098776), EventCallback.Factory.Create<MouseEventArgs>(this, ImportFilesAsync));
+            builder.AddAttribute(176, ResourceStrings.Get(1651110979), isImporting);
             builder.OpenComponent<IconComponent>(83);
             builder.AddComponentParameter(84, ResourceStrings.Get(1651076137), ResourceStrings.Get(1651086206));
             builder.AddComponentParameter(85, ResourceStrings.Get(1651076108), 13);
@@ -351,6 +352,7 @@ public sealed partial class SourcesPage : ComponentBase
     {
         isImporting = true;
         importError = null;
+        var errors = new List<string>();
 
         try
         {
@@ -358,7 +360,6 @@ public sealed partial class SourcesPage : ComponentBase
             // A null result means no files came back, so nothing is imported or refreshed.
             if (files is not null)
             {
-                var errors = new List<string>();
                 foreach (var file in files)
                 {
                     if (file is null)
@@ -396,7 +397,9 @@ public sealed partial class SourcesPage : ComponentBase
         }
         catch (Exception ex)
         {
-            importError = "Import failed. " + ex.Message;
+            // The files imported before the failure are shown, with the errors collected so far.
+            importError = string.Join(Environment.NewLine, errors.Append("Import failed. " + ex.Message));
+            await RefreshSourcesAsync();
         }
         finally
         {

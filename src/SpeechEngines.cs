@@ -42,7 +42,7 @@ public sealed partial class VoskTranscriber
 
     private void DisposeActiveRecognizers()
     {
-        foreach (var recognizer in _activeRecognizers)
+        foreach (var recognizer in _activeRecognizers.Keys)
             recognizer.Dispose();
     }
 

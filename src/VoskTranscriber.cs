@@ -14,7 +14,7 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
     private readonly IFileDownloader _modelService;
     private readonly ILogger<VoskTranscriber> _logger;
     private readonly SemaphoreSlim _modelGate = new(1, 1);
-    private readonly ConcurrentBag<VoskRecognizer> _activeRecognizers = [];
+    private readonly ConcurrentDictionary<VoskRecognizer, byte> _activeRecognizers = new();
     private Model? _cachedModel;
     private string? _cachedModelId;
     private bool _disposed;
@@ -50,7 +50,7 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
             {
                 using var rec = new VoskRecognizer(model, capture.SampleRate);
                 // Tracked so a model switch or Dispose can tear down recognizers still decoding.
-                _activeRecognizers.Add(rec);
+                _activeRecognizers.TryAdd(rec, 0);
                 rec.SetMaxAlternatives(0);
                 rec.SetWords(false);
                 rec.SetPartialWords(false);
@@ -66,6 +66,7 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
                     rec.AcceptWaveform(capture.PcmBytes, offset, count);
                 }
                 var text = System.Text.Json.Nodes.JsonNode.Parse(rec.FinalResult())?["text"]?.GetValue<string>() ?? "";
+                _activeRecognizers.TryRemove(rec, out _);
                 sw.Stop();
                 return AuthToken.Success(text, sw.Elapsed);
             }, cancellationToken).ConfigureAwait(false);
@@ -112,10 +113,10 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
         {
             if (_cachedModel is not null && string.Equals(_cachedModelId, modelId, StringComparison.Ordinal)) return _cachedModel;
 
-            // The old model goes, together with any recognizers built on it, before the new one
-            // loads, so two models are never held at once.
-            ReleaseCachedModel();
+            // The recognizers built on the old model go first, then the model itself, before the
+            // new one loads, so two models are never held at once.
             DisposeActiveRecognizers();
+            ReleaseCachedModel();
             PruneDisposedRecognizers();
 
             // Loading reads the whole model directory, so it runs off the calling thread.
@@ -125,11 +126,11 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
             _logger.LogInformation("Loaded Vosk model '{ModelId}' from {Dir}", modelId, modelDir);
             return _cachedModel;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "Failed to load Vosk model '{ModelId}'.", modelId);
-            // Every load failure, including cancellation while loading, reaches callers as this
-            // exception with the user-facing name of the model.
+            // Every load failure reaches callers as this exception with the user-facing name of the
+            // model; cancellation while loading propagates as it is.
             throw new InvalidOperationException("Couldn't load the Vosk model '" + modelInfo.DisplayName + "'. The directory must contain the model files " +
                                                 "(an 'am' subdirectory with mfcc.conf plus conf, graph, and ivector directories). Re-bundle the model or pick another in ⚙ Transcription → Model.", ex);
         }

@@ -37,6 +37,7 @@ public sealed class AudioTests
         var result = await Assert.IsType<CloudTranscriber>(engine).SignInAsync(new AudioChunk(pcm, 16_000, null, null, 2), default);
         Assert.True(result.IsSuccess, result.Error);
         Assert.False(string.IsNullOrWhiteSpace(result.Text));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.SignInAsync(new AudioChunk(pcm, 16_000, null, null, 2), new CancellationToken(true)));
 
         await settings.StartAsync(s => s.Privacy.LocalOnly = true);
         Assert.IsType<VoskTranscriber>(await host.Get<SpeechEngineSelector>().GetSessionAsync(default));

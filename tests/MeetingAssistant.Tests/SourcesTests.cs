@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Reflection;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.RenderTree;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using UglyToad.PdfPig.Content;
@@ -82,6 +84,15 @@ public sealed class SourcesTests : IDisposable
         await Private.CallAsync(page, "DeleteSourceAsync", Sources(page)[0]);
         Assert.Empty(Sources(page));
         Assert.Empty(await new MemoryRepository(NullLogger<MemoryRepository>.Instance).GetSourcesAsync());
+
+        // With the list empty and an import running, each button that imports (the empty state's too) is disabled.
+        Private.Set(page, "isImporting", true);
+        var tree = new RenderTreeBuilder();
+        await Private.CallAsync(page, "BuildRenderTree", tree);
+        var frames = tree.GetFrames().Array[..tree.GetFrames().Count];
+        var imports = frames.Select((frame, index) => (frame, index)).Where(f => f.frame.AttributeValue is Delegate { Method.Name: "ImportFilesAsync" }).ToList();
+        Assert.Equal(2, imports.Count);
+        Assert.All(imports, f => Assert.Contains(frames.Skip(f.index).TakeWhile(frame => frame.FrameType == RenderTreeFrameType.Attribute), frame => true.Equals(frame.AttributeValue)));
     }
 
     [Fact]
