@@ -38,16 +38,16 @@ public static class AppHost
             if (!string.IsNullOrWhiteSpace(configuration["Servers:License"])) client.BaseAddress = new Uri(configuration["Servers:License"]!);
         });
 
-        services.AddSingleton<IAppEventSource, SettingsStore>();
-        services.AddSingleton<IConnectionProbe, KeyStore>();
-        services.AddSingleton<IFileCatalog, PresetStore>();
-        services.AddSingleton<IRequestSender, HistoryStore>();
-        services.AddSingleton<ISessionSource, PrivacyStore>();
+        services.AddSingleton<ISettingsStore, SettingsStore>();
+        services.AddSingleton<IKeyStore, KeyStore>();
+        services.AddSingleton<IPlaybookCatalog, PresetStore>();
+        services.AddSingleton<IHistoryStore, HistoryStore>();
+        services.AddSingleton<IPrivacyStore, PrivacyStore>();
         services.AddSingleton<IDeviceMonitor, StubDeviceMonitor>();
-        services.AddSingleton<IStreamingClient, ChatClient>();
+        services.AddSingleton<IChatClient, ChatClient>();
         services.AddSingleton<ITranscriber, AudioTranscriber>();
-        services.AddSingleton<IChatSession, AudioCaptureService>();
-        services.AddSingleton<IFileDownloader, FileDownloadService>();
+        services.AddSingleton<IAudioCaptureService, AudioCaptureService>();
+        services.AddSingleton<IModelDownloader, FileDownloadService>();
         services.AddSingleton<VoskTranscriber>();
         services.AddSingleton<CloudTranscriber>();
         services.AddSingleton<SpeechEngineSelector>();

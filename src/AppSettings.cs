@@ -5,7 +5,7 @@ public sealed class AppSettings
 {
     public TranscriptionSettings Transcription { get; set; } = new();
 
-    public SessionConfig2 Session { get; set; } = new();
+    public SessionSettings Session { get; set; } = new();
 
     public AiSettings Ai { get; set; } = new();
 
@@ -28,7 +28,7 @@ public sealed class AiSettings
 
     public string Model { get; set; } = "gpt-4o-mini";
 
-    public JobState Length { get; set; } = JobState.Standard;
+    public ResponseLength Length { get; set; } = ResponseLength.Standard;
 
     /// <summary>Whether the context from Sources goes with each request.</summary>
     public bool UseSources { get; set; } = true;
@@ -74,12 +74,12 @@ public sealed class PrivacySettings
 }
 
 /// <summary>How long answers may be: a named preset of the chat request's token limit.</summary>
-public sealed record JobState(string Name, int MaxTokens)
+public sealed record ResponseLength(string Name, int MaxTokens)
 {
-    public static readonly JobState Brief = new("Brief", 300);
-    public static readonly JobState Standard = new("Standard", 900);
-    public static readonly JobState Detailed = new("Detailed", 2000);
-    public static readonly JobState[] All = [Brief, Standard, Detailed];
+    public static readonly ResponseLength Brief = new("Brief", 300);
+    public static readonly ResponseLength Standard = new("Standard", 900);
+    public static readonly ResponseLength Detailed = new("Detailed", 2000);
+    public static readonly ResponseLength[] All = [Brief, Standard, Detailed];
 }
 
 public enum DensityMode

@@ -1,8 +1,8 @@
 public sealed class AsyncExporter {
-    private readonly IConnectionProbe _probe;
+    private readonly IKeyStore _probe;
     private readonly ExportContext _context;
 
-    public AsyncExporter(IConnectionProbe probe, ExportContext context) {
+    public AsyncExporter(IKeyStore probe, ExportContext context) {
         _probe = probe;
         _context = context;
     }

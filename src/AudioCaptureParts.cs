@@ -184,8 +184,8 @@ public sealed partial class AudioCaptureService
       _frames = _speechRun = _silentRun = 0;
       if (spoken >= _thresholds.MinUtteranceFrames())
       {
-        var chunk = new AudioChunk(pcm, 16_000, _transcription.Language, _transcription.VocabularyHint, pcm.Length / 32_000d);
-        _owner.TranscriptReceived?.Invoke(_owner, new FrameEventArgs(_source, chunk));
+        var chunk = new Utterance(pcm, 16_000, _transcription.Language, _transcription.VocabularyHint, pcm.Length / 32_000d);
+        _owner.TranscriptReceived?.Invoke(_owner, new UtteranceEventArgs(_source, chunk));
       }
     }
 

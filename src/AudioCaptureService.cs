@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging;
 using NAudio.CoreAudioApi;
 
-public sealed partial class AudioCaptureService : IChatSession, IAsyncDisposable
+public sealed partial class AudioCaptureService : IAudioCaptureService, IAsyncDisposable
 {
   /// <summary>
   /// The WAVEFORMATEXTENSIBLE subformat identifier for IEEE float samples, used to recognise float
@@ -10,7 +10,7 @@ public sealed partial class AudioCaptureService : IChatSession, IAsyncDisposable
   private static readonly Guid FloatAudioSampleSubtype =
       new(0x00000003, 0x0000, 0x0010, 0x80, 0x00, 0x00, 0xAA, 0x00, 0x38, 0x9B, 0x71);
 
-  private readonly IAppEventSource _settingsService;
+  private readonly ISettingsStore _settingsService;
   private readonly ILogger<AudioCaptureService> _logger;
   private readonly object _capturesLock = new();
   private readonly List<DeviceCapture> _captures = new();
@@ -18,11 +18,11 @@ public sealed partial class AudioCaptureService : IChatSession, IAsyncDisposable
   private bool _isDisposed;
   private string? _lastError;
 
-  public event EventHandler<FrameEventArgs>? TranscriptReceived;
+  public event EventHandler<UtteranceEventArgs>? TranscriptReceived;
   public event EventHandler<string>? ListeningStateChanged;
 
   public AudioCaptureService(
-      IAppEventSource settingsService,
+      ISettingsStore settingsService,
       ILogger<AudioCaptureService> logger)
   {
     _settingsService = settingsService;

@@ -3,15 +3,15 @@ using Microsoft.Extensions.Logging;
 
 public sealed partial class AudioTranscriber : ITranscriber
 {
-    private readonly IStreamingClient client;
-    private readonly IConnectionProbe connectionProbe;
-    private readonly IAppEventSource eventSource;
+    private readonly IChatClient client;
+    private readonly IKeyStore connectionProbe;
+    private readonly ISettingsStore eventSource;
     private readonly ILogger<AudioTranscriber> logger;
 
     public AudioTranscriber(
-        IStreamingClient client,
-        IConnectionProbe connectionProbe,
-        IAppEventSource eventSource,
+        IChatClient client,
+        IKeyStore connectionProbe,
+        ISettingsStore eventSource,
         ILogger<AudioTranscriber> logger)
     {
         this.client = client;

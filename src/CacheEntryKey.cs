@@ -2,7 +2,7 @@
 /// <summary>
 /// Value-equality key; every field takes part in comparison and hashing.
 /// </summary>
-public sealed record CacheEntryKey
+public sealed record SessionSummary
 {
     /// <summary>
     /// Timestamp and duration both take part in equality, so two keys for the same entry at
@@ -20,7 +20,7 @@ public sealed record CacheEntryKey
     /// <summary>
     /// No arguments are checked; null strings are stored as given.
     /// </summary>
-    public CacheEntryKey(string scope, string key, string variant, DateTimeOffset timestamp, TimeSpan duration, int index, int count, int version)
+    public SessionSummary(string scope, string key, string variant, DateTimeOffset timestamp, TimeSpan duration, int index, int count, int version)
     {
         _scope = scope;
         _key = key;

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 ///     The AI chat client: OpenAI-style chat completions through the "ai-provider" HTTP client, with the model,
 ///     answer length and optional base URL from the settings and the chat key from the key store.
 /// </summary>
-public sealed class ChatClient(IHttpClientFactory httpClientFactory, IConnectionProbe keys, IAppEventSource settings, ILogger<ChatClient> logger) : IStreamingClient
+public sealed class ChatClient(IHttpClientFactory httpClientFactory, IKeyStore keys, ISettingsStore settings, ILogger<ChatClient> logger) : IChatClient
 {
     public Task<string> SendMessageAsync(string prompt, string label, string callId, CancellationToken cancellationToken = default)
     {

@@ -11,18 +11,18 @@ using Microsoft.Extensions.Logging;
 /// <param name="httpClientFactory">Factory supplying named HTTP clients.</param>
 /// <param name="logger">Logger used to record transcription diagnostics.</param>
 public sealed partial class CloudTranscriber(
-    IAppEventSource stateRepository,
-    IConnectionProbe connectionProbe,
+    ISettingsStore stateRepository,
+    IKeyStore connectionProbe,
     IHttpClientFactory httpClientFactory,
-    ILogger<CloudTranscriber> logger) : IAuthSession
+    ILogger<CloudTranscriber> logger) : ISpeechEngine
 {
-    private readonly IAppEventSource stateRepository = stateRepository;
-    private readonly IConnectionProbe connectionProbe = connectionProbe;
+    private readonly ISettingsStore stateRepository = stateRepository;
+    private readonly IKeyStore connectionProbe = connectionProbe;
     private readonly IHttpClientFactory httpClientFactory = httpClientFactory;
     private readonly ILogger<CloudTranscriber> logger = logger;
 
     /// <summary>Transcribes a short generated 440 Hz tone to check the configured endpoint.</summary>
-    public async Task<AuthToken> RefreshSessionAsync(CancellationToken cancellationToken)
+    public async Task<TranscriptionResult> CheckAsync(CancellationToken cancellationToken)
     {
         // 16000 bytes of 16-bit mono PCM is 8000 samples, which is 0.5 s at 16000 Hz.
         var pcm = new byte[16000];
@@ -37,8 +37,8 @@ public sealed partial class CloudTranscriber(
             pcm[i * 2 + 1] = (byte)(sample >> 8);
         }
 
-        var result = await SignInAsync(
-            new AudioChunk(pcm, 16000, stateRepository.GetConfig().Transcription.Language, null, 0.5),
+        var result = await TranscribeAsync(
+            new Utterance(pcm, 16000, stateRepository.GetConfig().Transcription.Language, null, 0.5),
             cancellationToken).ConfigureAwait(false);
 
         // Failures pass through unchanged; on success the recognized text is replaced with a fixed
@@ -49,14 +49,14 @@ public sealed partial class CloudTranscriber(
     }
 
     /// <summary>Uploads the audio as WAV and returns the recognized text.</summary>
-    public async Task<AuthToken> SignInAsync(AudioChunk request, CancellationToken cancellationToken)
+    public async Task<TranscriptionResult> TranscribeAsync(Utterance request, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
 
         // Empty audio returns an empty result without reading the key or calling the endpoint.
         if (request.Pcm.Length == 0)
         {
-            return AuthToken.Empty();
+            return TranscriptionResult.Empty();
         }
 
         var cfg = stateRepository.GetConfig().Transcription;
@@ -64,7 +64,7 @@ public sealed partial class CloudTranscriber(
         // A missing key fails early only for Groq, and only when the base URL is not loopback.
         if (cfg.Provider == TranscriptionProvider.Groq && string.IsNullOrWhiteSpace(apiKey) && !IsLoopbackBaseUrl(cfg.BaseUrl))
         {
-            return AuthToken.Failure("Transcription API key not configured for the selected provider.");
+            return TranscriptionResult.Failure("Transcription API key not configured for the selected provider.");
         }
 
         var target = BuildUrl(cfg.BaseUrl, "/audio/transcriptions");
@@ -124,27 +124,27 @@ public sealed partial class CloudTranscriber(
             {
                 var message = BuildHttpError(response.StatusCode, body);
                 logger.LogWarning("Transcription request failed: {Message}", message);
-                return new AuthToken(false, string.Empty, message, 0, (int)stopwatch.ElapsedMilliseconds);
+                return new TranscriptionResult(false, string.Empty, message, 0, (int)stopwatch.ElapsedMilliseconds);
             }
 
             var text = ExtractTranscriptText(body);
-            return new AuthToken(true, text, null, 0, (int)stopwatch.ElapsedMilliseconds);
+            return new TranscriptionResult(true, text, null, 0, (int)stopwatch.ElapsedMilliseconds);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             // Cancellation without the caller's token set is reported as a timeout, as from the
             // HttpClient timeout; caller cancellation propagates.
-            return AuthToken.Failure("Transcription request timed out.");
+            return TranscriptionResult.Failure("Transcription request timed out.");
         }
         catch (HttpRequestException ex)
         {
-            return AuthToken.Failure($"Network error: {ex.Message}");
+            return TranscriptionResult.Failure($"Network error: {ex.Message}");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other exception is logged and returned as a failure, never rethrown.
             logger.LogError(ex, "Unexpected transcription failure");
-            return AuthToken.Failure($"Transcription failed: {ex.Message}");
+            return TranscriptionResult.Failure($"Transcription failed: {ex.Message}");
         }
     }
 }

@@ -171,7 +171,7 @@ public sealed class AudioMetersView : ComponentBase, IDisposable
 {
     private Timer? _timer;
 
-    [Inject] private IChatSession ChatSession { get; set; } = default!;
+    [Inject] private IAudioCaptureService ChatSession { get; set; } = default!;
 
     protected override void OnInitialized() =>
         _timer = new Timer(_ => InvokeAsync(StateHasChanged), null, TimeSpan.FromMilliseconds(250), TimeSpan.FromMilliseconds(250));

@@ -17,20 +17,20 @@ public enum SpeakerRole
 public sealed record AudioTrack(string Id, string Name, AudioSource Source);
 
 /// <summary>One utterance of speech cut from a capture, handed from the capture service to the engine.</summary>
-public sealed class FrameEventArgs(AudioSource source, AudioChunk chunk) : EventArgs
+public sealed class UtteranceEventArgs(AudioSource source, Utterance chunk) : EventArgs
 {
     public AudioSource Source { get; } = source;
 
-    public AudioChunk Chunk { get; } = chunk;
+    public Utterance Chunk { get; } = chunk;
 }
 
 /// <summary>
 ///     The audio capture service: devices per source, the current track, listening and levels. Each utterance
 ///     it cuts from the captured audio is raised as TranscriptReceived for the speech engine.
 /// </summary>
-public interface IChatSession
+public interface IAudioCaptureService
 {
-    event EventHandler<FrameEventArgs>? TranscriptReceived;
+    event EventHandler<UtteranceEventArgs>? TranscriptReceived;
 
     event EventHandler<string>? ListeningStateChanged;
 
@@ -56,7 +56,7 @@ public interface IChatSession
 }
 
 /// <summary>16-bit mono PCM with its rate, an optional language and vocabulary hint, and its length in seconds.</summary>
-public sealed record AudioChunk(byte[] Pcm, int SampleRate, string? Language, string? VocabularyHint, double DurationSeconds)
+public sealed record Utterance(byte[] Pcm, int SampleRate, string? Language, string? VocabularyHint, double DurationSeconds)
 {
     public byte[] PcmBytes => Pcm;
 
@@ -64,29 +64,29 @@ public sealed record AudioChunk(byte[] Pcm, int SampleRate, string? Language, st
 }
 
 /// <summary>A speech-to-text engine.</summary>
-public interface IAuthSession
+public interface ISpeechEngine
 {
-    Task<AuthToken> SignInAsync(AudioChunk request, CancellationToken cancellationToken);
+    Task<TranscriptionResult> TranscribeAsync(Utterance request, CancellationToken cancellationToken);
 
-    Task<AuthToken> RefreshSessionAsync(CancellationToken cancellationToken);
+    Task<TranscriptionResult> CheckAsync(CancellationToken cancellationToken);
 }
 
 /// <summary>A speech-to-text result: success, the recognised text, the error, the audio length and the time taken.</summary>
-public sealed record AuthToken(bool IsSuccess, string Text, string? Error, int AudioMs, int ElapsedMs)
+public sealed record TranscriptionResult(bool IsSuccess, string Text, string? Error, int AudioMs, int ElapsedMs)
 {
     public string DisplayText { get => Text; init => Text = value; }
 
-    public static AuthToken Empty() => new(true, string.Empty, null, 0, 0);
+    public static TranscriptionResult Empty() => new(true, string.Empty, null, 0, 0);
 
-    public static AuthToken NoSpeech() => Empty();
+    public static TranscriptionResult NoSpeech() => Empty();
 
-    public static AuthToken Fail(string error) => new(false, string.Empty, error, 0, 0);
+    public static TranscriptionResult Fail(string error) => new(false, string.Empty, error, 0, 0);
 
-    public static AuthToken Failure(string error) => Fail(error);
+    public static TranscriptionResult Failure(string error) => Fail(error);
 
-    public static AuthToken FromError(string error) => Fail(error);
+    public static TranscriptionResult FromError(string error) => Fail(error);
 
-    public static AuthToken Success(string text, TimeSpan elapsed) => new(true, text, null, 0, (int)elapsed.TotalMilliseconds);
+    public static TranscriptionResult Success(string text, TimeSpan elapsed) => new(true, text, null, 0, (int)elapsed.TotalMilliseconds);
 }
 
 /// <summary>Audio sent inline to the chat model for transcription.</summary>
@@ -101,7 +101,7 @@ public sealed record ChatMessage(string Role, string Content);
 public sealed record ChatResult(bool Success, string Message, int ElapsedMs);
 
 /// <summary>The AI chat client (OpenAI-style chat completions through the "ai-provider" HTTP client).</summary>
-public interface IStreamingClient
+public interface IChatClient
 {
     Task<string> SendMessageAsync(string prompt, string label, string callId, CancellationToken cancellationToken = default);
 
@@ -120,7 +120,7 @@ public enum DownloadPhase
 public sealed record DownloadProgress(DownloadPhase Phase, long BytesDone, long TotalBytes);
 
 /// <summary>Vosk model downloads and where installed models live.</summary>
-public interface IFileDownloader
+public interface IModelDownloader
 {
     Task DownloadAsync(string archiveId, IProgress<DownloadProgress>? progress, CancellationToken cancellationToken);
 
@@ -155,7 +155,7 @@ public sealed class Exchange
 }
 
 /// <summary>One session: its playbook, transcript and exchanges; saved to the history when it ends.</summary>
-public sealed class ExchangeRecord
+public sealed class SessionRecord
 {
     public string Id { get; set; } = DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..6];
     public string Title { get; set; } = string.Empty;
@@ -174,16 +174,16 @@ public sealed class ExchangeRecord
 }
 
 /// <summary>The session history store: finished sessions as JSON files in the app data folder.</summary>
-public interface IRequestSender
+public interface IHistoryStore
 {
-    Task SaveAsync(ExchangeRecord record, CancellationToken cancellationToken = default);
+    Task SaveAsync(SessionRecord record, CancellationToken cancellationToken = default);
 
     /// <summary>Every saved session's summary, newest first.</summary>
-    Task<IReadOnlyList<CacheEntryKey>> ListAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<SessionSummary>> ListAsync(CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyList<CacheEntryKey>> ListRecentAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<SessionSummary>> ListRecentAsync(CancellationToken cancellationToken = default);
 
-    Task<ExchangeRecord?> GetAsync(string id, CancellationToken cancellationToken = default);
+    Task<SessionRecord?> GetAsync(string id, CancellationToken cancellationToken = default);
 
     Task DeleteAsync(string id, CancellationToken cancellationToken = default);
 
@@ -204,7 +204,7 @@ public sealed class PrivacyState(bool isRecording, bool hasAlert)
 }
 
 /// <summary>The recording state: read, set, and reloaded after a settings or licence change.</summary>
-public interface ISessionSource
+public interface IPrivacyStore
 {
     event EventHandler? StateChanged;
 
@@ -233,7 +233,7 @@ public interface IProfileSource
 }
 
 /// <summary>Hardware commands to the live page.</summary>
-public enum AudioDeviceInfo
+public enum DeviceCommand
 {
     ScrollUp,
     ScrollDown,
@@ -242,7 +242,7 @@ public enum AudioDeviceInfo
 
 public interface IDeviceMonitor
 {
-    void SubscribeDeviceChanged(Action<AudioDeviceInfo> handler);
+    void SubscribeDeviceChanged(Action<DeviceCommand> handler);
 
-    void UnsubscribeDeviceChanged(Action<AudioDeviceInfo> handler);
+    void UnsubscribeDeviceChanged(Action<DeviceCommand> handler);
 }

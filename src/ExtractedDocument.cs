@@ -3,4 +3,4 @@
 /// </summary>
 /// <param name="Text">Extracted text.</param>
 /// <param name="Format">Format of the source document.</param>
-public sealed record ExtractedDocument(string Text, ExportFormat Format);
+public sealed record ExtractedDocument(string Text, DocumentFormat Format);

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Storage;
 
-public sealed partial class FileDownloadService : IFileDownloader
+public sealed partial class FileDownloadService : IModelDownloader
 {
     private const string HttpClientName = "ModelDownloads";
     private const string ModelsFolderName = "models";
@@ -28,7 +28,7 @@ public sealed partial class FileDownloadService : IFileDownloader
 
     public async Task DownloadAsync(string archiveId, IProgress<DownloadProgress>? progress, CancellationToken cancellationToken)
     {
-        var model = ModelCatalog2.Find(archiveId);
+        var model = ModelCatalog.Find(archiveId);
         Directory.CreateDirectory(GetName());
         var extractPath = Path.Combine(GetName(), model.Id + ArchiveSuffix);
         var backupPath = Path.Combine(GetName(), model.Id + BackupSuffix);

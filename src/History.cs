@@ -4,29 +4,29 @@ using Microsoft.Maui.Storage;
 /// <summary>
 ///     The session history: each finished session as one JSON file, sessions/{id}.json in the app data folder.
 /// </summary>
-public sealed class HistoryStore : IRequestSender
+public sealed class HistoryStore : IHistoryStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly string _folder = Path.Combine(FileSystem.AppDataDirectory, "sessions");
 
-    public async Task SaveAsync(ExchangeRecord record, CancellationToken cancellationToken = default)
+    public async Task SaveAsync(SessionRecord record, CancellationToken cancellationToken = default)
     {
         Directory.CreateDirectory(_folder);
         await using var stream = File.Create(PathOf(record.Id));
         await JsonSerializer.SerializeAsync(stream, record, JsonOptions, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<IReadOnlyList<CacheEntryKey>> ListAsync(CancellationToken cancellationToken = default) =>
+    public async Task<IReadOnlyList<SessionSummary>> ListAsync(CancellationToken cancellationToken = default) =>
         (await LoadAllAsync(cancellationToken).ConfigureAwait(false))
-        .Select(record => new CacheEntryKey(record.Title, record.Id, record.PlaybookName, record.StartedAt, record.Duration,
+        .Select(record => new SessionSummary(record.Title, record.Id, record.PlaybookName, record.StartedAt, record.Duration,
             record.TurnCount, record.Exchanges.Count, record.WordCount))
         .ToList();
 
     /// <summary>The same list, newest first; the home page takes the few it shows.</summary>
-    public Task<IReadOnlyList<CacheEntryKey>> ListRecentAsync(CancellationToken cancellationToken = default) => ListAsync(cancellationToken);
+    public Task<IReadOnlyList<SessionSummary>> ListRecentAsync(CancellationToken cancellationToken = default) => ListAsync(cancellationToken);
 
-    public async Task<ExchangeRecord?> GetAsync(string id, CancellationToken cancellationToken = default) =>
+    public async Task<SessionRecord?> GetAsync(string id, CancellationToken cancellationToken = default) =>
         File.Exists(PathOf(id)) ? await ReadAsync(PathOf(id), cancellationToken).ConfigureAwait(false) : null;
 
     public Task DeleteAsync(string id, CancellationToken cancellationToken = default)
@@ -52,10 +52,10 @@ public sealed class HistoryStore : IRequestSender
     private string PathOf(string id) => Path.Combine(_folder, id + ".json");
 
     /// <summary>Every saved session, newest first.</summary>
-    private async Task<List<ExchangeRecord>> LoadAllAsync(CancellationToken cancellationToken)
+    private async Task<List<SessionRecord>> LoadAllAsync(CancellationToken cancellationToken)
     {
         if (!Directory.Exists(_folder)) return [];
-        var records = new List<ExchangeRecord>();
+        var records = new List<SessionRecord>();
         foreach (var file in Directory.EnumerateFiles(_folder, "*.json"))
         {
             records.Add(await ReadAsync(file, cancellationToken).ConfigureAwait(false));
@@ -63,9 +63,9 @@ public sealed class HistoryStore : IRequestSender
         return records.OrderByDescending(record => record.StartedAt).ToList();
     }
 
-    private static async Task<ExchangeRecord> ReadAsync(string path, CancellationToken cancellationToken)
+    private static async Task<SessionRecord> ReadAsync(string path, CancellationToken cancellationToken)
     {
         await using var stream = File.OpenRead(path);
-        return (await JsonSerializer.DeserializeAsync<ExchangeRecord>(stream, JsonOptions, cancellationToken).ConfigureAwait(false))!;
+        return (await JsonSerializer.DeserializeAsync<SessionRecord>(stream, JsonOptions, cancellationToken).ConfigureAwait(false))!;
     }
 }

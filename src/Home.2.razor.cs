@@ -25,26 +25,26 @@ public sealed partial class HomePage : ComponentBase
     private VoskTranscriber Transcriber { get; set; } = default!;
 
     [Inject]
-    private IChatSession ChatSession { get; set; } = default!;
+    private IAudioCaptureService ChatSession { get; set; } = default!;
 
     [Inject]
-    private ISessionSource SessionSource { get; set; } = default!;
+    private IPrivacyStore SessionSource { get; set; } = default!;
 
     [Inject]
-    private IFileCatalog FileCatalog { get; set; } = default!;
+    private IPlaybookCatalog FileCatalog { get; set; } = default!;
 
     [Inject]
-    private IRequestSender RequestSender { get; set; } = default!;
+    private IHistoryStore RequestSender { get; set; } = default!;
 
     [Inject]
-    private IConnectionProbe ConnectionProbe { get; set; } = default!;
+    private IKeyStore ConnectionProbe { get; set; } = default!;
 
     [Inject]
-    private IAppEventSource AppEvents { get; set; } = default!;
+    private ISettingsStore AppEvents { get; set; } = default!;
 
     private IReadOnlyList<PersonaPreset> _grammarList = Array.Empty<PersonaPreset>();
 
-    private IReadOnlyList<CacheEntryKey> _grammarSources = Array.Empty<CacheEntryKey>();
+    private IReadOnlyList<SessionSummary> _grammarSources = Array.Empty<SessionSummary>();
 
     private List<SummaryRow> _recentRuns = new();
 

@@ -40,11 +40,11 @@ public sealed partial class LiveSessionPage : ComponentBase,
     [Inject] private NavigationManager Navigation { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private VoskTranscriber Transcriber { get; set; } = default!;
-    [Inject] private ISessionSource PrivacyStore { get; set; } = default!;
-    [Inject] private IChatSession ChatSession { get; set; } = default!;
-    [Inject] private IConnectionProbe ConnectionProbe { get; set; } = default!;
-    [Inject] private IAppEventSource SettingsStore2 { get; set; } = default!;
-    [Inject] private IFileCatalog PlaybookCatalog { get; set; } = default!;
+    [Inject] private IPrivacyStore PrivacyStore { get; set; } = default!;
+    [Inject] private IAudioCaptureService ChatSession { get; set; } = default!;
+    [Inject] private IKeyStore ConnectionProbe { get; set; } = default!;
+    [Inject] private ISettingsStore SettingsStore2 { get; set; } = default!;
+    [Inject] private IPlaybookCatalog PlaybookCatalog { get; set; } = default!;
     [Inject] private VoiceSession SessionManager { get; set; } = default!;
 
     /// <summary>
@@ -214,7 +214,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         builder.CloseElement();
     }
 
-    private void BuildSessionView(RenderTreeBuilder builder, SessionController controller, ExchangeRecord record)
+    private void BuildSessionView(RenderTreeBuilder builder, SessionController controller, SessionRecord record)
     {
         builder.OpenElement(89, ResourceStrings.Get(1651111217));
         builder.AddAttribute(90, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651111202));
@@ -437,7 +437,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         BuildQuickActionsSidebar(builder);
     }
 
-    private void BuildExchangesPanel(RenderTreeBuilder builder, SessionController controller, ExchangeRecord record)
+    private void BuildExchangesPanel(RenderTreeBuilder builder, SessionController controller, SessionRecord record)
     {
         builder.OpenElement(217, ResourceStrings.Get(1651111163));
         builder.AddAttribute(218, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651085583));
@@ -545,7 +545,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         builder.CloseElement();
     }
 
-    private void BuildTranscriptPanel(RenderTreeBuilder builder, SessionController controller, ExchangeRecord record)
+    private void BuildTranscriptPanel(RenderTreeBuilder builder, SessionController controller, SessionRecord record)
     {
         builder.OpenElement(278, ResourceStrings.Get(1651075987));
         builder.AddAttribute(279, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651086365));
@@ -1034,18 +1034,18 @@ public sealed partial class LiveSessionPage : ComponentBase,
         isPaused = false;
     }
 
-    private async Task HandleDeviceCommandAsync(AudioDeviceInfo command)
+    private async Task HandleDeviceCommandAsync(DeviceCommand command)
     {
         // Commands other than the three listed are ignored.
         switch (command)
         {
-            case AudioDeviceInfo.ScrollUp:
+            case DeviceCommand.ScrollUp:
                 await ScrollTranscriptAsync(-1);
                 break;
-            case AudioDeviceInfo.ScrollDown:
+            case DeviceCommand.ScrollDown:
                 await ScrollTranscriptAsync(1);
                 break;
-            case AudioDeviceInfo.Refresh:
+            case DeviceCommand.Refresh:
                 await RefreshProfileAsync();
                 break;
         }

@@ -4,12 +4,12 @@ public sealed partial class HomePage
     private static bool ItemFilter(PersonaPreset preset) => !string.IsNullOrWhiteSpace(preset.Name);
 
     /// <summary>A session's transcribed words.</summary>
-    private static int ResultCount(CacheEntryKey run) => run.WordCount;
+    private static int ResultCount(SessionSummary run) => run.WordCount;
 
     /// <summary>A session's AI exchanges.</summary>
-    private static int ResultTotal(CacheEntryKey run) => run.ExchangeCount;
+    private static int ResultTotal(SessionSummary run) => run.ExchangeCount;
 
-    private static TimeSpan TotalDuration(TimeSpan total, CacheEntryKey run) => total + run.Duration;
+    private static TimeSpan TotalDuration(TimeSpan total, SessionSummary run) => total + run.Duration;
 
     private static string FormatDuration(TimeSpan duration) =>
         duration.TotalHours >= 1 ? $"{(int)duration.TotalHours}h {duration.Minutes:00}m" : $"{duration.Minutes}m {duration.Seconds:00}s";

@@ -6,7 +6,7 @@ using Microsoft.Maui.Storage;
 ///     same store: the Connect/Read/GetApiKey names read (ConnectAsync with a value writes), the
 ///     Exists/IsAvailable/Probe names tell whether a key is set.
 /// </summary>
-public interface IConnectionProbe
+public interface IKeyStore
 {
     Task<string?> ConnectAsync(string name, CancellationToken cancellationToken = default);
 
@@ -25,7 +25,7 @@ public interface IConnectionProbe
     Task RemoveAsync(string name, CancellationToken cancellationToken = default);
 }
 
-public sealed class KeyStore : IConnectionProbe
+public sealed class KeyStore : IKeyStore
 {
     private readonly string _path = Path.Combine(FileSystem.AppDataDirectory, "keys.json");
     private readonly SemaphoreSlim _gate = new(1, 1);

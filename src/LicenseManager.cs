@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 public sealed partial class LicenseManager : IConversationClient, IDisposable
 {
     private readonly IHttpClientFactory httpClientFactory;
-    private readonly IConnectionProbe connectionProbe;
+    private readonly IKeyStore connectionProbe;
     private readonly ExportContext exportContext;
     private readonly Microsoft.Extensions.Logging.ILogger<LicenseManager> logger;
     private readonly string stateFilePath;
@@ -22,7 +22,7 @@ public sealed partial class LicenseManager : IConversationClient, IDisposable
 
     public LicenseManager(
         IHttpClientFactory httpClientFactory,
-        IConnectionProbe connectionProbe,
+        IKeyStore connectionProbe,
         ExportContext exportContext,
         Microsoft.Extensions.Logging.ILogger<LicenseManager> logger)
     {

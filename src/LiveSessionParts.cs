@@ -65,7 +65,7 @@ public sealed partial class LiveSessionPage
         _ = InvokeAsync(StateHasChanged);
     }
 
-    private void OnDeviceCommand(AudioDeviceInfo command) => _ = InvokeAsync(() => HandleDeviceCommandAsync(command));
+    private void OnDeviceCommand(DeviceCommand command) => _ = InvokeAsync(() => HandleDeviceCommandAsync(command));
 
     private void CaptureExchangeList(ElementReference element) => exchangeListElement = element;
 

@@ -8,7 +8,7 @@ public sealed partial class MarkdownView
 
     private string CssClass => ("markdown " + Class).Trim();
 
-    private IReadOnlyList<TranscriptionRequest> Blocks
+    private IReadOnlyList<MarkdownBlock> Blocks
     {
         get
         {
@@ -22,13 +22,13 @@ public sealed partial class MarkdownView
     }
 
     /// <summary>Splits Markdown into blocks: headings, dividers, quotes, bullets, numbered items, fenced code and paragraphs.</summary>
-    internal static IReadOnlyList<TranscriptionRequest> Parse(string text)
+    internal static IReadOnlyList<MarkdownBlock> Parse(string text)
     {
-        var blocks = new List<TranscriptionRequest>();
-        var paragraph = new List<RequestOptions>();
+        var blocks = new List<MarkdownBlock>();
+        var paragraph = new List<MarkdownLine>();
         void FlushParagraph()
         {
-            if (paragraph.Count > 0) blocks.Add(new TranscriptionRequest(BlockKind.Paragraph, paragraph.ToList()));
+            if (paragraph.Count > 0) blocks.Add(new MarkdownBlock(BlockKind.Paragraph, paragraph.ToList()));
             paragraph.Clear();
         }
 
@@ -39,23 +39,23 @@ public sealed partial class MarkdownView
             if (line.StartsWith("```"))
             {
                 FlushParagraph();
-                var code = new List<RequestOptions>();
-                while (++i < lines.Length && !lines[i].Trim().StartsWith("```")) code.Add(new RequestOptions(lines[i]));
+                var code = new List<MarkdownLine>();
+                while (++i < lines.Length && !lines[i].Trim().StartsWith("```")) code.Add(new MarkdownLine(lines[i]));
                 var language = line[3..].Trim();
-                blocks.Add(new TranscriptionRequest(BlockKind.Code, code, Language: language.Length == 0 ? null : language));
+                blocks.Add(new MarkdownBlock(BlockKind.Code, code, Language: language.Length == 0 ? null : language));
                 continue;
             }
             if (line.Length == 0) { FlushParagraph(); continue; }
             var heading = line.TakeWhile(c => c == '#').Count();
             var numbered = NumberedPattern.Match(line);
-            TranscriptionRequest? block =
+            MarkdownBlock? block =
                 heading is > 0 and <= 6 && line.Length > heading && line[heading] == ' ' ? new(BlockKind.Heading, [new(line[heading..].Trim())], heading)
                 : line.Length >= 3 && line.All(c => c == '-') || line.Length >= 3 && line.All(c => c == '*') ? new(BlockKind.Divider, [])
                 : line.StartsWith('>') ? new(BlockKind.Quote, [new(line[1..].Trim())])
                 : line.Length > 2 && (line[0] is '-' or '*' or '+') && line[1] == ' ' ? new(BlockKind.Bullet, [new(line[2..].Trim())])
                 : numbered.Success ? new(BlockKind.Numbered, [new(numbered.Groups[2].Value)], int.Parse(numbered.Groups[1].Value))
                 : null;
-            if (block is null) { paragraph.Add(new RequestOptions(line)); continue; }
+            if (block is null) { paragraph.Add(new MarkdownLine(line)); continue; }
             FlushParagraph();
             blocks.Add(block);
         }
@@ -64,7 +64,7 @@ public sealed partial class MarkdownView
     }
 
     /// <summary>The block's text, HTML-escaped, with inline code, bold and italic turned into markup.</summary>
-    internal static string RenderInline(TranscriptionRequest block)
+    internal static string RenderInline(MarkdownBlock block)
     {
         var text = block.Text;
         var html = new System.Text.StringBuilder();
@@ -79,5 +79,5 @@ public sealed partial class MarkdownView
         return html.Append(WebUtility.HtmlEncode(text[position..])).ToString();
     }
 
-    internal static string RenderCode(TranscriptionRequest block) => WebUtility.HtmlEncode(block.Code ?? string.Empty);
+    internal static string RenderCode(MarkdownBlock block) => WebUtility.HtmlEncode(block.Code ?? string.Empty);
 }

@@ -7,7 +7,7 @@ public sealed partial class MarkdownView : ComponentBase
 {
     private string? _parsedText;
     private string? _copiedCode;
-    private IReadOnlyList<TranscriptionRequest> _blocks = Array.Empty<TranscriptionRequest>();
+    private IReadOnlyList<MarkdownBlock> _blocks = Array.Empty<MarkdownBlock>();
 
     [Parameter]
     public string? Text { get; set; }

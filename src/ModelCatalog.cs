@@ -2,7 +2,7 @@
 ///     The Vosk models the app offers. Download URLs are relative, so the "ModelDownloads" HTTP client's base
 ///     address (configuration key "Servers:Models") decides where archives come from.
 /// </summary>
-public static class ModelCatalog2
+public static class ModelCatalog
 {
     public static IReadOnlyList<ModelInfo> All { get; } =
     [

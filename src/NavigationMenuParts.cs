@@ -5,9 +5,9 @@ public sealed partial class NavigationMenu
 {
     [Inject] private NavigationManager Navigation { get => _navigation; set => _navigation = value; }
     [Inject] private VoiceSession VoiceSession { get => _voiceSession; set => _voiceSession = value; }
-    [Inject] private ISessionSource Session { get => _session; set => _session = value; }
-    [Inject] private IConnectionProbe ConnectionProbe { get => _connectionProbe; set => _connectionProbe = value; }
-    [Inject] private IAppEventSource AppEvents { get => _appEvents; set => _appEvents = value; }
+    [Inject] private IPrivacyStore Session { get => _session; set => _session = value; }
+    [Inject] private IKeyStore ConnectionProbe { get => _connectionProbe; set => _connectionProbe = value; }
+    [Inject] private ISettingsStore AppEvents { get => _appEvents; set => _appEvents = value; }
 
     private string GetNavLinkClass() => Compact ? "nav-link nav-link-compact" : "nav-link";
 

@@ -1,7 +1,7 @@
 /// <summary>
 ///     The playbook catalog: built-in presets followed by the user's custom ones.
 /// </summary>
-public interface IFileCatalog
+public interface IPlaybookCatalog
 {
     IReadOnlyList<PersonaPreset> GetItems();
 

@@ -7,8 +7,8 @@ public sealed partial class PlaybookListPage : ComponentBase
 {
   private PlaybookEditorState? _editing;
   [Inject] private NavigationManager Nav { get; set; } = default!;
-  [Inject] private IAppEventSource Settings { get; set; } = default!;
-  [Inject] private IFileCatalog Catalog { get; set; } = default!;
+  [Inject] private ISettingsStore Settings { get; set; } = default!;
+  [Inject] private IPlaybookCatalog Catalog { get; set; } = default!;
   /// <summary>
   /// Starts on General so the first render, before initialization finishes, has a selection.
   /// </summary>

@@ -3,7 +3,7 @@ using Microsoft.Maui.Storage;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-public sealed class PresetStore : IFileCatalog
+public sealed class PresetStore : IPlaybookCatalog
 {
     private static readonly JsonSerializerOptions JsonOptions = new()
     {

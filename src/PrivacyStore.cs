@@ -3,7 +3,7 @@
 ///     it, and RecordAsync(ct) reloads it after a settings or licence change. The alert is on while others'
 ///     voices (system audio) are recorded and the indicator is wanted.
 /// </summary>
-public sealed class PrivacyStore(IAppEventSource settings) : ISessionSource
+public sealed class PrivacyStore(ISettingsStore settings) : IPrivacyStore
 {
     private bool? _recording;
 

@@ -1,7 +1,7 @@
 /// <summary>
 ///     Auto-response and session retention settings.
 /// </summary>
-public sealed class SessionConfig2
+public sealed class SessionSettings
 {
     /// <summary>Gets or sets a value indicating whether replies are generated automatically.</summary>
     public bool AutoRespond { get; set; } = true;

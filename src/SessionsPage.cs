@@ -9,8 +9,8 @@ public sealed partial class SessionsPage : ComponentBase
 {
     private bool isLoading = true;
     private bool copied;
-    private ExchangeRecord? session;
-    private IReadOnlyList<CacheEntryKey> sessions = Array.Empty<CacheEntryKey>();
+    private SessionRecord? session;
+    private IReadOnlyList<SessionSummary> sessions = Array.Empty<SessionSummary>();
     private string filterValue = string.Empty;
 
     [Inject]
@@ -18,7 +18,7 @@ public sealed partial class SessionsPage : ComponentBase
     [Inject]
     private NavigationManager NavigationManager { get; set; } = default!;
     [Inject]
-    private IRequestSender ForgeSessionStore { get; set; } = default!;
+    private IHistoryStore ForgeSessionStore { get; set; } = default!;
 
     [Parameter]
     public string? Id { get; set; }
@@ -127,11 +127,11 @@ public sealed partial class SessionsPage : ComponentBase
         await ForgeSessionStore.ClearAsync();
         // The local list is emptied without a round trip to the store, so the empty-state view
         // appears at once.
-        sessions = Array.Empty<CacheEntryKey>();
+        sessions = Array.Empty<SessionSummary>();
         StateHasChanged();
     }
 
-    private void RenderSession(RenderTreeBuilder builder, ExchangeRecord current)
+    private void RenderSession(RenderTreeBuilder builder, SessionRecord current)
     {
         OpenStyled(builder, 4, 1651111217, 1651111202);
 
@@ -352,7 +352,7 @@ public sealed partial class SessionsPage : ComponentBase
     /// All cards share these fixed sequence numbers, as the list loop in RenderSessionList relies
     /// on.
     /// </summary>
-    private void RenderSessionCard(RenderTreeBuilder builder, CacheEntryKey entry)
+    private void RenderSessionCard(RenderTreeBuilder builder, SessionSummary entry)
     {
         builder.OpenElement(178, Text(1651075517));
         builder.AddAttribute(179, Text(1651075493), Text(1651106134) + entry.Id);

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 public sealed partial class SessionsPage
 {
     /// <summary>The listed sessions whose title or playbook name holds the filter text, ignoring case.</summary>
-    private IEnumerable<CacheEntryKey> FilteredSessions => sessions.Where(entry =>
+    private IEnumerable<SessionSummary> FilteredSessions => sessions.Where(entry =>
         entry.Title.Contains(filterValue, StringComparison.OrdinalIgnoreCase) ||
         entry.PlaybookName.Contains(filterValue, StringComparison.OrdinalIgnoreCase));
 
@@ -23,7 +23,7 @@ public sealed partial class SessionsPage
     private void SetFilterValue(string? value) => filterValue = value ?? string.Empty;
 
     /// <summary>The session as plain text: its transcript lines, then each exchange's question and answer.</summary>
-    private static string BuildCopyText(ExchangeRecord record)
+    private static string BuildCopyText(SessionRecord record)
     {
         var text = new StringBuilder();
         foreach (var segment in record.Transcript)

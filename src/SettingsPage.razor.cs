@@ -59,13 +59,13 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private bool _isTestingChat;
     private bool _isLoadingSession;
     private ChatResult? _chatTestResult;
-    private AuthToken? _sessionToken;
+    private TranscriptionResult? _sessionToken;
     private bool _isDownloading;
     private bool _isCheckingModel;
     private bool _downloadFailed;
     private string? _downloadMessage;
     private DownloadProgress? _downloadProgress;
-    private AuthToken? _modelCheckResult;
+    private TranscriptionResult? _modelCheckResult;
     private List<AudioTrack> _microphones = new List<AudioTrack>();
     private AudioTrack? _selectedTrack;
     private List<AudioTrack> _systemTracks = new List<AudioTrack>();
@@ -257,7 +257,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         try
         {
             var session = await AccountProvider.GetSessionAsync(default);
-            _sessionToken = await session.RefreshSessionAsync(default);
+            _sessionToken = await session.CheckAsync(default);
         }
         finally
         {
@@ -331,7 +331,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task DownloadVoskModelAsync()
     {
-        var model = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+        var model = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
         _isDownloading = true;
         _downloadFailed = false;
         _downloadMessage = null;
@@ -390,7 +390,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         await SaveSettingsAsync(capture.Apply, false);
     }
 
-    private async Task ApplyRecordingAsync(JobState recording)
+    private async Task ApplyRecordingAsync(ResponseLength recording)
     {
         var capture = new RecordingCapture { Recording = recording };
         await SaveSettingsAsync(capture.Apply, false);
@@ -447,9 +447,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     {
         // The raw select value is passed through Find, and only the returned id is stored, so the
         // setting always holds an id that the catalog resolved.
-        var modelId = ModelCatalog2.Find(e.Value?.ToString()).GetId();
+        var modelId = ModelCatalog.Find(e.Value?.ToString()).GetId();
         AppEvents.GetSettings().Transcription.VoskModelId = modelId;
-        var model = ModelCatalog2.Find(modelId);
+        var model = ModelCatalog.Find(modelId);
         // The transcription language is overwritten only when the chosen model declares one.
         // Otherwise the user's language setting is left untouched.
         if (!string.IsNullOrWhiteSpace(model.GetLanguage()))
@@ -532,13 +532,13 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
         if (newProvider == TranscriptionProvider.Vosk)
         {
-            var voskModel = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+            var voskModel = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
             var language = AppEvents.GetSettings().Transcription.Language;
             // The model is swapped for the language's default only when the current one is not
             // installed and a language is set. An installed model is kept even if its language
             // differs.
             if (!FileDownloader.IsInstalled(voskModel.GetId()) && !string.IsNullOrWhiteSpace(language))
-                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog2.ForLanguage(language).GetId();
+                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
         }
 
         await ReinitializeSpeechToTextProviderAsync();
@@ -560,7 +560,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Any failure during the check is turned into an error AuthToken instead of propagating, so
+    /// Any failure during the check is turned into an error TranscriptionResult instead of propagating, so
     /// the page always has a result to show.
     /// </summary>
     private async Task CheckModelAsync()
@@ -571,11 +571,11 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            _modelCheckResult = await Transcriber.RefreshSessionAsync(default);
+            _modelCheckResult = await Transcriber.CheckAsync(default);
         }
         catch (Exception ex)
         {
-            _modelCheckResult = AuthToken.FromError(ex.Message);
+            _modelCheckResult = TranscriptionResult.FromError(ex.Message);
         }
         finally
         {
@@ -669,7 +669,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         if (AppEvents.GetSettings().Transcription.Provider == TranscriptionProvider.Vosk)
         {
             var language = AppEvents.GetSettings().Transcription.Language;
-            var model = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+            var model = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
             // Only the first two characters of the language are compared with the model language,
             // so "en-US" is checked as "en". Math.Min keeps a one-character value such as "e" from
             // making Substring throw. An empty or whitespace language skips the check entirely.
@@ -677,7 +677,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             {
                 // The model is replaced only when its language differs, and the cached check and
                 // download results are cleared with it, because they described the previous model.
-                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog2.ForLanguage(language).GetId();
+                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
                 _modelCheckResult = null;
                 _downloadMessage = null;
             }
@@ -714,7 +714,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task DownloadSelectedModelAsync()
     {
-        var model = ModelCatalog2.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+        var model = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
         await FileDownloader.DownloadAsync(model.GetId(), default);
         _modelCheckResult = null;
         _downloadFailed = false;
@@ -801,7 +801,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private sealed partial class RecordingCapture
     {
-        public JobState Recording = null!;
+        public ResponseLength Recording = null!;
     }
 
     private sealed partial class MuteCapture

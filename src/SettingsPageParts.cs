@@ -6,15 +6,15 @@ using Microsoft.Maui.Storage;
 public sealed partial class SettingsPage
 {
     [Inject] private IConversationClient ConversationClient { get; set; } = default!;
-    [Inject] private IAppEventSource AppEvents { get; set; } = default!;
-    [Inject] private IChatSession ChatSession { get; set; } = default!;
-    [Inject] private IRequestSender RequestSender { get; set; } = default!;
+    [Inject] private ISettingsStore AppEvents { get; set; } = default!;
+    [Inject] private IAudioCaptureService ChatSession { get; set; } = default!;
+    [Inject] private IHistoryStore RequestSender { get; set; } = default!;
     [Inject] private SpeechEngineSelector AccountProvider { get; set; } = default!;
-    [Inject] private IConnectionProbe ConnectionProbe { get; set; } = default!;
-    [Inject] private IStreamingClient StreamingClient { get; set; } = default!;
+    [Inject] private IKeyStore ConnectionProbe { get; set; } = default!;
+    [Inject] private IChatClient StreamingClient { get; set; } = default!;
     [Inject] private VoskTranscriber Transcriber { get; set; } = default!;
-    [Inject] private IFileDownloader FileDownloader { get; set; } = default!;
-    [Inject] private ISessionSource SessionSource { get; set; } = default!;
+    [Inject] private IModelDownloader FileDownloader { get; set; } = default!;
+    [Inject] private IPrivacyStore SessionSource { get; set; } = default!;
 
     /// <summary>The tab to open on, from the query string (?tab=...).</summary>
     [Parameter, SupplyParameterFromQuery]
@@ -67,7 +67,7 @@ public sealed partial class SettingsPage
         builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleModelChangeAsync));
         builder.CloseElement();
         builder.AddContent(11, Line("h3", "Answer length"));
-        foreach (var length in JobState.All)
+        foreach (var length in ResponseLength.All)
             builder.AddContent(12, Button($"{length.Name} ({length.MaxTokens} tokens)", () => ApplyRecordingAsync(length), ai.Length == length));
         builder.AddContent(13, Toggle("Send the Sources documents as context", ai.UseSources, ApplyProviderAsync));
         builder.AddContent(14, Button(_isTestingChat ? "Testing…" : "Test chat", TestChatAsync, _isTestingChat));
@@ -96,10 +96,10 @@ public sealed partial class SettingsPage
             builder.AddContent(9, Line("p", token.IsSuccess ? $"OK ({token.ElapsedMs} ms) {token.Text}" : "Failed: " + token.Error));
 
         builder.AddContent(10, Line("h3", "Offline model"));
-        var model = ModelCatalog2.Find(transcription.VoskModelId);
+        var model = ModelCatalog.Find(transcription.VoskModelId);
         builder.OpenElement(11, "select");
         builder.AddAttribute(12, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleVoskModelChangedAsync));
-        foreach (var entry in ModelCatalog2.All)
+        foreach (var entry in ModelCatalog.All)
         {
             builder.OpenElement(13, "option");
             builder.AddAttribute(14, "value", entry.Id);

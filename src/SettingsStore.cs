@@ -7,7 +7,7 @@ using Microsoft.Maui.Storage;
 ///     The settings store: one <see cref="AppSettings"/> loaded from and saved to settings.json in the app
 ///     data folder. StartAsync(ct) loads once, StartAsync(update) applies a change and saves, StopAsync reloads.
 /// </summary>
-public interface IAppEventSource
+public interface ISettingsStore
 {
     event EventHandler? ProgressChanged;
 
@@ -26,7 +26,7 @@ public interface IAppEventSource
     Task StopAsync(CancellationToken cancellationToken = default);
 }
 
-public sealed class SettingsStore(ILogger<SettingsStore> logger) : IAppEventSource
+public sealed class SettingsStore(ILogger<SettingsStore> logger) : ISettingsStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new()
     {

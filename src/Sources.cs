@@ -9,7 +9,7 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 /// <summary>The document formats Sources can read text from.</summary>
-public enum ExportFormat
+public enum DocumentFormat
 {
     PlainText,
     Markdown,
@@ -35,7 +35,7 @@ public sealed class DocumentEntry
     public string FileName { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
     public string KindLabel { get; set; } = string.Empty;
-    public ExportFormat Format { get; set; }
+    public DocumentFormat Format { get; set; }
     public int EstimatedTokens { get; set; }
     /// <summary>Why the file could not be read; null when it was.</summary>
     public string? ImportError { get; set; }
@@ -61,13 +61,13 @@ public sealed class MemoryRepository(ILogger<MemoryRepository> logger)
         Converters = { new JsonStringEnumConverter() }
     };
 
-    private static readonly Dictionary<string, (ExportFormat Format, string Label)> Kinds = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, (DocumentFormat Format, string Label)> Kinds = new(StringComparer.OrdinalIgnoreCase)
     {
-        [".txt"] = (ExportFormat.PlainText, "Text"),
-        [".md"] = (ExportFormat.Markdown, "Markdown"),
-        [".markdown"] = (ExportFormat.Markdown, "Markdown"),
-        [".pdf"] = (ExportFormat.Pdf, "PDF"),
-        [".docx"] = (ExportFormat.Docx, "Word document")
+        [".txt"] = (DocumentFormat.PlainText, "Text"),
+        [".md"] = (DocumentFormat.Markdown, "Markdown"),
+        [".markdown"] = (DocumentFormat.Markdown, "Markdown"),
+        [".pdf"] = (DocumentFormat.Pdf, "PDF"),
+        [".docx"] = (DocumentFormat.Docx, "Word document")
     };
 
     private static readonly XNamespace WordNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
@@ -162,16 +162,16 @@ public sealed class MemoryRepository(ILogger<MemoryRepository> logger)
             ? JsonSerializer.Deserialize<List<DocumentEntry>>(await File.ReadAllTextAsync(_path).ConfigureAwait(false), JsonOptions) ?? []
             : [];
 
-    private static async Task<ExtractedDocument> ExtractAsync(string path, ExportFormat format)
+    private static async Task<ExtractedDocument> ExtractAsync(string path, DocumentFormat format)
     {
         switch (format)
         {
-            case ExportFormat.Pdf:
+            case DocumentFormat.Pdf:
                 using (var pdf = PdfDocument.Open(path))
                 {
                     return new ExtractedDocument(string.Join("\n\n", pdf.GetPages().Select(page => ContentOrderTextExtractor.GetText(page))), format);
                 }
-            case ExportFormat.Docx:
+            case DocumentFormat.Docx:
                 using (var zip = ZipFile.OpenRead(path))
                 {
                     var part = zip.GetEntry("word/document.xml") ?? throw new InvalidDataException("The file has no word/document.xml.");
@@ -212,7 +212,7 @@ public sealed class MemoryRepository(ILogger<MemoryRepository> logger)
 ///     The context the enabled Sources documents give the running session. The list is cached until the Sources
 ///     page calls <see cref="Invalidate"/> after a change.
 /// </summary>
-public sealed class ContentSource(MemoryRepository repository, IAppEventSource settings, IServiceProvider services) : IProfileSource
+public sealed class ContentSource(MemoryRepository repository, ISettingsStore settings, IServiceProvider services) : IProfileSource
 {
     private IReadOnlyList<DocumentEntry>? _cache;
 

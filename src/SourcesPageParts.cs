@@ -3,8 +3,8 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 public sealed partial class SourcesPage
 {
-    [Inject] private IAppEventSource AppEvents { get; set; } = default!;
-    [Inject] private IFileCatalog FileCatalog { get; set; } = default!;
+    [Inject] private ISettingsStore AppEvents { get; set; } = default!;
+    [Inject] private IPlaybookCatalog FileCatalog { get; set; } = default!;
     [Inject] private MemoryRepository MemoryRepository { get; set; } = default!;
     [Inject] private ContentSource ContentSource { get; set; } = default!;
 
@@ -26,9 +26,9 @@ public sealed partial class SourcesPage
         ? "error"
         : source.Format switch
         {
-            ExportFormat.Markdown => "notes",
-            ExportFormat.Pdf => "picture_as_pdf",
-            ExportFormat.Docx => "article",
+            DocumentFormat.Markdown => "notes",
+            DocumentFormat.Pdf => "picture_as_pdf",
+            DocumentFormat.Docx => "article",
             _ => "description"
         };
 

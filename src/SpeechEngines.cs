@@ -5,13 +5,13 @@ using NAudio.Wave;
 using Vosk;
 
 /// <summary>Picks the speech-to-text engine: offline Vosk when chosen or when speech must stay local, else the cloud.</summary>
-public sealed class SpeechEngineSelector(IAppEventSource settings, VoskTranscriber vosk, CloudTranscriber cloud)
+public sealed class SpeechEngineSelector(ISettingsStore settings, VoskTranscriber vosk, CloudTranscriber cloud)
 {
-    public Task<IAuthSession> GetSessionAsync(CancellationToken cancellationToken)
+    public Task<ISpeechEngine> GetSessionAsync(CancellationToken cancellationToken)
     {
         var current = settings.Current;
         var local = current.Transcription.Provider == TranscriptionProvider.Vosk || current.Privacy.LocalOnly;
-        return Task.FromResult<IAuthSession>(local ? vosk : cloud);
+        return Task.FromResult<ISpeechEngine>(local ? vosk : cloud);
     }
 }
 
@@ -23,7 +23,7 @@ public sealed partial class VoskTranscriber
     /// </summary>
     public bool TryGetToken(out string? reason)
     {
-        var model = ModelCatalog2.Find(_appState.Current.Transcription.VoskModelId);
+        var model = ModelCatalog.Find(_appState.Current.Transcription.VoskModelId);
         var folder = _modelService.GetPathForModel(model.Id);
         reason = folder is null
             ? "The speech model '" + model.DisplayName + "' isn't downloaded yet."

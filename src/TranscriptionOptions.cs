@@ -1,6 +1,6 @@
 public sealed class TranscriptionOptions
 {
-    private JobState jobState;
+    private ResponseLength jobState;
     /// <summary>
     /// Defaults apply when nothing overrides them.
     /// </summary>

@@ -3,9 +3,9 @@
 /// Language the code block's language.
 /// Index defaults to 0, and Model, Language and Prompt default to null.
 /// </summary>
-public sealed record TranscriptionRequest(
+public sealed record MarkdownBlock(
     BlockKind Kind,
-    IReadOnlyList<RequestOptions> Options,
+    IReadOnlyList<MarkdownLine> Options,
     int Index = 0,
     string? Model = null,
     string? Language = null,
@@ -19,7 +19,7 @@ public sealed record TranscriptionRequest(
 }
 
 /// <summary>One source line of a Markdown block.</summary>
-public sealed record RequestOptions(string Text);
+public sealed record MarkdownLine(string Text);
 
 public enum BlockKind
 {

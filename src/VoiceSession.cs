@@ -6,14 +6,14 @@ using Microsoft.Extensions.Logging;
 ///     matches the playbook's ResponseTarget, or when the composer or a quick action sends.
 /// </summary>
 public sealed class VoiceSession(
-    IChatSession capture,
+    IAudioCaptureService capture,
     SpeechEngineSelector engines,
     VoskTranscriber vosk,
-    IStreamingClient chat,
-    IFileCatalog catalog,
-    IAppEventSource settings,
-    IRequestSender history,
-    ISessionSource privacy,
+    IChatClient chat,
+    IPlaybookCatalog catalog,
+    ISettingsStore settings,
+    IHistoryStore history,
+    IPrivacyStore privacy,
     IProfileSource profiles,
     ILogger<VoiceSession> logger) : IAsyncDisposable
 {
@@ -36,7 +36,7 @@ public sealed class VoiceSession(
         await StopCaptureAsync().ConfigureAwait(false);
         await settings.StartAsync(cancellationToken).ConfigureAwait(false);
         var playbook = catalog.FindItem(playbookId);
-        _controller.Begin(new ExchangeRecord
+        _controller.Begin(new SessionRecord
         {
             Title = playbook.Name + " · " + DateTimeOffset.Now.ToString("MMM d, HH:mm"),
             PlaybookId = playbook.Id,
@@ -123,7 +123,7 @@ public sealed class VoiceSession(
         Notify(false);
     }
 
-    private async void OnUtterance(object? sender, FrameEventArgs e)
+    private async void OnUtterance(object? sender, UtteranceEventArgs e)
     {
         var record = _controller.GetActiveRecord();
         var status = _controller.GetAudioStatus(e.Source);
@@ -144,7 +144,7 @@ public sealed class VoiceSession(
         try
         {
             var engine = await engines.GetSessionAsync(CancellationToken.None).ConfigureAwait(false);
-            var result = await engine.SignInAsync(e.Chunk, CancellationToken.None).ConfigureAwait(false);
+            var result = await engine.TranscribeAsync(e.Chunk, CancellationToken.None).ConfigureAwait(false);
             status.Processed++;
             if (!result.IsSuccess)
             {
@@ -268,7 +268,7 @@ public sealed class VoiceSession(
 public sealed class SessionController
 {
     private readonly Dictionary<AudioSource, AudioStatus> _audio = new() { [AudioSource.Microphone] = new(), [AudioSource.System] = new() };
-    private ExchangeRecord? _record;
+    private SessionRecord? _record;
     internal int Queued;
 
     internal ExchangeStatus Status { get; set; }
@@ -291,7 +291,7 @@ public sealed class SessionController
         _ => "Idle",
     };
 
-    internal void Begin(ExchangeRecord record)
+    internal void Begin(SessionRecord record)
     {
         _record = record;
         Status = ExchangeStatus.Idle;
@@ -302,7 +302,7 @@ public sealed class SessionController
         _audio[AudioSource.System] = new();
     }
 
-    public ExchangeRecord? GetActiveRecord() => _record;
+    public SessionRecord? GetActiveRecord() => _record;
 
     public ExchangeStatus GetStatus() => Status;
 

@@ -8,10 +8,10 @@ using Vosk;
 /// Each decode creates its own lightweight <see cref="VoskRecognizer"/> and disposes it — recognizers can't be reused
 /// across utterances without a reset.
 /// </summary>
-public sealed partial class VoskTranscriber : IAuthSession, IDisposable
+public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
 {
-    private readonly IAppEventSource _appState;
-    private readonly IFileDownloader _modelService;
+    private readonly ISettingsStore _appState;
+    private readonly IModelDownloader _modelService;
     private readonly ILogger<VoskTranscriber> _logger;
     private readonly SemaphoreSlim _modelGate = new(1, 1);
     private readonly ConcurrentDictionary<VoskRecognizer, byte> _activeRecognizers = new();
@@ -20,19 +20,19 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
     private bool _disposed;
     private bool _deinitNoticeShown;
 
-    public VoskTranscriber(IAppEventSource appState, IFileDownloader modelService, ILogger<VoskTranscriber> logger)
+    public VoskTranscriber(ISettingsStore appState, IModelDownloader modelService, ILogger<VoskTranscriber> logger)
     {
         _appState = appState;
         _modelService = modelService;
         _logger = logger;
     }
 
-    public async Task<AuthToken> SignInAsync(AudioChunk capture, CancellationToken cancellationToken)
+    public async Task<TranscriptionResult> TranscribeAsync(Utterance capture, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(capture);
         // An empty capture is reported as no speech, not a failure, and never loads the model.
-        if (capture.PcmBytes.Length == 0) return AuthToken.NoSpeech();
-        if (_disposed) return AuthToken.Fail("Speech recognition is shutting down.");
+        if (capture.PcmBytes.Length == 0) return TranscriptionResult.NoSpeech();
+        if (_disposed) return TranscriptionResult.Fail("Speech recognition is shutting down.");
 
         var sw = Stopwatch.StartNew();
         try
@@ -43,7 +43,7 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
                 // The load result doesn't carry a reason, so the readiness check is asked again to
                 // get a user-facing message.
                 TryGetToken(out var reason);
-                return AuthToken.Fail(reason ?? "The selected speech model isn't ready to use.");
+                return TranscriptionResult.Fail(reason ?? "The selected speech model isn't ready to use.");
             }
 
             return await Task.Run(() =>
@@ -68,28 +68,28 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
                 var text = System.Text.Json.Nodes.JsonNode.Parse(rec.FinalResult())?["text"]?.GetValue<string>() ?? "";
                 _activeRecognizers.TryRemove(rec, out _);
                 sw.Stop();
-                return AuthToken.Success(text, sw.Elapsed);
+                return TranscriptionResult.Success(text, sw.Elapsed);
             }, cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
-            return AuthToken.Fail("Cancelled.");
+            return TranscriptionResult.Fail("Cancelled.");
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Vosk recognition failed.");
-            return AuthToken.Fail("Recognition failed: " + ex.Message);
+            return TranscriptionResult.Fail("Recognition failed: " + ex.Message);
         }
     }
 
     /// <summary>Tiny silence-only utterance used by the connection probe.</summary>
-    public async Task<AuthToken> RefreshSessionAsync(CancellationToken cancellationToken)
+    public async Task<TranscriptionResult> CheckAsync(CancellationToken cancellationToken)
     {
-        if (!TryGetToken(out var reason)) return AuthToken.Fail(reason ?? "");
+        if (!TryGetToken(out var reason)) return TranscriptionResult.Fail(reason ?? "");
         // 16000 bytes at 16-bit mono 16 kHz is 8000 samples, which matches the 0.5 s passed below.
         byte[] pcm = new byte[16000]; // 0.5s of silence at 16kHz/16-bit
-        var capture = new AudioChunk(pcm, 16_000, null, null, 0.5);
-        var result = await SignInAsync(capture, cancellationToken).ConfigureAwait(false);
+        var capture = new Utterance(pcm, 16_000, null, null, 0.5);
+        var result = await TranscribeAsync(capture, cancellationToken).ConfigureAwait(false);
         // The probe only cares that decoding ran, so any text recognised from silence is dropped.
         return result.IsSuccess ? result with { DisplayText = "" } : result;
     }
@@ -97,7 +97,7 @@ public sealed partial class VoskTranscriber : IAuthSession, IDisposable
     /// <summary>Loads (or returns the cached) model for the configured Vosk model id. Returns null if the selected model isn't installed.</summary>
     private async Task<Model?> EnsureModelAsync(CancellationToken cancellationToken)
     {
-        var modelInfo = ModelCatalog2.Find(_appState.Current.Transcription.VoskModelId);
+        var modelInfo = ModelCatalog.Find(_appState.Current.Transcription.VoskModelId);
         var modelId = modelInfo.Id;
         var modelDir = _modelService.GetPathForModel(modelId);
         // A model that isn't on disk yields null instead of throwing, so the caller can report it

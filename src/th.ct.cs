@@ -11,9 +11,9 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     private bool _isConnected;
     private NavigationManager _navigation;
     private VoiceSession _voiceSession;
-    private ISessionSource _session;
-    private IConnectionProbe _connectionProbe;
-    private IAppEventSource _appEvents;
+    private IPrivacyStore _session;
+    private IKeyStore _connectionProbe;
+    private ISettingsStore _appEvents;
 
     /// <summary>
     /// Compact drops every section heading and the header label, and swaps the footer for two icon

@@ -15,9 +15,9 @@ public sealed class AudioTests
         Assert.NotNull(frame);
         Assert.Equal((AudioSource.Microphone, 16_000), (frame.Source, frame.Chunk.SampleRate));
 
-        await host.Get<IFileDownloader>().DownloadAsync(ModelCatalog2.Find(null).Id, default);
+        await host.Get<IModelDownloader>().DownloadAsync(ModelCatalog.Find(null).Id, default);
         var engine = await host.Get<SpeechEngineSelector>().GetSessionAsync(default);
-        var result = await Assert.IsType<VoskTranscriber>(engine).SignInAsync(frame.Chunk, default);
+        var result = await Assert.IsType<VoskTranscriber>(engine).TranscribeAsync(frame.Chunk, default);
         Assert.True(result.IsSuccess, result.Error);
         Assert.False(string.IsNullOrWhiteSpace(result.Text));
         Assert.DoesNotContain("{", result.Text);
@@ -30,14 +30,14 @@ public sealed class AudioTests
         using var reader = new WaveFileReader(host.Speak(Sentence));
         var pcm = new byte[reader.Length];
         reader.ReadExactly(pcm);
-        var settings = host.Get<IAppEventSource>();
+        var settings = host.Get<ISettingsStore>();
         await settings.StartAsync(s => s.Transcription.Provider = TranscriptionProvider.OpenAI);
 
         var engine = await host.Get<SpeechEngineSelector>().GetSessionAsync(default);
-        var result = await Assert.IsType<CloudTranscriber>(engine).SignInAsync(new AudioChunk(pcm, 16_000, null, null, 2), default);
+        var result = await Assert.IsType<CloudTranscriber>(engine).TranscribeAsync(new Utterance(pcm, 16_000, null, null, 2), default);
         Assert.True(result.IsSuccess, result.Error);
         Assert.False(string.IsNullOrWhiteSpace(result.Text));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.SignInAsync(new AudioChunk(pcm, 16_000, null, null, 2), new CancellationToken(true)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.TranscribeAsync(new Utterance(pcm, 16_000, null, null, 2), new CancellationToken(true)));
 
         await settings.StartAsync(s => s.Privacy.LocalOnly = true);
         Assert.IsType<VoskTranscriber>(await host.Get<SpeechEngineSelector>().GetSessionAsync(default));
@@ -47,8 +47,8 @@ public sealed class AudioTests
     public async Task Downloaded_model_is_installed_replacing_an_older_copy_and_passes_the_Vosk_check()
     {
         await using var host = await TestHost.StartAsync();
-        var downloader = host.Get<IFileDownloader>();
-        var model = ModelCatalog2.Find("");
+        var downloader = host.Get<IModelDownloader>();
+        var model = ModelCatalog.Find("");
         await downloader.DownloadAsync(model.Id, default);
         var folder = downloader.GetPathForModel(model.Id);
         Assert.NotNull(folder);
@@ -56,7 +56,7 @@ public sealed class AudioTests
 
         await downloader.DownloadAsync(model.Id, default);
         Assert.False(File.Exists(Path.Combine(folder, "stale.txt")));
-        var check = await host.Get<VoskTranscriber>().RefreshSessionAsync(default);
+        var check = await host.Get<VoskTranscriber>().CheckAsync(default);
         Assert.True(check.IsSuccess, check.Error);
     }
 
@@ -64,10 +64,10 @@ public sealed class AudioTests
     public async Task Empty_capture_is_no_speech_without_a_model_or_a_reachable_endpoint()
     {
         await using var host = await TestHost.StartAsync();
-        await host.Get<IAppEventSource>().StartAsync(s => s.Transcription.BaseUrl = "http://127.0.0.1:9");
-        foreach (IAuthSession engine in new IAuthSession[] { host.Get<VoskTranscriber>(), host.Get<CloudTranscriber>() })
+        await host.Get<ISettingsStore>().StartAsync(s => s.Transcription.BaseUrl = "http://127.0.0.1:9");
+        foreach (ISpeechEngine engine in new ISpeechEngine[] { host.Get<VoskTranscriber>(), host.Get<CloudTranscriber>() })
         {
-            var result = await engine.SignInAsync(new AudioChunk([], 16_000, null, null, 0), default);
+            var result = await engine.TranscribeAsync(new Utterance([], 16_000, null, null, 0), default);
             Assert.Equal((true, ""), (result.IsSuccess, result.Text));
         }
     }
@@ -76,7 +76,7 @@ public sealed class AudioTests
     public async Task Vosk_without_its_model_fails_with_the_reason()
     {
         await using var host = await TestHost.StartAsync();
-        var result = await host.Get<VoskTranscriber>().SignInAsync(new AudioChunk(new byte[3200], 16_000, null, null, 0.1), default);
+        var result = await host.Get<VoskTranscriber>().TranscribeAsync(new Utterance(new byte[3200], 16_000, null, null, 0.1), default);
         Assert.False(result.IsSuccess);
         Assert.Contains("isn't downloaded yet", result.Error);
     }
@@ -95,11 +95,11 @@ public sealed class AudioTests
     }
 
     /// <summary>Listens to the host's microphone until the first chunk or the wait ends.</summary>
-    private static async Task<FrameEventArgs?> ListenAsync(TestHost host, TimeSpan wait)
+    private static async Task<UtteranceEventArgs?> ListenAsync(TestHost host, TimeSpan wait)
     {
         WasapiCapture.Speed = 20;
-        var capture = host.Get<IChatSession>();
-        var first = new TaskCompletionSource<FrameEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var capture = host.Get<IAudioCaptureService>();
+        var first = new TaskCompletionSource<UtteranceEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         capture.TranscriptReceived += (_, e) => first.TrySetResult(e);
         await capture.StartAsync();
         Assert.True(capture.IsListening);

@@ -15,7 +15,7 @@ public sealed class HistoryTests
         await using var host = await TestHost.StartAsync();
         for (var day = 1; day <= 5; day++)
         {
-            await host.Get<IRequestSender>().SaveAsync(Record("Session " + day, "Coding", -day, "one two three"));
+            await host.Get<IHistoryStore>().SaveAsync(Record("Session " + day, "Coding", -day, "one two three"));
         }
         await using var renderer = host.CreateRenderer();
 
@@ -32,7 +32,7 @@ public sealed class HistoryTests
     public async Task SessionsPage_ListsNewestFirst_AndTheFilterNarrowsByTitleOrPlaybook()
     {
         await using var host = await TestHost.StartAsync();
-        var store = host.Get<IRequestSender>();
+        var store = host.Get<IHistoryStore>();
         await store.SaveAsync(Record("Standup", "General", -2, "hello there"));
         await store.SaveAsync(Record("Design review", "System Design", -1, "caching layer"));
         await using var renderer = host.CreateRenderer();
@@ -40,16 +40,16 @@ public sealed class HistoryTests
 
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetFilterValue", "sYSTEM"));
 
-        Assert.Equal(["Design review", "Standup"], Private.Get<IReadOnlyList<CacheEntryKey>>(page.Instance, "sessions").Select(entry => entry.Title));
+        Assert.Equal(["Design review", "Standup"], Private.Get<IReadOnlyList<SessionSummary>>(page.Instance, "sessions").Select(entry => entry.Title));
         Assert.Equal(4, Private.Get<int>(page.Instance, "TotalCount"));
-        Assert.Equal(["Design review"], Private.Get<IEnumerable<CacheEntryKey>>(page.Instance, "FilteredSessions").Select(entry => entry.Title));
+        Assert.Equal(["Design review"], Private.Get<IEnumerable<SessionSummary>>(page.Instance, "FilteredSessions").Select(entry => entry.Title));
     }
 
     [Fact]
     public async Task SessionsPage_CopiesTheTranscriptAndAnswers_ThenDeletes_AndClearEmptiesTheHistory()
     {
         await using var host = await TestHost.StartAsync();
-        var store = host.Get<IRequestSender>();
+        var store = host.Get<IHistoryStore>();
         var record = Record("Interview", "Behavioral", 0, "tell me about yourself");
         await store.SaveAsync(record);
         await store.SaveAsync(Record("Other", "General", 0, "later"));
@@ -75,7 +75,7 @@ public sealed class HistoryTests
     public async Task Purge_RemovesOnlySessionsOlderThanTheRetention()
     {
         await using var host = await TestHost.StartAsync();
-        var store = host.Get<IRequestSender>();
+        var store = host.Get<IHistoryStore>();
         foreach (var day in new[] { 0, -29, -31, -400 })
         {
             await store.SaveAsync(Record("Day " + day, "General", day, "words"));
@@ -85,10 +85,10 @@ public sealed class HistoryTests
         Assert.Equal(["Day 0", "Day -29"], (await store.ListAsync()).Select(entry => entry.Title));
     }
 
-    private static ExchangeRecord Record(string title, string playbook, int days, string words)
+    private static SessionRecord Record(string title, string playbook, int days, string words)
     {
         var started = DateTimeOffset.Now.AddDays(days);
-        return new ExchangeRecord
+        return new SessionRecord
         {
             Title = title,
             PlaybookName = playbook,

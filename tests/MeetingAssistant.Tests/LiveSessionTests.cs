@@ -21,12 +21,12 @@ public class LiveSessionTests
         var page = context.Render<LiveSessionPage>();
         page.WaitForAssertion(() => Assert.False(Private.Get<bool>(page.Instance, "isLoading")));
         var session = context.Services.GetRequiredService<VoiceSession>();
-        ExchangeRecord Record() => session.GetController().GetActiveRecord()!;
+        SessionRecord Record() => session.GetController().GetActiveRecord()!;
 
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "StartSessionAsync"));
         Assert.Null(Private.Get<string?>(page.Instance, "initError"));
         Assert.Equal("interview", Record().PlaybookId);
-        Assert.Equal("interview", context.Services.GetRequiredService<IAppEventSource>().GetCurrent().DefaultPlaybookId);
+        Assert.Equal("interview", context.Services.GetRequiredService<ISettingsStore>().GetCurrent().DefaultPlaybookId);
         page.WaitForAssertion(() => Assert.Contains(Record().Exchanges, exchange => exchange.Label == "Auto" && exchange.Answer.StartsWith("Stand-in answer to:")), TimeSpan.FromSeconds(60));
         var heard = Assert.Single(Record().Transcript);
         Assert.Equal(SpeakerRole.SystemAudio, heard.Speaker);
@@ -38,7 +38,7 @@ public class LiveSessionTests
         Assert.Contains(Record().Transcript, segment => segment is { Speaker: SpeakerRole.Typed, Text: "Give me a follow-up" });
 
         // A failed answer shows its error until the next answer comes back.
-        var settings = context.Services.GetRequiredService<IAppEventSource>();
+        var settings = context.Services.GetRequiredService<ISettingsStore>();
         await settings.StartAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetComposer", "Anything?"));
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
@@ -47,7 +47,7 @@ public class LiveSessionTests
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetComposer", "Anything?"));
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
         Assert.Null(session.GetController().GetErrorMessage());
-        var action = context.Services.GetRequiredService<IFileCatalog>().FindItem("interview").QuickActions[0];
+        var action = context.Services.GetRequiredService<IPlaybookCatalog>().FindItem("interview").QuickActions[0];
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "RunQuickActionAsync", action));
         Assert.Contains(Record().Exchanges, exchange => exchange.Label == action.Label && exchange.Answer.Contains(action.Prompt));
 
@@ -59,7 +59,7 @@ public class LiveSessionTests
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "StopSessionAsync"));
         Assert.Equal(ExchangeStatus.Completed, session.GetController().GetStatus());
         var stopped = Record();
-        var saved = await context.Services.GetRequiredService<IRequestSender>().GetAsync(stopped.Id);
+        var saved = await context.Services.GetRequiredService<IHistoryStore>().GetAsync(stopped.Id);
         Assert.Equal(stopped.Exchanges.Count, saved!.Exchanges.Count);
 
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "RestartSessionAsync"));
@@ -75,7 +75,7 @@ public class LiveSessionTests
         var speech = host.Speak("tell me about yourself");
         await using var context = await LiveContextAsync(host, speech);
         var session = context.Services.GetRequiredService<VoiceSession>();
-        await context.Services.GetRequiredService<ISessionSource>().RecordAsync(false);
+        await context.Services.GetRequiredService<IPrivacyStore>().RecordAsync(false);
 
         await session.StartAsync("interview", CancellationToken.None);
         var controller = session.GetController();
@@ -84,7 +84,7 @@ public class LiveSessionTests
         await session.StopAsync();
 
         // The note-taker playbook never answers by itself, though the speech is transcribed.
-        await context.Services.GetRequiredService<ISessionSource>().RecordAsync(true);
+        await context.Services.GetRequiredService<IPrivacyStore>().RecordAsync(true);
         await session.StartAsync("utility", CancellationToken.None);
         await TestHost.WaitAsync(() => controller.GetActiveRecord()!.Transcript.Count > 0);
         await Task.Delay(500);
@@ -99,7 +99,7 @@ public class LiveSessionTests
         {
             MMDeviceEnumerator.CaptureFiles = microphones;
             await session.StartAsync("utility", CancellationToken.None);
-            Assert.Equal(microphones.Length > 0, context.Services.GetRequiredService<IChatSession>().IsListening);
+            Assert.Equal(microphones.Length > 0, context.Services.GetRequiredService<IAudioCaptureService>().IsListening);
             Assert.StartsWith("Couldn't capture broken: ", controller.GetAudioWarning());
             await session.StopAsync();
         }
@@ -113,8 +113,8 @@ public class LiveSessionTests
         var context = host.CreateRenderer();
         context.ComponentFactories.AddStub<PageTitle>();
         MMDeviceEnumerator.RenderFiles = [systemAudio];
-        await context.Services.GetRequiredService<IConnectionProbe>().ConnectAsync(ResourceStrings.Get(1651076003), "test-key");
-        await context.Services.GetRequiredService<IAppEventSource>().StartAsync(settings =>
+        await context.Services.GetRequiredService<IKeyStore>().ConnectAsync(ResourceStrings.Get(1651076003), "test-key");
+        await context.Services.GetRequiredService<ISettingsStore>().StartAsync(settings =>
         {
             settings.Transcription.Provider = TranscriptionProvider.OpenAI;
             settings.Session.AutoRespondDebounceMs = 50;

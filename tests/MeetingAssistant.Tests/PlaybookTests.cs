@@ -9,8 +9,8 @@ public class PlaybookTests
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
         var page = context.Render<PlaybookListPage>();
-        var catalog = context.Services.GetService<IFileCatalog>()!;
-        var settings = context.Services.GetService<IAppEventSource>()!;
+        var catalog = context.Services.GetService<IPlaybookCatalog>()!;
+        var settings = context.Services.GetService<ISettingsStore>()!;
         AngleSharp.Dom.IElement Button(string text)
         {
             AngleSharp.Dom.IElement? found = null;
@@ -66,7 +66,7 @@ public class PlaybookTests
     public async Task CatalogKeepsBuiltInsFirstAndFallsBackToGeneral()
     {
         await using var host = await TestHost.StartAsync();
-        var catalog = host.Get<IFileCatalog>();
+        var catalog = host.Get<IPlaybookCatalog>();
         await catalog.OpenItemAsync(new PersonaPreset(" ", "  ", "", "", "", SessionCategory.Coding, "p", null!));
         await catalog.OpenItemAsync(BuiltInPresets.BuiltInProfiles[1] with { Name = "Shadow" });
 

@@ -23,11 +23,11 @@ public sealed class SettingsTests
 
         await Tab(context, page, 1).Find("input[type=password]").InputAsync(new ChangeEventArgs { Value = "sk-test" });
         await Button(Tab(context, page, 1), "Save key").ClickAsync(new());
-        Assert.Equal("sk-test", await host.Get<IConnectionProbe>().ReadAsync(ChatKeyName));
+        Assert.Equal("sk-test", await host.Get<IKeyStore>().ReadAsync(ChatKeyName));
         Assert.Contains("A chat key is saved.", Tab(context, page, 1).Markup);
 
         await Button(Tab(context, page, 1), "Remove key").ClickAsync(new());
-        Assert.False(await host.Get<IConnectionProbe>().ExistsAsync(ChatKeyName));
+        Assert.False(await host.Get<IKeyStore>().ExistsAsync(ChatKeyName));
     }
 
     [Fact]
@@ -40,8 +40,8 @@ public sealed class SettingsTests
         await Toggle(Tab(context, page, 3), "Capture the microphone").ClickAsync(new());
 
         Assert.False(ReadFile(host)["Audio"]!["CaptureMicrophone"]!.GetValue<bool>());
-        await host.Get<IAppEventSource>().StartAsync();
-        Assert.False(host.Get<IAppEventSource>().Current.Audio.CaptureMicrophone);
+        await host.Get<ISettingsStore>().StartAsync();
+        Assert.False(host.Get<ISettingsStore>().Current.Audio.CaptureMicrophone);
     }
 
     [Fact]
@@ -58,7 +58,7 @@ public sealed class SettingsTests
         await Tab(context, page, 3).Find("select").ChangeAsync(new ChangeEventArgs { Value = second });
 
         Assert.Equal(second, ReadFile(host)["Audio"]!["MicrophoneId"]!.GetValue<string>());
-        Assert.Equal(second, context.Services.GetRequiredService<IChatSession>().GetCurrentTrack()!.Id);
+        Assert.Equal(second, context.Services.GetRequiredService<IAudioCaptureService>().GetCurrentTrack()!.Id);
         Assert.Equal("second", Tab(context, page, 3).Find("option[selected]").TextContent);
         Directory.Delete(devices, true);
     }
@@ -69,7 +69,7 @@ public sealed class SettingsTests
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
         var page = Open(context);
-        var privacy = context.Services.GetRequiredService<ISessionSource>();
+        var privacy = context.Services.GetRequiredService<IPrivacyStore>();
         await privacy.RecordAsync(true);
 
         await Toggle(Tab(context, page, 5), "Record speech into the transcript").ClickAsync(new());
@@ -83,9 +83,9 @@ public sealed class SettingsTests
     {
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
-        var history = context.Services.GetRequiredService<IRequestSender>();
-        await history.SaveAsync(new ExchangeRecord { Title = "old", StartedAt = DateTimeOffset.Now.AddDays(-100) });
-        await history.SaveAsync(new ExchangeRecord { Title = "recent" });
+        var history = context.Services.GetRequiredService<IHistoryStore>();
+        await history.SaveAsync(new SessionRecord { Title = "old", StartedAt = DateTimeOffset.Now.AddDays(-100) });
+        await history.SaveAsync(new SessionRecord { Title = "recent" });
         var page = Open(context);
         await TestHost.WaitAsync(() => Tab(context, page, 4).Markup.Contains("2 saved sessions"));
 
@@ -125,7 +125,7 @@ public sealed class SettingsTests
 
         await Button(Tab(context, page, 7), "Reload settings from disk").ClickAsync(new());
 
-        Assert.Equal("edited-on-disk", context.Services.GetRequiredService<IAppEventSource>().Current.Ai.Model);
+        Assert.Equal("edited-on-disk", context.Services.GetRequiredService<ISettingsStore>().Current.Ai.Model);
         Assert.Equal("edited-on-disk", Tab(context, page, 1).Find("input[type=text]").GetAttribute("value"));
     }
 
@@ -161,8 +161,8 @@ public sealed class SettingsTests
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
         var page = Open(context);
-        var settings = context.Services.GetRequiredService<IAppEventSource>();
-        var chat = context.Services.GetRequiredService<IStreamingClient>();
+        var settings = context.Services.GetRequiredService<ISettingsStore>();
+        var chat = context.Services.GetRequiredService<IChatClient>();
 
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => chat.SendMessagesAsync([new ChatMessage("system", "Be brief.")]));
         Assert.Equal("Chat request failed with HTTP 400 (BadRequest): no user message", refused.Message);

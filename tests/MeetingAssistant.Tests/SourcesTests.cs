@@ -44,7 +44,7 @@ public sealed class SourcesTests : IDisposable
 
         var sources = Sources(page);
         Assert.Equal(["Budget is 40k for Q3.", "# Agenda\n- hiring", "Ship on Friday\nSecond", "Latency under 200 ms"], sources.Take(4).Select(source => source.Text.Trim()));
-        Assert.Equal([ExportFormat.PlainText, ExportFormat.Markdown, ExportFormat.Docx, ExportFormat.Pdf], sources.Take(4).Select(source => source.Format));
+        Assert.Equal([DocumentFormat.PlainText, DocumentFormat.Markdown, DocumentFormat.Docx, DocumentFormat.Pdf], sources.Take(4).Select(source => source.Format));
         Assert.Equal(21 / 4, sources[0].EstimatedTokens);
         Assert.All(sources.Take(4), source => Assert.Null(source.ImportError));
         var errors = Private.Get<string>(page, "importError").Split(Environment.NewLine);

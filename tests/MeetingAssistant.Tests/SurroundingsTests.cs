@@ -11,7 +11,7 @@ public class SurroundingsTests
         await using var host = await TestHost.StartAsync();
         await using var context = await LiveSessionTests.LiveContextAsync(host, host.Speak("we should talk about the budget for next year", "budget"));
         var services = context.Services;
-        var catalog = services.GetRequiredService<IFileCatalog>();
+        var catalog = services.GetRequiredService<IPlaybookCatalog>();
         await catalog.OpenItemAsync(new PersonaPreset("blank", "Blank", "", "", "💬", SessionCategory.Utility, "", [], ResponseTarget.Never));
         var notes = Path.Combine(host.DataDirectory, "budget.txt");
         await File.WriteAllTextAsync(notes, "Budget is 42k");
@@ -23,8 +23,8 @@ public class SurroundingsTests
 
         // Recording off from the page: saved, and the privacy state follows; segments are then skipped.
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "ToggleRecordingAsync"));
-        Assert.False(services.GetRequiredService<IAppEventSource>().GetCurrent().RecordingEnabled);
-        Assert.False(services.GetRequiredService<ISessionSource>().GetState().IsRecording());
+        Assert.False(services.GetRequiredService<ISettingsStore>().GetCurrent().RecordingEnabled);
+        Assert.False(services.GetRequiredService<IPrivacyStore>().GetState().IsRecording());
         await TestHost.WaitAsync(() => session.GetController().GetSkippedSegmentCount() > 0);
         Assert.Empty(session.GetController().GetActiveRecord()!.Transcript);
 
@@ -34,8 +34,8 @@ public class SurroundingsTests
         services.GetRequiredService<ContentSource>().Invalidate();
         foreach (var useSources in new[] { false, true })
         {
-            await services.GetRequiredService<IAppEventSource>().StartAsync(s => s.Ai.UseSources = useSources);
-            ((StubDeviceMonitor)services.GetRequiredService<IDeviceMonitor>()).Raise(AudioDeviceInfo.Refresh);
+            await services.GetRequiredService<ISettingsStore>().StartAsync(s => s.Ai.UseSources = useSources);
+            ((StubDeviceMonitor)services.GetRequiredService<IDeviceMonitor>()).Raise(DeviceCommand.Refresh);
             await TestHost.WaitAsync(() => !Private.Get<bool>(page.Instance, "isRefreshingProfile"));
             await page.InvokeAsync(() => session.SendAsync("What is the budget?", "Ask", false));
             Assert.Equal(useSources, session.GetController().GetActiveRecord()!.Exchanges.Last().Answer.Contains("Budget is 42k"));
@@ -51,14 +51,14 @@ public class SurroundingsTests
         var menu = context.Render<NavigationMenu>();
         Assert.False(Private.Get<bool>(menu.Instance, "_isConnected"));
 
-        await context.Services.GetRequiredService<IConnectionProbe>().ConnectAsync(ResourceStrings.Get(1651076003), "key");
-        await context.Services.GetRequiredService<IAppEventSource>().StartAsync(settings => settings.Ai.Model = "model-x");
+        await context.Services.GetRequiredService<IKeyStore>().ConnectAsync(ResourceStrings.Get(1651076003), "key");
+        await context.Services.GetRequiredService<ISettingsStore>().StartAsync(settings => settings.Ai.Model = "model-x");
         menu.WaitForAssertion(() => Assert.True(Private.Get<bool>(menu.Instance, "_isConnected")));
         Assert.Contains("model-x", menu.Markup);
 
         var banners = () => menu.FindComponents<ParameterBanner>().Count;
         Assert.Equal(2, banners());
-        await menu.InvokeAsync(() => context.Services.GetRequiredService<ISessionSource>().RecordAsync(false));
+        await menu.InvokeAsync(() => context.Services.GetRequiredService<IPrivacyStore>().RecordAsync(false));
         Assert.Equal(1, banners());
     }
 
@@ -72,8 +72,8 @@ public class SurroundingsTests
 
         var blocks = row.FindComponent<MarkdownView>().Instance;
         Assert.Equal([BlockKind.Heading, BlockKind.Bullet, BlockKind.Numbered, BlockKind.Quote, BlockKind.Divider, BlockKind.Code, BlockKind.Paragraph],
-            Private.Get<IReadOnlyList<TranscriptionRequest>>(blocks, "Blocks").Select(block => block.Kind));
-        var parsed = Private.Get<IReadOnlyList<TranscriptionRequest>>(blocks, "Blocks");
+            Private.Get<IReadOnlyList<MarkdownBlock>>(blocks, "Blocks").Select(block => block.Kind));
+        var parsed = Private.Get<IReadOnlyList<MarkdownBlock>>(blocks, "Blocks");
         Assert.Equal("<strong>bold</strong> and <code>code</code>", MarkdownView.RenderInline(parsed[1]));
         Assert.Equal("second &lt;b&gt;", MarkdownView.RenderInline(parsed[2]));
         Assert.Equal("2.", parsed[2].Marker);
