@@ -39,7 +39,7 @@ public sealed partial class AudioCaptureService
   /// <summary>Starts capturing each source the settings enable that has a device.</summary>
   public async Task StartAsync(CancellationToken cancellationToken = default)
   {
-    await _settingsService.StartAsync(cancellationToken).ConfigureAwait(false);
+    await _settingsService.LoadAsync(cancellationToken).ConfigureAwait(false);
     var settings = _settingsService.Current;
     lock (_capturesLock)
     {
@@ -101,7 +101,7 @@ public sealed partial class AudioCaptureService
   /// <summary>
   ///     One device's capture: each buffer (a frame, about 100 ms) becomes mono float with the gain applied,
   ///     updates the level meter, and goes through the speech detection of <see cref="ChunkSource"/>; each
-  ///     utterance is raised as <see cref="TranscriptReceived"/> in 16 kHz 16-bit mono PCM.
+  ///     utterance is raised as <see cref="UtteranceCaptured"/> in 16 kHz 16-bit mono PCM.
   /// </summary>
   private sealed partial class DeviceCapture
   {
@@ -185,7 +185,7 @@ public sealed partial class AudioCaptureService
       if (spoken >= _thresholds.MinUtteranceFrames())
       {
         var chunk = new Utterance(pcm, 16_000, _transcription.Language, _transcription.VocabularyHint, pcm.Length / 32_000d);
-        _owner.TranscriptReceived?.Invoke(_owner, new UtteranceEventArgs(_source, chunk));
+        _owner.UtteranceCaptured?.Invoke(_owner, new UtteranceEventArgs(_source, chunk));
       }
     }
 

@@ -18,7 +18,7 @@ public sealed partial class AudioCaptureService : IAudioCaptureService, IAsyncDi
   private bool _isDisposed;
   private string? _lastError;
 
-  public event EventHandler<UtteranceEventArgs>? TranscriptReceived;
+  public event EventHandler<UtteranceEventArgs>? UtteranceCaptured;
   public event EventHandler<string>? ListeningStateChanged;
 
   public AudioCaptureService(

@@ -30,7 +30,7 @@ public sealed partial class AudioTranscriber : ITranscriber
 
         // An empty or whitespace token from the probe aborts the call before any audio is encoded
         // or sent.
-        var token = await connectionProbe.ConnectAsync(ResourceStrings.Get(1651076003), cancellationToken).ConfigureAwait(false);
+        var token = await connectionProbe.ReadAsync(ResourceStrings.Get(1651076003), cancellationToken).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(token))
         {
             throw new InvalidDataException(ResourceStrings.Get(1651203728));

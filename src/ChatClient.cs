@@ -19,7 +19,7 @@ public sealed class ChatClient(IHttpClientFactory httpClientFactory, IKeyStore k
     /// <summary>The answer's text; a refused request throws HttpRequestException with the server's message.</summary>
     public async Task<string> SendMessagesAsync(IReadOnlyList<ChatMessage> messages, CancellationToken cancellationToken = default)
     {
-        await settings.StartAsync(cancellationToken).ConfigureAwait(false);
+        await settings.LoadAsync(cancellationToken).ConfigureAwait(false);
         var ai = settings.GetSettings().Ai;
         // An empty BaseUrl leaves the path relative, so the client's configured BaseAddress applies.
         var url = string.IsNullOrWhiteSpace(ai.BaseUrl) ? "chat/completions" : ai.BaseUrl.TrimEnd('/') + "/chat/completions";
@@ -32,7 +32,7 @@ public sealed class ChatClient(IHttpClientFactory httpClientFactory, IKeyStore k
                 max_tokens = ai.Length.MaxTokens
             })
         };
-        var key = await keys.ConnectAsync(ResourceStrings.Get(1651076003), cancellationToken).ConfigureAwait(false);
+        var key = await keys.ReadAsync(ResourceStrings.Get(1651076003), cancellationToken).ConfigureAwait(false);
         if (!string.IsNullOrWhiteSpace(key))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
 
@@ -45,7 +45,7 @@ public sealed class ChatClient(IHttpClientFactory httpClientFactory, IKeyStore k
     }
 
     /// <summary>The settings page's test: one tiny request; any failure comes back as an unsuccessful result.</summary>
-    public async Task<ChatResult> CompleteChatAsync(CancellationToken cancellationToken = default)
+    public async Task<ChatResult> TestAsync(CancellationToken cancellationToken = default)
     {
         var stopwatch = Stopwatch.StartNew();
         try

@@ -13,5 +13,5 @@ public sealed partial class LoadingSpinner
 public sealed partial class ToggleSwitch
 {
     /// <summary>The switch's state as the button announces it.</summary>
-    private string cuc() => Label + (Value ? ": on" : ": off");
+    private string AccessibleLabel() => Label + (Value ? ": on" : ": off");
 }

@@ -30,7 +30,7 @@ public sealed class UtteranceEventArgs(AudioSource source, Utterance chunk) : Ev
 /// </summary>
 public interface IAudioCaptureService
 {
-    event EventHandler<UtteranceEventArgs>? TranscriptReceived;
+    event EventHandler<UtteranceEventArgs>? UtteranceCaptured;
 
     event EventHandler<string>? ListeningStateChanged;
 
@@ -107,7 +107,7 @@ public interface IChatClient
 
     Task<string> SendMessagesAsync(IReadOnlyList<ChatMessage> messages, CancellationToken cancellationToken = default);
 
-    Task<ChatResult> CompleteChatAsync(CancellationToken cancellationToken = default);
+    Task<ChatResult> TestAsync(CancellationToken cancellationToken = default);
 }
 
 public enum DownloadPhase
@@ -190,7 +190,7 @@ public interface IHistoryStore
     Task ClearAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Removes the sessions older than the retention and returns how many were removed.</summary>
-    Task<int> ReadCountAsync(int retentionDays, CancellationToken cancellationToken = default);
+    Task<int> PurgeAsync(int retentionDays, CancellationToken cancellationToken = default);
 }
 
 /// <summary>The recording (privacy) state.</summary>
@@ -212,11 +212,9 @@ public interface IPrivacyStore
 
     PrivacyState GetCurrent();
 
-    PrivacyState RecordAsync();
+    Task SetRecordingAsync(bool enabled, CancellationToken cancellationToken = default);
 
-    Task RecordAsync(bool enabled, CancellationToken cancellationToken = default);
-
-    Task RecordAsync(CancellationToken cancellationToken);
+    Task ReloadAsync(CancellationToken cancellationToken);
 }
 
 /// <summary>The context that the enabled Sources documents give the running session.</summary>

@@ -41,7 +41,7 @@ public sealed class HistoryStore : IHistoryStore
         return Task.CompletedTask;
     }
 
-    public async Task<int> ReadCountAsync(int retentionDays, CancellationToken cancellationToken = default)
+    public async Task<int> PurgeAsync(int retentionDays, CancellationToken cancellationToken = default)
     {
         var cutoff = DateTimeOffset.Now.AddDays(-retentionDays);
         var expired = (await LoadAllAsync(cancellationToken).ConfigureAwait(false)).Where(record => record.StartedAt < cutoff).ToList();

@@ -3,14 +3,12 @@ using Microsoft.Maui.Storage;
 
 /// <summary>
 ///     Secret store for API keys by name, kept in keys.json in the app data folder. Every member works on the
-///     same store: the Connect/Read/GetApiKey names read (ConnectAsync with a value writes), the
+///     same store: WriteAsync writes, the Read/GetApiKey names read, the
 ///     Exists/IsAvailable/Probe names tell whether a key is set.
 /// </summary>
 public interface IKeyStore
 {
-    Task<string?> ConnectAsync(string name, CancellationToken cancellationToken = default);
-
-    Task ConnectAsync(string name, string value, CancellationToken cancellationToken = default);
+    Task WriteAsync(string name, string value, CancellationToken cancellationToken = default);
 
     Task<string?> ReadAsync(string name, CancellationToken cancellationToken = default);
 
@@ -30,18 +28,16 @@ public sealed class KeyStore : IKeyStore
     private readonly string _path = Path.Combine(FileSystem.AppDataDirectory, "keys.json");
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task<string?> ConnectAsync(string name, CancellationToken cancellationToken = default) =>
+    public async Task<string?> ReadAsync(string name, CancellationToken cancellationToken = default) =>
         (await LoadAsync(cancellationToken).ConfigureAwait(false)).GetValueOrDefault(name);
 
-    public Task ConnectAsync(string name, string value, CancellationToken cancellationToken = default) =>
+    public Task WriteAsync(string name, string value, CancellationToken cancellationToken = default) =>
         ChangeAsync(keys => keys[name] = value.Trim(), cancellationToken);
 
-    public Task<string?> ReadAsync(string name, CancellationToken cancellationToken = default) => ConnectAsync(name, cancellationToken);
-
-    public Task<string?> GetApiKeyAsync(string name, CancellationToken cancellationToken = default) => ConnectAsync(name, cancellationToken);
+    public Task<string?> GetApiKeyAsync(string name, CancellationToken cancellationToken = default) => ReadAsync(name, cancellationToken);
 
     public async Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default) =>
-        !string.IsNullOrWhiteSpace(await ConnectAsync(name, cancellationToken).ConfigureAwait(false));
+        !string.IsNullOrWhiteSpace(await ReadAsync(name, cancellationToken).ConfigureAwait(false));
 
     public Task<bool> IsAvailableAsync(string name, CancellationToken cancellationToken = default) => ExistsAsync(name, cancellationToken);
 

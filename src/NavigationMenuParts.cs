@@ -14,7 +14,7 @@ public sealed partial class NavigationMenu
     /// <summary>Loads the settings and reads whether the chat key is set, which the footer shows as connected.</summary>
     private async Task InitializeLanguageAsync()
     {
-        await AppEvents.StartAsync();
+        await AppEvents.LoadAsync();
         _isConnected = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651076003));
     }
 

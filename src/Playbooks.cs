@@ -10,7 +10,7 @@ public interface IPlaybookCatalog
 
     Task RefreshAsync(CancellationToken cancellationToken = default);
 
-    Task OpenItemAsync(PersonaPreset playbook, CancellationToken cancellationToken = default);
+    Task SaveItemAsync(PersonaPreset playbook, CancellationToken cancellationToken = default);
 
     Task RemoveItemAsync(string id, CancellationToken cancellationToken = default);
 }

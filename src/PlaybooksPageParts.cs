@@ -23,7 +23,7 @@ public sealed partial class PlaybookListPage
   {
     _editing = null;
     _selectedId = PlaybookRegistry.GeneralId;
-    await Settings.StartAsync(s => s.DefaultPlaybookId = PlaybookRegistry.GeneralId);
+    await Settings.UpdateAsync(s => s.DefaultPlaybookId = PlaybookRegistry.GeneralId);
   }
 
   private void DuplicateSelected()

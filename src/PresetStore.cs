@@ -30,7 +30,7 @@ public sealed class PresetStore : IPlaybookCatalog
 
     public Task RefreshAsync(CancellationToken cancellationToken = default) => LoadAsync(cancellationToken);
 
-    public Task OpenItemAsync(PersonaPreset playbook, CancellationToken cancellationToken = default) => UpsertAsync(playbook, cancellationToken);
+    public Task SaveItemAsync(PersonaPreset playbook, CancellationToken cancellationToken = default) => UpsertAsync(playbook, cancellationToken);
 
     public Task RemoveItemAsync(string id, CancellationToken cancellationToken = default) => RemoveAsync(id, cancellationToken);
 

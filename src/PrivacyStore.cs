@@ -1,6 +1,6 @@
 /// <summary>
-///     The recording (privacy) state: recording follows the RecordingEnabled setting until RecordAsync(bool) sets
-///     it, and RecordAsync(ct) reloads it after a settings or licence change. The alert is on while others'
+///     The recording (privacy) state: recording follows the RecordingEnabled setting until SetRecordingAsync sets
+///     it, and ReloadAsync reloads it after a settings or licence change. The alert is on while others'
 ///     voices (system audio) are recorded and the indicator is wanted.
 /// </summary>
 public sealed class PrivacyStore(ISettingsStore settings) : IPrivacyStore
@@ -18,18 +18,16 @@ public sealed class PrivacyStore(ISettingsStore settings) : IPrivacyStore
 
     public PrivacyState GetCurrent() => GetState();
 
-    public PrivacyState RecordAsync() => GetState();
-
-    public Task RecordAsync(bool enabled, CancellationToken cancellationToken = default)
+    public Task SetRecordingAsync(bool enabled, CancellationToken cancellationToken = default)
     {
         _recording = enabled;
         StateChanged?.Invoke(this, EventArgs.Empty);
         return Task.CompletedTask;
     }
 
-    public async Task RecordAsync(CancellationToken cancellationToken)
+    public async Task ReloadAsync(CancellationToken cancellationToken)
     {
-        await settings.StartAsync(cancellationToken).ConfigureAwait(false);
+        await settings.LoadAsync(cancellationToken).ConfigureAwait(false);
         _recording = null;
         StateChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -36,7 +36,7 @@ public sealed partial class SettingsPage
     /// </summary>
     private async Task ReinitializeSpeechToTextProviderAsync()
     {
-        await AppEvents.StartAsync(_ => { }, default);
+        await AppEvents.UpdateAsync(_ => { }, default);
         _sessionToken = null;
         NotifyStateChanged();
     }

@@ -5,11 +5,11 @@ using Microsoft.Maui.Storage;
 
 /// <summary>
 ///     The settings store: one <see cref="AppSettings"/> loaded from and saved to settings.json in the app
-///     data folder. StartAsync(ct) loads once, StartAsync(update) applies a change and saves, StopAsync reloads.
+///     data folder. LoadAsync loads once, UpdateAsync applies a change and saves, ReloadAsync reloads.
 /// </summary>
 public interface ISettingsStore
 {
-    event EventHandler? ProgressChanged;
+    event EventHandler? Changed;
 
     AppSettings Current { get; }
 
@@ -19,11 +19,11 @@ public interface ISettingsStore
 
     AppSettings GetConfig();
 
-    Task StartAsync(CancellationToken cancellationToken = default);
+    Task LoadAsync(CancellationToken cancellationToken = default);
 
-    Task StartAsync(Action<AppSettings> update, CancellationToken cancellationToken = default);
+    Task UpdateAsync(Action<AppSettings> update, CancellationToken cancellationToken = default);
 
-    Task StopAsync(CancellationToken cancellationToken = default);
+    Task ReloadAsync(CancellationToken cancellationToken = default);
 }
 
 public sealed class SettingsStore(ILogger<SettingsStore> logger) : ISettingsStore
@@ -38,7 +38,7 @@ public sealed class SettingsStore(ILogger<SettingsStore> logger) : ISettingsStor
     private readonly SemaphoreSlim _gate = new(1, 1);
     private bool _loaded;
 
-    public event EventHandler? ProgressChanged;
+    public event EventHandler? Changed;
 
     public AppSettings Current { get; private set; } = new();
 
@@ -48,15 +48,15 @@ public sealed class SettingsStore(ILogger<SettingsStore> logger) : ISettingsStor
 
     public AppSettings GetConfig() => Current;
 
-    public async Task StartAsync(CancellationToken cancellationToken = default)
+    public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
         if (_loaded) return;
-        await LoadAsync(cancellationToken).ConfigureAwait(false);
+        await ReadFileAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task StartAsync(Action<AppSettings> update, CancellationToken cancellationToken = default)
+    public async Task UpdateAsync(Action<AppSettings> update, CancellationToken cancellationToken = default)
     {
-        await StartAsync(cancellationToken).ConfigureAwait(false);
+        await LoadAsync(cancellationToken).ConfigureAwait(false);
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -68,12 +68,12 @@ public sealed class SettingsStore(ILogger<SettingsStore> logger) : ISettingsStor
         {
             _gate.Release();
         }
-        ProgressChanged?.Invoke(this, EventArgs.Empty);
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 
-    public Task StopAsync(CancellationToken cancellationToken = default) => LoadAsync(cancellationToken);
+    public Task ReloadAsync(CancellationToken cancellationToken = default) => ReadFileAsync(cancellationToken);
 
-    private async Task LoadAsync(CancellationToken cancellationToken)
+    private async Task ReadFileAsync(CancellationToken cancellationToken)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -92,6 +92,6 @@ public sealed class SettingsStore(ILogger<SettingsStore> logger) : ISettingsStor
             _loaded = true;
             _gate.Release();
         }
-        ProgressChanged?.Invoke(this, EventArgs.Empty);
+        Changed?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -7,7 +7,7 @@ using Vosk;
 /// <summary>Picks the speech-to-text engine: offline Vosk when chosen or when speech must stay local, else the cloud.</summary>
 public sealed class SpeechEngineSelector(ISettingsStore settings, VoskTranscriber vosk, CloudTranscriber cloud)
 {
-    public Task<ISpeechEngine> GetSessionAsync(CancellationToken cancellationToken)
+    public Task<ISpeechEngine> GetEngineAsync(CancellationToken cancellationToken)
     {
         var current = settings.Current;
         var local = current.Transcription.Provider == TranscriptionProvider.Vosk || current.Privacy.LocalOnly;
@@ -21,7 +21,7 @@ public sealed partial class VoskTranscriber
     ///     True when the selected model is installed and its folder holds what <see cref="Model"/> checks for
     ///     (am/final.mdl, conf/mfcc.conf, graph); otherwise <paramref name="reason"/> says what is missing.
     /// </summary>
-    public bool TryGetToken(out string? reason)
+    public bool IsModelReady(out string? reason)
     {
         var model = ModelCatalog.Find(_appState.Current.Transcription.VoskModelId);
         var folder = _modelService.GetPathForModel(model.Id);

@@ -75,10 +75,10 @@ public sealed partial class ToggleSwitch : ComponentBase
         __builder.OpenElement(11, "button");
         __builder.AddAttribute(12, "type", "button");
         __builder.AddAttribute(13, ResourceStrings.apt(1651075832), "cuco-icon");
-        __builder.AddAttribute(14, "aria-label", cuc());
+        __builder.AddAttribute(14, "aria-label", AccessibleLabel());
         __builder.AddAttribute(15, "title", Label);
         __builder.AddAttribute(16, "class", ResourceStrings.apt(1651039569));
-        __builder.AddAttribute(17, ResourceStrings.apt(1651039557), cuc());
+        __builder.AddAttribute(17, ResourceStrings.apt(1651039557), AccessibleLabel());
         // A false value leaves the disabled attribute off entirely, so the button stays clickable.
         __builder.AddAttribute(18, "disabled", Disabled);
         __builder.AddAttribute(19, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleClick));

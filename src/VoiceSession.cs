@@ -34,7 +34,7 @@ public sealed class VoiceSession(
     public async Task StartAsync(string playbookId, CancellationToken cancellationToken)
     {
         await StopCaptureAsync().ConfigureAwait(false);
-        await settings.StartAsync(cancellationToken).ConfigureAwait(false);
+        await settings.LoadAsync(cancellationToken).ConfigureAwait(false);
         var playbook = catalog.FindItem(playbookId);
         _controller.Begin(new SessionRecord
         {
@@ -44,12 +44,12 @@ public sealed class VoiceSession(
         });
         _context = null;
         _answeredSegments = 0;
-        var engine = await engines.GetSessionAsync(cancellationToken).ConfigureAwait(false);
+        var engine = await engines.GetEngineAsync(cancellationToken).ConfigureAwait(false);
         _controller.EngineLabel = engine is VoskTranscriber ? "Offline (Vosk)" : "Cloud";
-        _controller.ModelWarning = engine is VoskTranscriber && !vosk.TryGetToken(out var reason) ? reason : null;
+        _controller.ModelWarning = engine is VoskTranscriber && !vosk.IsModelReady(out var reason) ? reason : null;
         if (profiles.IsSupported())
             _context = (await profiles.LoadProfileAsync(cancellationToken).ConfigureAwait(false))?.BuildContext();
-        capture.TranscriptReceived += OnUtterance;
+        capture.UtteranceCaptured += OnUtterance;
         capture.ListeningStateChanged += OnListeningStateChanged;
         await capture.StartAsync(cancellationToken).ConfigureAwait(false);
         _controller.AudioWarning = capture.LastError ?? (capture.IsListening ? null : "No audio device is being captured: " + capture.SessionId);
@@ -143,7 +143,7 @@ public sealed class VoiceSession(
         Notify(false);
         try
         {
-            var engine = await engines.GetSessionAsync(CancellationToken.None).ConfigureAwait(false);
+            var engine = await engines.GetEngineAsync(CancellationToken.None).ConfigureAwait(false);
             var result = await engine.TranscribeAsync(e.Chunk, CancellationToken.None).ConfigureAwait(false);
             status.Processed++;
             if (!result.IsSuccess)
@@ -250,7 +250,7 @@ public sealed class VoiceSession(
     private async Task StopCaptureAsync()
     {
         _debounce?.Cancel();
-        capture.TranscriptReceived -= OnUtterance;
+        capture.UtteranceCaptured -= OnUtterance;
         capture.ListeningStateChanged -= OnListeningStateChanged;
         await capture.StopAsync().ConfigureAwait(false);
     }

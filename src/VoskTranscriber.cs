@@ -42,7 +42,7 @@ public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
             {
                 // The load result doesn't carry a reason, so the readiness check is asked again to
                 // get a user-facing message.
-                TryGetToken(out var reason);
+                IsModelReady(out var reason);
                 return TranscriptionResult.Fail(reason ?? "The selected speech model isn't ready to use.");
             }
 
@@ -85,7 +85,7 @@ public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
     /// <summary>Tiny silence-only utterance used by the connection probe.</summary>
     public async Task<TranscriptionResult> CheckAsync(CancellationToken cancellationToken)
     {
-        if (!TryGetToken(out var reason)) return TranscriptionResult.Fail(reason ?? "");
+        if (!IsModelReady(out var reason)) return TranscriptionResult.Fail(reason ?? "");
         // 16000 bytes at 16-bit mono 16 kHz is 8000 samples, which matches the 0.5 s passed below.
         byte[] pcm = new byte[16000]; // 0.5s of silence at 16kHz/16-bit
         var capture = new Utterance(pcm, 16_000, null, null, 0.5);

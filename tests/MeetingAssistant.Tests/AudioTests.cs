@@ -16,7 +16,7 @@ public sealed class AudioTests
         Assert.Equal((AudioSource.Microphone, 16_000), (frame.Source, frame.Chunk.SampleRate));
 
         await host.Get<IModelDownloader>().DownloadAsync(ModelCatalog.Find(null).Id, default);
-        var engine = await host.Get<SpeechEngineSelector>().GetSessionAsync(default);
+        var engine = await host.Get<SpeechEngineSelector>().GetEngineAsync(default);
         var result = await Assert.IsType<VoskTranscriber>(engine).TranscribeAsync(frame.Chunk, default);
         Assert.True(result.IsSuccess, result.Error);
         Assert.False(string.IsNullOrWhiteSpace(result.Text));
@@ -31,16 +31,16 @@ public sealed class AudioTests
         var pcm = new byte[reader.Length];
         reader.ReadExactly(pcm);
         var settings = host.Get<ISettingsStore>();
-        await settings.StartAsync(s => s.Transcription.Provider = TranscriptionProvider.OpenAI);
+        await settings.UpdateAsync(s => s.Transcription.Provider = TranscriptionProvider.OpenAI);
 
-        var engine = await host.Get<SpeechEngineSelector>().GetSessionAsync(default);
+        var engine = await host.Get<SpeechEngineSelector>().GetEngineAsync(default);
         var result = await Assert.IsType<CloudTranscriber>(engine).TranscribeAsync(new Utterance(pcm, 16_000, null, null, 2), default);
         Assert.True(result.IsSuccess, result.Error);
         Assert.False(string.IsNullOrWhiteSpace(result.Text));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => engine.TranscribeAsync(new Utterance(pcm, 16_000, null, null, 2), new CancellationToken(true)));
 
-        await settings.StartAsync(s => s.Privacy.LocalOnly = true);
-        Assert.IsType<VoskTranscriber>(await host.Get<SpeechEngineSelector>().GetSessionAsync(default));
+        await settings.UpdateAsync(s => s.Privacy.LocalOnly = true);
+        Assert.IsType<VoskTranscriber>(await host.Get<SpeechEngineSelector>().GetEngineAsync(default));
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public sealed class AudioTests
     public async Task Empty_capture_is_no_speech_without_a_model_or_a_reachable_endpoint()
     {
         await using var host = await TestHost.StartAsync();
-        await host.Get<ISettingsStore>().StartAsync(s => s.Transcription.BaseUrl = "http://127.0.0.1:9");
+        await host.Get<ISettingsStore>().UpdateAsync(s => s.Transcription.BaseUrl = "http://127.0.0.1:9");
         foreach (ISpeechEngine engine in new ISpeechEngine[] { host.Get<VoskTranscriber>(), host.Get<CloudTranscriber>() })
         {
             var result = await engine.TranscribeAsync(new Utterance([], 16_000, null, null, 0), default);
@@ -100,7 +100,7 @@ public sealed class AudioTests
         WasapiCapture.Speed = 20;
         var capture = host.Get<IAudioCaptureService>();
         var first = new TaskCompletionSource<UtteranceEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-        capture.TranscriptReceived += (_, e) => first.TrySetResult(e);
+        capture.UtteranceCaptured += (_, e) => first.TrySetResult(e);
         await capture.StartAsync();
         Assert.True(capture.IsListening);
         await Task.WhenAny(first.Task, Task.Delay(wait));

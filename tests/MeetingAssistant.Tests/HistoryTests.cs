@@ -81,7 +81,7 @@ public sealed class HistoryTests
             await store.SaveAsync(Record("Day " + day, "General", day, "words"));
         }
 
-        Assert.Equal(2, await store.ReadCountAsync(30));
+        Assert.Equal(2, await store.PurgeAsync(30));
         Assert.Equal(["Day 0", "Day -29"], (await store.ListAsync()).Select(entry => entry.Title));
     }
 

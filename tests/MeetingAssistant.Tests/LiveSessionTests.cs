@@ -39,11 +39,11 @@ public class LiveSessionTests
 
         // A failed answer shows its error until the next answer comes back.
         var settings = context.Services.GetRequiredService<ISettingsStore>();
-        await settings.StartAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
+        await settings.UpdateAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetComposer", "Anything?"));
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
         Assert.StartsWith("Chat request failed with HTTP 404", session.GetController().GetErrorMessage());
-        await settings.StartAsync(current => current.Ai.BaseUrl = string.Empty);
+        await settings.UpdateAsync(current => current.Ai.BaseUrl = string.Empty);
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetComposer", "Anything?"));
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SubmitDraftAsync"));
         Assert.Null(session.GetController().GetErrorMessage());
@@ -75,7 +75,7 @@ public class LiveSessionTests
         var speech = host.Speak("tell me about yourself");
         await using var context = await LiveContextAsync(host, speech);
         var session = context.Services.GetRequiredService<VoiceSession>();
-        await context.Services.GetRequiredService<IPrivacyStore>().RecordAsync(false);
+        await context.Services.GetRequiredService<IPrivacyStore>().SetRecordingAsync(false);
 
         await session.StartAsync("interview", CancellationToken.None);
         var controller = session.GetController();
@@ -84,7 +84,7 @@ public class LiveSessionTests
         await session.StopAsync();
 
         // The note-taker playbook never answers by itself, though the speech is transcribed.
-        await context.Services.GetRequiredService<IPrivacyStore>().RecordAsync(true);
+        await context.Services.GetRequiredService<IPrivacyStore>().SetRecordingAsync(true);
         await session.StartAsync("utility", CancellationToken.None);
         await TestHost.WaitAsync(() => controller.GetActiveRecord()!.Transcript.Count > 0);
         await Task.Delay(500);
@@ -113,8 +113,8 @@ public class LiveSessionTests
         var context = host.CreateRenderer();
         context.ComponentFactories.AddStub<PageTitle>();
         MMDeviceEnumerator.RenderFiles = [systemAudio];
-        await context.Services.GetRequiredService<IKeyStore>().ConnectAsync(ResourceStrings.Get(1651076003), "test-key");
-        await context.Services.GetRequiredService<ISettingsStore>().StartAsync(settings =>
+        await context.Services.GetRequiredService<IKeyStore>().WriteAsync(ResourceStrings.Get(1651076003), "test-key");
+        await context.Services.GetRequiredService<ISettingsStore>().UpdateAsync(settings =>
         {
             settings.Transcription.Provider = TranscriptionProvider.OpenAI;
             settings.Session.AutoRespondDebounceMs = 50;

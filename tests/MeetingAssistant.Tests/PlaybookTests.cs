@@ -67,8 +67,8 @@ public class PlaybookTests
     {
         await using var host = await TestHost.StartAsync();
         var catalog = host.Get<IPlaybookCatalog>();
-        await catalog.OpenItemAsync(new PersonaPreset(" ", "  ", "", "", "", SessionCategory.Coding, "p", null!));
-        await catalog.OpenItemAsync(BuiltInPresets.BuiltInProfiles[1] with { Name = "Shadow" });
+        await catalog.SaveItemAsync(new PersonaPreset(" ", "  ", "", "", "", SessionCategory.Coding, "p", null!));
+        await catalog.SaveItemAsync(BuiltInPresets.BuiltInProfiles[1] with { Name = "Shadow" });
 
         var items = catalog.GetItems();
         Assert.Equal(BuiltInPresets.BuiltInProfiles.Select(playbook => playbook.Id), items.Take(BuiltInPresets.BuiltInProfiles.Count).Select(playbook => playbook.Id));

@@ -40,7 +40,7 @@ public sealed class SettingsTests
         await Toggle(Tab(context, page, 3), "Capture the microphone").ClickAsync(new());
 
         Assert.False(ReadFile(host)["Audio"]!["CaptureMicrophone"]!.GetValue<bool>());
-        await host.Get<ISettingsStore>().StartAsync();
+        await host.Get<ISettingsStore>().LoadAsync();
         Assert.False(host.Get<ISettingsStore>().Current.Audio.CaptureMicrophone);
     }
 
@@ -70,7 +70,7 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
         var privacy = context.Services.GetRequiredService<IPrivacyStore>();
-        await privacy.RecordAsync(true);
+        await privacy.SetRecordingAsync(true);
 
         await Toggle(Tab(context, page, 5), "Record speech into the transcript").ClickAsync(new());
 
@@ -167,10 +167,10 @@ public sealed class SettingsTests
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => chat.SendMessagesAsync([new ChatMessage("system", "Be brief.")]));
         Assert.Equal("Chat request failed with HTTP 400 (BadRequest): no user message", refused.Message);
 
-        await settings.StartAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
-        Assert.Equal(new ChatResult(false, "Chat request failed with HTTP 404 (NotFound).", 0), await chat.CompleteChatAsync() with { ElapsedMs = 0 });
+        await settings.UpdateAsync(current => current.Ai.BaseUrl = host.ServerUrl + "/missing");
+        Assert.Equal(new ChatResult(false, "Chat request failed with HTTP 404 (NotFound).", 0), await chat.TestAsync() with { ElapsedMs = 0 });
 
-        await settings.StartAsync(current => current.Ai.BaseUrl = "http://127.0.0.1:1/v1");
+        await settings.UpdateAsync(current => current.Ai.BaseUrl = "http://127.0.0.1:1/v1");
         await Button(Tab(context, page, 1), "Test chat").ClickAsync(new());
         Assert.Contains("Failed: ", Tab(context, page, 1).Markup);
     }

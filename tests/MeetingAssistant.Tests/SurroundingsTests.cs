@@ -12,7 +12,7 @@ public class SurroundingsTests
         await using var context = await LiveSessionTests.LiveContextAsync(host, host.Speak("we should talk about the budget for next year", "budget"));
         var services = context.Services;
         var catalog = services.GetRequiredService<IPlaybookCatalog>();
-        await catalog.OpenItemAsync(new PersonaPreset("blank", "Blank", "", "", "💬", SessionCategory.Utility, "", [], ResponseTarget.Never));
+        await catalog.SaveItemAsync(new PersonaPreset("blank", "Blank", "", "", "💬", SessionCategory.Utility, "", [], ResponseTarget.Never));
         var notes = Path.Combine(host.DataDirectory, "budget.txt");
         await File.WriteAllTextAsync(notes, "Budget is 42k");
         var page = context.Render<LiveSessionPage>();
@@ -34,7 +34,7 @@ public class SurroundingsTests
         services.GetRequiredService<ContentSource>().Invalidate();
         foreach (var useSources in new[] { false, true })
         {
-            await services.GetRequiredService<ISettingsStore>().StartAsync(s => s.Ai.UseSources = useSources);
+            await services.GetRequiredService<ISettingsStore>().UpdateAsync(s => s.Ai.UseSources = useSources);
             ((StubDeviceMonitor)services.GetRequiredService<IDeviceMonitor>()).Raise(DeviceCommand.Refresh);
             await TestHost.WaitAsync(() => !Private.Get<bool>(page.Instance, "isRefreshingProfile"));
             await page.InvokeAsync(() => session.SendAsync("What is the budget?", "Ask", false));
@@ -51,14 +51,14 @@ public class SurroundingsTests
         var menu = context.Render<NavigationMenu>();
         Assert.False(Private.Get<bool>(menu.Instance, "_isConnected"));
 
-        await context.Services.GetRequiredService<IKeyStore>().ConnectAsync(ResourceStrings.Get(1651076003), "key");
-        await context.Services.GetRequiredService<ISettingsStore>().StartAsync(settings => settings.Ai.Model = "model-x");
+        await context.Services.GetRequiredService<IKeyStore>().WriteAsync(ResourceStrings.Get(1651076003), "key");
+        await context.Services.GetRequiredService<ISettingsStore>().UpdateAsync(settings => settings.Ai.Model = "model-x");
         menu.WaitForAssertion(() => Assert.True(Private.Get<bool>(menu.Instance, "_isConnected")));
         Assert.Contains("model-x", menu.Markup);
 
         var banners = () => menu.FindComponents<ParameterBanner>().Count;
         Assert.Equal(2, banners());
-        await menu.InvokeAsync(() => context.Services.GetRequiredService<IPrivacyStore>().RecordAsync(false));
+        await menu.InvokeAsync(() => context.Services.GetRequiredService<IPrivacyStore>().SetRecordingAsync(false));
         Assert.Equal(1, banners());
     }
 

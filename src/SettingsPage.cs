@@ -215,8 +215,8 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // These subscriptions are undone in Dispose. They are made before the awaits, so updates
         // that arrive during initialization still reach the page.
         ConversationClient.Updated += OnLicenseUpdated;
-        AppEvents.ProgressChanged += OnSettingsChanged;
-        await AppEvents.StartAsync(default);
+        AppEvents.Changed += OnSettingsChanged;
+        await AppEvents.LoadAsync(default);
         await RefreshAccountsAsync();
         await ConversationClient.RefreshAsync(default);
         // The device lists are copied into Lists once at startup. Devices added later do not
@@ -234,14 +234,14 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // flight sees it and returns early in InvokeSafe or RequestRender.
         _disposed = true;
         ConversationClient.Updated -= OnLicenseUpdated;
-        AppEvents.ProgressChanged -= OnSettingsChanged;
+        AppEvents.Changed -= OnSettingsChanged;
         _pollTimer?.Dispose();
         _hideTimer?.Dispose();
     }
 
     private async Task ReloadSettingsAsync()
     {
-        await AppEvents.StopAsync(default);
+        await AppEvents.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -256,7 +256,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            var session = await AccountProvider.GetSessionAsync(default);
+            var session = await AccountProvider.GetEngineAsync(default);
             _sessionToken = await session.CheckAsync(default);
         }
         finally
@@ -300,7 +300,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             if (result.IsValid())
             {
                 _keyInput = string.Empty;
-                await SessionSource.RecordAsync(default);
+                await SessionSource.ReloadAsync(default);
             }
         }
         finally
@@ -319,7 +319,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task RefreshSettingsAsync()
     {
-        await AppEvents.StopAsync(default);
+        await AppEvents.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -371,8 +371,8 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // A fresh AppSettings carries the type's defaults. It is written through the same update
         // path as the individual toggles, and the session is recorded afterwards.
         var capture = new AudioCapture { Chunk = new AppSettings() };
-        await AppEvents.StartAsync(capture.Apply, default);
-        await SessionSource.RecordAsync(default);
+        await AppEvents.UpdateAsync(capture.Apply, default);
+        await SessionSource.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -411,7 +411,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private async Task SaveChatKeyAsync()
     {
         // The test result is cleared because it was obtained with the previous key.
-        await ConnectionProbe.ConnectAsync(ResourceStrings.Get(1651076003), _chatKeyInput, default);
+        await ConnectionProbe.WriteAsync(ResourceStrings.Get(1651076003), _chatKeyInput, default);
         _chatKeyInput = string.Empty;
         _chatTestResult = null;
         await RefreshAccountsAsync();
@@ -467,7 +467,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            _chatTestResult = await StreamingClient.CompleteChatAsync(default);
+            _chatTestResult = await StreamingClient.TestAsync(default);
         }
         finally
         {
@@ -499,7 +499,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             _keyStatusMessage = result.GetMessage();
             _keyStatusIsError = !result.IsValid();
             if (result.IsValid())
-                await SessionSource.RecordAsync(default);
+                await SessionSource.ReloadAsync(default);
         }
         finally
         {
@@ -589,7 +589,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     /// </summary>
     private async Task PurgeHistoryAsync()
     {
-        await RequestSender.ReadCountAsync(AppEvents.GetSettings().Session.RetentionDays, default);
+        await RequestSender.PurgeAsync(AppEvents.GetSettings().Session.RetentionDays, default);
         var entries = await RequestSender.ListAsync(default);
         _historyCount = entries.Count;
         NotifyStateChanged();
@@ -597,8 +597,8 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task RestoreDefaultsAsync()
     {
-        await AppEvents.StopAsync(default);
-        await SessionSource.RecordAsync(default);
+        await AppEvents.ReloadAsync(default);
+        await SessionSource.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -612,7 +612,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     {
         // The entered key is cleared right after it is stored, so it is not kept in page state.
         // The session token is reset so the next load uses the new key.
-        await ConnectionProbe.ConnectAsync(ResourceStrings.Get(1651111906), _accountKeyInput, default);
+        await ConnectionProbe.WriteAsync(ResourceStrings.Get(1651111906), _accountKeyInput, default);
         _accountKeyInput = string.Empty;
         _sessionToken = null;
         await RefreshAccountsAsync();
@@ -632,9 +632,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     /// </summary>
     private async Task SaveSettingsAsync(Action<AppSettings> update, bool record)
     {
-        await AppEvents.StartAsync(update, default);
+        await AppEvents.UpdateAsync(update, default);
         if (record)
-            await SessionSource.RecordAsync(default);
+            await SessionSource.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -731,7 +731,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private async Task InitializeLicenseAsync()
     {
         await ConversationClient.InitializeAsync(default);
-        await SessionSource.RecordAsync(default);
+        await SessionSource.ReloadAsync(default);
         _keyStatusMessage = ResourceStrings.Get(1651092813);
         _keyStatusIsError = false;
     }

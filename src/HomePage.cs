@@ -57,12 +57,12 @@ public sealed partial class HomePage : ComponentBase
     {
         // The event source is started and the catalog refreshed before GetItems reads the catalog
         // further down, so the preset list reflects the refresh and not an earlier state.
-        await AppEvents.StartAsync(CancellationToken.None);
+        await AppEvents.LoadAsync(CancellationToken.None);
         await FileCatalog.RefreshAsync(CancellationToken.None);
         _hasSourceUrl = await ConnectionProbe.ProbeAsync("source", CancellationToken.None);
         _hasAnyGrammar = await ConnectionProbe.ProbeAsync("grammar", CancellationToken.None);
         // Only the boolean result of TryGetToken is kept; the token itself is discarded.
-        _hasAnyTool = Transcriber.TryGetToken(out _);
+        _hasAnyTool = Transcriber.IsModelReady(out _);
         // Analyze needs both the "source" probe and a ready chat session. The "grammar" probe and
         // the token check only change what the checklist shows; they never enable or disable the
         // button.
@@ -366,11 +366,11 @@ __builder2.AddContent(2, "CoderCue Desktop");
                 __builder.AddMarkupContent(169, " ");
                 __builder.OpenElement(170, "div");
                 __builder.AddAttribute(171, "class", "home-v2-recent-meta");
-                __builder.AddContent(172, run.GetSubtitle());
+                __builder.AddContent(172, run.GetPlaybookName());
                 __builder.AddMarkupContent(173, " · ");
                 // The counts are passed as objects and rendered with default formatting, without
                 // the "N0" grouping used in the summary cards.
-                __builder.AddContent(174, (object)run.GetCueCount());
+                __builder.AddContent(174, (object)run.GetExchangeCount());
                 __builder.AddMarkupContent(175, " cues · ");
                 __builder.AddContent(176, (object)run.GetWordCount());
                 __builder.AddMarkupContent(177, " words");

@@ -167,17 +167,17 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
 
             builder.OpenElement(107, control);
             builder.AddAttribute(108, targetAttribute, ResourceStrings.Get(1651076839));
-            // RecordAsync() is called once per attribute, so tooltip, icon and style each read the
+            // GetState() is called once per attribute, so tooltip, icon and style each read the
             // state separately and could disagree if it changes between calls.
             builder.AddAttribute(109, hintAttribute,
-                Session.RecordAsync().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
+                Session.GetState().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
             builder.OpenComponent<IconComponent>(110);
             builder.AddComponentParameter(111, iconName,
-                Session.RecordAsync().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
+                Session.GetState().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
             // Compact icons use size 14; the full footer uses 13.
             builder.AddComponentParameter(112, iconSize, 14);
             builder.AddComponentParameter(113, iconStyle,
-                Session.RecordAsync().IsActive() ? ResourceStrings.Get(1651076186) : ResourceStrings.Get(1651076199));
+                Session.GetState().IsActive() ? ResourceStrings.Get(1651076186) : ResourceStrings.Get(1651076199));
             builder.CloseComponent();
             builder.CloseElement();
 
@@ -231,15 +231,15 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
             // IsActive().
             builder.OpenComponent<ParameterBanner>(142);
             builder.AddComponentParameter(143, ResourceStrings.Get(1651053187),
-                Session.RecordAsync().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
+                Session.GetState().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
             builder.AddComponentParameter(144, ResourceStrings.Get(1651053199),
-                Session.RecordAsync().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
+                Session.GetState().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
             builder.AddComponentParameter(145, ResourceStrings.Get(1651053310),
-                Session.RecordAsync().IsActive() ? ResourceStrings.Get(1651053271) : ResourceStrings.Get(1651053285));
+                Session.GetState().IsActive() ? ResourceStrings.Get(1651053271) : ResourceStrings.Get(1651053285));
             builder.CloseComponent();
             // The second banner appears only while an alert is reported, so the container holds
             // one or two banners.
-            if (Session.RecordAsync().HasAlert())
+            if (Session.GetState().HasAlert())
             {
                 builder.OpenComponent<ParameterBanner>(146);
                 builder.AddComponentParameter(147, ResourceStrings.Get(1651053187), ResourceStrings.Get(1651053248));
@@ -262,7 +262,7 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        AppEvents.ProgressChanged += OnAppStateChanged;
+        AppEvents.Changed += OnAppStateChanged;
         VoiceSession.StatusChanged += OnInterviewStateChanged;
         Session.StateChanged += OnInterviewStateChanged;
         await InitializeLanguageAsync();
@@ -282,7 +282,7 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        AppEvents.ProgressChanged -= OnAppStateChanged;
+        AppEvents.Changed -= OnAppStateChanged;
         VoiceSession.StatusChanged -= OnInterviewStateChanged;
         Session.StateChanged -= OnInterviewStateChanged;
     }

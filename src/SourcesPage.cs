@@ -338,7 +338,7 @@ public sealed partial class SourcesPage : ComponentBase
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        await AppEvents.StartAsync();
+        await AppEvents.LoadAsync();
         await FileCatalog.RefreshAsync();
         playbooks = FileCatalog.GetItems();
         await RefreshSourcesAsync();

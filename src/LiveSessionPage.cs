@@ -877,14 +877,14 @@ public sealed partial class LiveSessionPage : ComponentBase,
         EventSource.SubscribeDeviceChanged(OnDeviceCommand);
         // The settings store must be started before GetCurrent is read further down for the
         // default playbook.
-        await SettingsStore2.StartAsync(CancellationToken.None);
+        await SettingsStore2.LoadAsync(CancellationToken.None);
         // The catalog is refreshed before FindItem and GetItems are used, both here and during
         // rendering.
         await PlaybookCatalog.RefreshAsync(CancellationToken.None);
         isPrimaryServiceAvailable = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651076003), CancellationToken.None);
         isSecondaryServiceAvailable = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651111906), CancellationToken.None);
         // Only whether a token exists is kept. The token value itself is discarded.
-        hasAuthToken = Transcriber.TryGetToken(out _);
+        hasAuthToken = Transcriber.IsModelReady(out _);
         // An id requested through navigation wins over the saved default. The selection is then
         // normalized to whatever id FindItem returns.
         selectedPlaybookId = PlaybookCatalog.FindItem(RequestedPlaybookId ?? SettingsStore2.GetCurrent().DefaultPlaybookId).Id;
@@ -1061,7 +1061,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
             // The apply-playbook dropdown is synced to the playbook being started, so the sidebar
             // shows the playbook in use.
             selectedApplyPlaybookId = selectedPlaybookId;
-            await SettingsStore2.StartAsync(StoreDefaultPlaybook, CancellationToken.None);
+            await SettingsStore2.UpdateAsync(StoreDefaultPlaybook, CancellationToken.None);
             // The pause state is reset before the session starts, so a new session never opens in
             // the paused state.
             isPaused = false;
@@ -1097,8 +1097,8 @@ public sealed partial class LiveSessionPage : ComponentBase,
         var enabled = !PrivacyStore.GetState().IsRecording();
         // The preference is persisted before the privacy store changes, so the saved setting and
         // the live recording state are updated in that order.
-        await SettingsStore2.StartAsync(settings => settings.RecordingEnabled = enabled, CancellationToken.None);
-        await PrivacyStore.RecordAsync(enabled, CancellationToken.None);
+        await SettingsStore2.UpdateAsync(settings => settings.RecordingEnabled = enabled, CancellationToken.None);
+        await PrivacyStore.SetRecordingAsync(enabled, CancellationToken.None);
         StateHasChanged();
     }
 

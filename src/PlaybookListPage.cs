@@ -530,7 +530,7 @@ public sealed partial class PlaybookListPage : ComponentBase
   {
     // Settings must be started and the catalog refreshed before the lookup below, so the stored
     // default id can be resolved against current data.
-    await Settings.StartAsync();
+    await Settings.LoadAsync();
     await Catalog.RefreshAsync();
     // The selection comes from the catalog's item rather than the raw setting, so _selectedId
     // holds the id of an item the catalog actually returned.
@@ -544,7 +544,7 @@ public sealed partial class PlaybookListPage : ComponentBase
     if (playbook is null) return;
     // The change to the settings is passed as a lambda. The id is captured from the playbook read
     // above, not re-read from the selection.
-    await Settings.StartAsync(s => s.DefaultPlaybookId = playbook.Id);
+    await Settings.UpdateAsync(s => s.DefaultPlaybookId = playbook.Id);
   }
 
   private async Task SaveEditingAsync()
@@ -552,7 +552,7 @@ public sealed partial class PlaybookListPage : ComponentBase
     if (_editing is null) return;
     // The edited state becomes a preset value that is handed to the catalog.
     var playbook = _editing.ToPreset();
-    await Catalog.OpenItemAsync(playbook);
+    await Catalog.SaveItemAsync(playbook);
     // Selection and the closing of the form happen only after the catalog call returns. If that
     // call throws, the form stays open with the user's input.
     _selectedId = playbook.Id;
@@ -574,7 +574,7 @@ public sealed partial class PlaybookListPage : ComponentBase
     // If the removed playbook was the default, point the default back at General. Otherwise the
     // setting would name an id that no longer exists in the catalog.
     if (Settings.GetSettings().DefaultPlaybookId == id)
-      await Settings.StartAsync(s => s.DefaultPlaybookId = PlaybookRegistry.GeneralId);
+      await Settings.UpdateAsync(s => s.DefaultPlaybookId = PlaybookRegistry.GeneralId);
     // Selection moves to General whether or not the removed playbook was the default, because the
     // old id is gone.
     _selectedId = PlaybookRegistry.GeneralId;
