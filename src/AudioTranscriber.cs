@@ -4,19 +4,19 @@ using Microsoft.Extensions.Logging;
 public sealed partial class AudioTranscriber : ITranscriber
 {
     private readonly IChatClient client;
-    private readonly IKeyStore connectionProbe;
-    private readonly ISettingsStore eventSource;
+    private readonly IKeyStore keys;
+    private readonly ISettingsStore settings;
     private readonly ILogger<AudioTranscriber> logger;
 
     public AudioTranscriber(
         IChatClient client,
-        IKeyStore connectionProbe,
-        ISettingsStore eventSource,
+        IKeyStore keys,
+        ISettingsStore settings,
         ILogger<AudioTranscriber> logger)
     {
         this.client = client;
-        this.connectionProbe = connectionProbe;
-        this.eventSource = eventSource;
+        this.keys = keys;
+        this.settings = settings;
         this.logger = logger;
     }
 
@@ -30,7 +30,7 @@ public sealed partial class AudioTranscriber : ITranscriber
 
         // An empty or whitespace token from the probe aborts the call before any audio is encoded
         // or sent.
-        var token = await connectionProbe.ReadAsync(ResourceStrings.Get(1651076003), cancellationToken).ConfigureAwait(false);
+        var token = await keys.ReadAsync(ResourceStrings.Get(1651076003), cancellationToken).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(token))
         {
             throw new InvalidDataException(ResourceStrings.Get(1651203728));

@@ -6,18 +6,18 @@ using Microsoft.Extensions.Logging;
 /// <summary>
 ///     Sends recorded audio to the configured cloud transcription endpoint.
 /// </summary>
-/// <param name="stateRepository">Source of the active transcription configuration.</param>
-/// <param name="connectionProbe">Provides the API key for the transcription provider.</param>
+/// <param name="settings">Source of the active transcription configuration.</param>
+/// <param name="keys">Provides the API key for the transcription provider.</param>
 /// <param name="httpClientFactory">Factory supplying named HTTP clients.</param>
 /// <param name="logger">Logger used to record transcription diagnostics.</param>
 public sealed partial class CloudTranscriber(
-    ISettingsStore stateRepository,
-    IKeyStore connectionProbe,
+    ISettingsStore settings,
+    IKeyStore keys,
     IHttpClientFactory httpClientFactory,
     ILogger<CloudTranscriber> logger) : ISpeechEngine
 {
-    private readonly ISettingsStore stateRepository = stateRepository;
-    private readonly IKeyStore connectionProbe = connectionProbe;
+    private readonly ISettingsStore settings = settings;
+    private readonly IKeyStore keys = keys;
     private readonly IHttpClientFactory httpClientFactory = httpClientFactory;
     private readonly ILogger<CloudTranscriber> logger = logger;
 
@@ -38,7 +38,7 @@ public sealed partial class CloudTranscriber(
         }
 
         var result = await TranscribeAsync(
-            new Utterance(pcm, 16000, stateRepository.GetConfig().Transcription.Language, null, 0.5),
+            new Utterance(pcm, 16000, settings.GetConfig().Transcription.Language, null, 0.5),
             cancellationToken).ConfigureAwait(false);
 
         // Failures pass through unchanged; on success the recognized text is replaced with a fixed
@@ -59,8 +59,8 @@ public sealed partial class CloudTranscriber(
             return TranscriptionResult.Empty();
         }
 
-        var cfg = stateRepository.GetConfig().Transcription;
-        var apiKey = await connectionProbe.GetApiKeyAsync("transcription-api-key", cancellationToken).ConfigureAwait(false);
+        var cfg = settings.GetConfig().Transcription;
+        var apiKey = await keys.GetApiKeyAsync("transcription-api-key", cancellationToken).ConfigureAwait(false);
         // A missing key fails early only for Groq, and only when the base URL is not loopback.
         if (cfg.Provider == TranscriptionProvider.Groq && string.IsNullOrWhiteSpace(apiKey) && !IsLoopbackBaseUrl(cfg.BaseUrl))
         {

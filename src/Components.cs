@@ -171,7 +171,7 @@ public sealed class AudioMetersView : ComponentBase, IDisposable
 {
     private Timer? _timer;
 
-    [Inject] private IAudioCaptureService ChatSession { get; set; } = default!;
+    [Inject] private IAudioCaptureService Capture { get; set; } = default!;
 
     protected override void OnInitialized() =>
         _timer = new Timer(_ => InvokeAsync(StateHasChanged), null, TimeSpan.FromMilliseconds(250), TimeSpan.FromMilliseconds(250));
@@ -182,7 +182,7 @@ public sealed class AudioMetersView : ComponentBase, IDisposable
         builder.AddAttribute(1, "class", "audio-meters");
         foreach (var source in new[] { AudioSource.Microphone, AudioSource.System })
         {
-            var meter = ChatSession.GetLevel(source);
+            var meter = Capture.GetLevel(source);
             builder.OpenElement(2, "div");
             builder.AddAttribute(3, "class", "audio-meter " + source.ToString().ToLowerInvariant());
             builder.AddAttribute(4, "title", source.ToString());

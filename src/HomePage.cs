@@ -25,22 +25,22 @@ public sealed partial class HomePage : ComponentBase
     private VoskTranscriber Transcriber { get; set; } = default!;
 
     [Inject]
-    private IAudioCaptureService ChatSession { get; set; } = default!;
+    private IAudioCaptureService Capture { get; set; } = default!;
 
     [Inject]
-    private IPrivacyStore SessionSource { get; set; } = default!;
+    private IPrivacyStore Privacy { get; set; } = default!;
 
     [Inject]
-    private IPlaybookCatalog FileCatalog { get; set; } = default!;
+    private IPlaybookCatalog Playbooks { get; set; } = default!;
 
     [Inject]
-    private IHistoryStore RequestSender { get; set; } = default!;
+    private IHistoryStore History { get; set; } = default!;
 
     [Inject]
-    private IKeyStore ConnectionProbe { get; set; } = default!;
+    private IKeyStore Keys { get; set; } = default!;
 
     [Inject]
-    private ISettingsStore AppEvents { get; set; } = default!;
+    private ISettingsStore Settings { get; set; } = default!;
 
     private IReadOnlyList<PersonaPreset> _grammarList = Array.Empty<PersonaPreset>();
 
@@ -57,26 +57,26 @@ public sealed partial class HomePage : ComponentBase
     {
         // The event source is started and the catalog refreshed before GetItems reads the catalog
         // further down, so the preset list reflects the refresh and not an earlier state.
-        await AppEvents.LoadAsync(CancellationToken.None);
-        await FileCatalog.RefreshAsync(CancellationToken.None);
-        _hasSourceUrl = await ConnectionProbe.ProbeAsync("source", CancellationToken.None);
-        _hasAnyGrammar = await ConnectionProbe.ProbeAsync("grammar", CancellationToken.None);
+        await Settings.LoadAsync(CancellationToken.None);
+        await Playbooks.RefreshAsync(CancellationToken.None);
+        _hasSourceUrl = await Keys.ProbeAsync("source", CancellationToken.None);
+        _hasAnyGrammar = await Keys.ProbeAsync("grammar", CancellationToken.None);
         // Only the boolean result of TryGetToken is kept; the token itself is discarded.
         _hasAnyTool = Transcriber.IsModelReady(out _);
         // Analyze needs both the "source" probe and a ready chat session. The "grammar" probe and
         // the token check only change what the checklist shows; they never enable or disable the
         // button.
-        _canAnalyze = _hasSourceUrl && ChatSession.IsReady();
+        _canAnalyze = _hasSourceUrl && Capture.IsReady();
         // Filtered before taking, so the page shows up to six items that pass ItemFilter, not
         // whichever six come first in the catalog.
-        _grammarList = FileCatalog.GetItems()
+        _grammarList = Playbooks.GetItems()
             .Where(ItemFilter)
             .Take(6)
             .ToList();
 
         // runs is read several times below (Take, Sum, Aggregate), so it must be a collection that
         // can be enumerated more than once with the same result.
-        var runs = await RequestSender.ListRecentAsync(CancellationToken.None);
+        var runs = await History.ListRecentAsync(CancellationToken.None);
         // Only four runs are listed, but the totals below use every run returned. With 10 runs,
         // "Sessions" shows 10 while the recent list shows 4.
         _grammarSources = runs.Take(4).ToList();
@@ -118,9 +118,9 @@ __builder2.AddContent(2, "CoderCue Desktop");
         __builder.OpenComponent<ParameterBanner>(9);
         // GetCurrent().IsActive() is evaluated separately for Title, Detail and Tone. If the state
         // changes partway through a render, the three parameters can disagree.
-        __builder.AddComponentParameter(10, "Title", SessionSource.GetCurrent().IsActive() ? "Session running" : "No active session");
-        __builder.AddComponentParameter(11, "Detail", SessionSource.GetCurrent().IsActive() ? "Live speech is being processed" : "Start a session to generate cues");
-        __builder.AddComponentParameter(12, "Tone", SessionSource.GetCurrent().IsActive() ? "success" : "muted");
+        __builder.AddComponentParameter(10, "Title", Privacy.GetCurrent().IsActive() ? "Session running" : "No active session");
+        __builder.AddComponentParameter(11, "Detail", Privacy.GetCurrent().IsActive() ? "Live speech is being processed" : "Start a session to generate cues");
+        __builder.AddComponentParameter(12, "Tone", Privacy.GetCurrent().IsActive() ? "success" : "muted");
         __builder.CloseComponent();
         __builder.AddMarkupContent(13, "\r\n    ");
         __builder.OpenElement(14, "button");
@@ -207,7 +207,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
             // IsReady is called fresh on every render, unlike _canAnalyze, which was fixed during
             // initialization. After a session becomes ready, this step can show "ready" while the
             // checklist itself is still displayed.
-            __builder.AddContent(67, GateMark(ChatSession.IsReady()));
+            __builder.AddContent(67, GateMark(Capture.IsReady()));
             __builder.AddMarkupContent(68, "\r\n          ");
             __builder.OpenElement(69, "div");
             __builder.AddAttribute(70, "class", "home-gate-step-copy");
@@ -215,13 +215,13 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.OpenElement(72, "div");
             __builder.AddAttribute(73, "class", "home-gate-step-sub");
             // When the session is not ready, its SessionId is shown in place of "Ready".
-            __builder.AddContent(74, ChatSession.IsReady() ? "Ready" : ChatSession.SessionId);
+            __builder.AddContent(74, Capture.IsReady() ? "Ready" : Capture.SessionId);
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(75, "\r\n          ");
             __builder.OpenElement(76, "span");
             __builder.AddAttribute(77, "class", "home-gate-step-state");
-            __builder.AddContent(78, ChatSession.IsReady() ? "ready" : "next");
+            __builder.AddContent(78, Capture.IsReady() ? "ready" : "next");
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.CloseElement();

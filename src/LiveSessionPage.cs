@@ -35,15 +35,15 @@ public sealed partial class LiveSessionPage : ComponentBase,
     private string pendingMode = ResourceStrings.Get(1651107361);
     private string composer = string.Empty;
 
-    [Inject] private IProfileSource ConsentStore { get; set; } = default!;
-    [Inject] private IDeviceMonitor EventSource { get; set; } = default!;
+    [Inject] private IProfileSource ProfileSource { get; set; } = default!;
+    [Inject] private IDeviceMonitor DeviceMonitor { get; set; } = default!;
     [Inject] private NavigationManager Navigation { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private VoskTranscriber Transcriber { get; set; } = default!;
     [Inject] private IPrivacyStore PrivacyStore { get; set; } = default!;
-    [Inject] private IAudioCaptureService ChatSession { get; set; } = default!;
-    [Inject] private IKeyStore ConnectionProbe { get; set; } = default!;
-    [Inject] private ISettingsStore SettingsStore2 { get; set; } = default!;
+    [Inject] private IAudioCaptureService Capture { get; set; } = default!;
+    [Inject] private IKeyStore Keys { get; set; } = default!;
+    [Inject] private ISettingsStore Settings { get; set; } = default!;
     [Inject] private IPlaybookCatalog PlaybookCatalog { get; set; } = default!;
     [Inject] private VoiceSession SessionManager { get; set; } = default!;
 
@@ -300,7 +300,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         builder.AddAttribute(145, ResourceStrings.Get(1651075779), ResourceStrings.Get(1651108978));
         // Disabled while a refresh runs or when the profile source is unsupported. This mirrors
         // the guard in RefreshProfileAsync.
-        builder.AddAttribute(146, ResourceStrings.Get(1651110979), isRefreshingProfile || !ConsentStore.IsSupported());
+        builder.AddAttribute(146, ResourceStrings.Get(1651110979), isRefreshingProfile || !ProfileSource.IsSupported());
         builder.AddAttribute(147, ResourceStrings.Get(1651098776), EventCallback.Factory.Create<MouseEventArgs>(this, RefreshProfileAsync));
         builder.OpenComponent<IconComponent>(148);
         builder.AddComponentParameter(149, ResourceStrings.Get(1651076137), isRefreshingProfile ? ResourceStrings.Get(1651108940) : ResourceStrings.Get(1651061209));
@@ -640,7 +640,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
     {
         // Audio meters render only when the appearance setting enables them. It is read fresh on
         // each render.
-        if (SettingsStore2.GetCurrent().Appearance.ShowAudioMeters)
+        if (Settings.GetCurrent().Appearance.ShowAudioMeters)
         {
             builder.OpenComponent<AudioMetersView>(330);
             builder.CloseComponent();
@@ -874,20 +874,20 @@ public sealed partial class LiveSessionPage : ComponentBase,
         // Both subscriptions are undone in Dispose. Without that, the services would keep this
         // page alive and call into it after navigation.
         SessionManager.StateChanged += OnSessionChanged;
-        EventSource.SubscribeDeviceChanged(OnDeviceCommand);
+        DeviceMonitor.SubscribeDeviceChanged(OnDeviceCommand);
         // The settings store must be started before GetCurrent is read further down for the
         // default playbook.
-        await SettingsStore2.LoadAsync(CancellationToken.None);
+        await Settings.LoadAsync(CancellationToken.None);
         // The catalog is refreshed before FindItem and GetItems are used, both here and during
         // rendering.
         await PlaybookCatalog.RefreshAsync(CancellationToken.None);
-        isPrimaryServiceAvailable = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651076003), CancellationToken.None);
-        isSecondaryServiceAvailable = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651111906), CancellationToken.None);
+        isPrimaryServiceAvailable = await Keys.IsAvailableAsync(ResourceStrings.Get(1651076003), CancellationToken.None);
+        isSecondaryServiceAvailable = await Keys.IsAvailableAsync(ResourceStrings.Get(1651111906), CancellationToken.None);
         // Only whether a token exists is kept. The token value itself is discarded.
         hasAuthToken = Transcriber.IsModelReady(out _);
         // An id requested through navigation wins over the saved default. The selection is then
         // normalized to whatever id FindItem returns.
-        selectedPlaybookId = PlaybookCatalog.FindItem(RequestedPlaybookId ?? SettingsStore2.GetCurrent().DefaultPlaybookId).Id;
+        selectedPlaybookId = PlaybookCatalog.FindItem(RequestedPlaybookId ?? Settings.GetCurrent().DefaultPlaybookId).Id;
         // With an active session, the dropdown starts on that session's playbook. Otherwise it
         // matches the selection.
         selectedApplyPlaybookId = GetController().GetActiveRecord()?.PlaybookId ?? selectedPlaybookId;
@@ -960,7 +960,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
     {
         // Re-entry guard. The refresh button is disabled on the same condition, but the device
         // Refresh command bypasses the button and reaches this method directly.
-        if (isRefreshingProfile || !ConsentStore.IsSupported())
+        if (isRefreshingProfile || !ProfileSource.IsSupported())
         {
             return;
         }
@@ -973,7 +973,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         {
             try
             {
-                var profile = await ConsentStore.LoadProfileAsync(CancellationToken.None);
+                var profile = await ProfileSource.LoadProfileAsync(CancellationToken.None);
                 // A profile is applied only while a session record exists. With no active session,
                 // the loaded profile is discarded.
                 if (profile is not null && SessionManager.GetController().GetActiveRecord() is not null)
@@ -1061,7 +1061,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
             // The apply-playbook dropdown is synced to the playbook being started, so the sidebar
             // shows the playbook in use.
             selectedApplyPlaybookId = selectedPlaybookId;
-            await SettingsStore2.UpdateAsync(StoreDefaultPlaybook, CancellationToken.None);
+            await Settings.UpdateAsync(StoreDefaultPlaybook, CancellationToken.None);
             // The pause state is reset before the session starts, so a new session never opens in
             // the paused state.
             isPaused = false;
@@ -1097,7 +1097,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         var enabled = !PrivacyStore.GetState().IsRecording();
         // The preference is persisted before the privacy store changes, so the saved setting and
         // the live recording state are updated in that order.
-        await SettingsStore2.UpdateAsync(settings => settings.RecordingEnabled = enabled, CancellationToken.None);
+        await Settings.UpdateAsync(settings => settings.RecordingEnabled = enabled, CancellationToken.None);
         await PrivacyStore.SetRecordingAsync(enabled, CancellationToken.None);
         StateHasChanged();
     }
@@ -1117,6 +1117,6 @@ public sealed partial class LiveSessionPage : ComponentBase,
         // calls.
         disposed = true;
         SessionManager.StateChanged -= OnSessionChanged;
-        EventSource.UnsubscribeDeviceChanged(OnDeviceCommand);
+        DeviceMonitor.UnsubscribeDeviceChanged(OnDeviceCommand);
     }
 }

@@ -26,7 +26,7 @@ public sealed partial class LiveSessionPage
     /// <summary>A stopped session stays on screen for review, where quick actions still work.</summary>
     private bool IsReviewMode() => GetController().GetStatus() == ExchangeStatus.Completed;
 
-    private LevelMeter? GetLevelReport(AudioSource source) => ChatSession.GetLevel(source);
+    private LevelMeter? GetLevelReport(AudioSource source) => Capture.GetLevel(source);
 
     private void SelectPrimaryMode() => pendingMode = ResourceStrings.Get(1651107361);
 

@@ -11,9 +11,9 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     private bool _isConnected;
     private NavigationManager _navigation;
     private VoiceSession _voiceSession;
-    private IPrivacyStore _session;
-    private IKeyStore _connectionProbe;
-    private ISettingsStore _appEvents;
+    private IPrivacyStore _privacy;
+    private IKeyStore _keys;
+    private ISettingsStore _settings;
 
     /// <summary>
     /// Compact drops every section heading and the header label, and swaps the footer for two icon
@@ -170,14 +170,14 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
             // GetState() is called once per attribute, so tooltip, icon and style each read the
             // state separately and could disagree if it changes between calls.
             builder.AddAttribute(109, hintAttribute,
-                Session.GetState().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
+                Privacy.GetState().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
             builder.OpenComponent<IconComponent>(110);
             builder.AddComponentParameter(111, iconName,
-                Session.GetState().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
+                Privacy.GetState().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
             // Compact icons use size 14; the full footer uses 13.
             builder.AddComponentParameter(112, iconSize, 14);
             builder.AddComponentParameter(113, iconStyle,
-                Session.GetState().IsActive() ? ResourceStrings.Get(1651076186) : ResourceStrings.Get(1651076199));
+                Privacy.GetState().IsActive() ? ResourceStrings.Get(1651076186) : ResourceStrings.Get(1651076199));
             builder.CloseComponent();
             builder.CloseElement();
 
@@ -219,7 +219,7 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
             builder.OpenElement(136, container);
             builder.AddAttribute(137, classAttribute, ResourceStrings.Get(1651053143));
             // Reads the model name anew on every render; nothing here caches it.
-            builder.AddContent(138, AppEvents.GetCurrent().Ai.Model);
+            builder.AddContent(138, Settings.GetCurrent().Ai.Model);
             builder.CloseElement();
             builder.CloseElement();
 
@@ -231,15 +231,15 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
             // IsActive().
             builder.OpenComponent<ParameterBanner>(142);
             builder.AddComponentParameter(143, ResourceStrings.Get(1651053187),
-                Session.GetState().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
+                Privacy.GetState().IsActive() ? ResourceStrings.Get(1651076154) : ResourceStrings.Get(1651076549));
             builder.AddComponentParameter(144, ResourceStrings.Get(1651053199),
-                Session.GetState().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
+                Privacy.GetState().IsActive() ? ResourceStrings.Get(1651076098) : ResourceStrings.Get(1651076116));
             builder.AddComponentParameter(145, ResourceStrings.Get(1651053310),
-                Session.GetState().IsActive() ? ResourceStrings.Get(1651053271) : ResourceStrings.Get(1651053285));
+                Privacy.GetState().IsActive() ? ResourceStrings.Get(1651053271) : ResourceStrings.Get(1651053285));
             builder.CloseComponent();
             // The second banner appears only while an alert is reported, so the container holds
             // one or two banners.
-            if (Session.GetState().HasAlert())
+            if (Privacy.GetState().HasAlert())
             {
                 builder.OpenComponent<ParameterBanner>(146);
                 builder.AddComponentParameter(147, ResourceStrings.Get(1651053187), ResourceStrings.Get(1651053248));
@@ -262,9 +262,9 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        AppEvents.Changed += OnAppStateChanged;
+        Settings.Changed += OnAppStateChanged;
         VoiceSession.StatusChanged += OnInterviewStateChanged;
-        Session.StateChanged += OnInterviewStateChanged;
+        Privacy.StateChanged += OnInterviewStateChanged;
         await InitializeLanguageAsync();
     }
     /// <summary>
@@ -282,9 +282,9 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        AppEvents.Changed -= OnAppStateChanged;
+        Settings.Changed -= OnAppStateChanged;
         VoiceSession.StatusChanged -= OnInterviewStateChanged;
-        Session.StateChanged -= OnInterviewStateChanged;
+        Privacy.StateChanged -= OnInterviewStateChanged;
     }
     #endregion
 }

@@ -5,17 +5,17 @@ public sealed partial class NavigationMenu
 {
     [Inject] private NavigationManager Navigation { get => _navigation; set => _navigation = value; }
     [Inject] private VoiceSession VoiceSession { get => _voiceSession; set => _voiceSession = value; }
-    [Inject] private IPrivacyStore Session { get => _session; set => _session = value; }
-    [Inject] private IKeyStore ConnectionProbe { get => _connectionProbe; set => _connectionProbe = value; }
-    [Inject] private ISettingsStore AppEvents { get => _appEvents; set => _appEvents = value; }
+    [Inject] private IPrivacyStore Privacy { get => _privacy; set => _privacy = value; }
+    [Inject] private IKeyStore Keys { get => _keys; set => _keys = value; }
+    [Inject] private ISettingsStore Settings { get => _settings; set => _settings = value; }
 
     private string GetNavLinkClass() => Compact ? "nav-link nav-link-compact" : "nav-link";
 
     /// <summary>Loads the settings and reads whether the chat key is set, which the footer shows as connected.</summary>
     private async Task InitializeLanguageAsync()
     {
-        await AppEvents.LoadAsync();
-        _isConnected = await ConnectionProbe.IsAvailableAsync(ResourceStrings.Get(1651076003));
+        await Settings.LoadAsync();
+        _isConnected = await Keys.IsAvailableAsync(ResourceStrings.Get(1651076003));
     }
 
     private void LinkContent1(RenderTreeBuilder builder) => Link(builder, "home", "Home");

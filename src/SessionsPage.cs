@@ -18,7 +18,7 @@ public sealed partial class SessionsPage : ComponentBase
     [Inject]
     private NavigationManager NavigationManager { get; set; } = default!;
     [Inject]
-    private IHistoryStore ForgeSessionStore { get; set; } = default!;
+    private IHistoryStore History { get; set; } = default!;
 
     [Parameter]
     public string? Id { get; set; }
@@ -59,7 +59,7 @@ public sealed partial class SessionsPage : ComponentBase
         if (Id is not null)
         {
             var id = Id;
-            var loaded = await ForgeSessionStore.GetAsync(id);
+            var loaded = await History.GetAsync(id);
             // A fetch that a later route change has overtaken leaves the page to the newer one.
             if (id != Id)
             {
@@ -70,7 +70,7 @@ public sealed partial class SessionsPage : ComponentBase
         }
         else
         {
-            sessions = await ForgeSessionStore.ListAsync();
+            sessions = await History.ListAsync();
         }
 
         // The branches in BuildRenderTree depend on this flag. While it is true, neither a missing
@@ -116,7 +116,7 @@ public sealed partial class SessionsPage : ComponentBase
             return;
         }
 
-        await ForgeSessionStore.DeleteAsync(Id);
+        await History.DeleteAsync(Id);
         // Navigating to the list route clears Id, which runs OnParametersSetAsync again and
         // reloads the list without the deleted entry.
         NavigationManager.NavigateTo("/sessions", false);
@@ -124,7 +124,7 @@ public sealed partial class SessionsPage : ComponentBase
 
     private async Task HandleClearAsync()
     {
-        await ForgeSessionStore.ClearAsync();
+        await History.ClearAsync();
         // The local list is emptied without a round trip to the store, so the empty-state view
         // appears at once.
         sessions = Array.Empty<SessionSummary>();

@@ -215,16 +215,16 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // These subscriptions are undone in Dispose. They are made before the awaits, so updates
         // that arrive during initialization still reach the page.
         ConversationClient.Updated += OnLicenseUpdated;
-        AppEvents.Changed += OnSettingsChanged;
-        await AppEvents.LoadAsync(default);
+        Settings.Changed += OnSettingsChanged;
+        await Settings.LoadAsync(default);
         await RefreshAccountsAsync();
         await ConversationClient.RefreshAsync(default);
         // The device lists are copied into Lists once at startup. Devices added later do not
         // appear until the page is rebuilt.
-        _microphones = ChatSession.GetTracks(AudioSource.Microphone).ToList();
-        _selectedTrack = ChatSession.GetCurrentTrack();
-        _systemTracks = ChatSession.GetTracks(AudioSource.System).ToList();
-        var history = await RequestSender.ListAsync(default);
+        _microphones = Capture.GetTracks(AudioSource.Microphone).ToList();
+        _selectedTrack = Capture.GetCurrentTrack();
+        _systemTracks = Capture.GetTracks(AudioSource.System).ToList();
+        var history = await History.ListAsync(default);
         _historyCount = history.Count;
     }
 
@@ -234,14 +234,14 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // flight sees it and returns early in InvokeSafe or RequestRender.
         _disposed = true;
         ConversationClient.Updated -= OnLicenseUpdated;
-        AppEvents.Changed -= OnSettingsChanged;
+        Settings.Changed -= OnSettingsChanged;
         _pollTimer?.Dispose();
         _hideTimer?.Dispose();
     }
 
     private async Task ReloadSettingsAsync()
     {
-        await AppEvents.ReloadAsync(default);
+        await Settings.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -256,7 +256,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            var session = await AccountProvider.GetEngineAsync(default);
+            var session = await EngineSelector.GetEngineAsync(default);
             _sessionToken = await session.CheckAsync(default);
         }
         finally
@@ -300,7 +300,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             if (result.IsValid())
             {
                 _keyInput = string.Empty;
-                await SessionSource.ReloadAsync(default);
+                await Privacy.ReloadAsync(default);
             }
         }
         finally
@@ -319,7 +319,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task RefreshSettingsAsync()
     {
-        await AppEvents.ReloadAsync(default);
+        await Settings.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -331,7 +331,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task DownloadVoskModelAsync()
     {
-        var model = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+        var model = ModelCatalog.Find(Settings.GetSettings().Transcription.VoskModelId);
         _isDownloading = true;
         _downloadFailed = false;
         _downloadMessage = null;
@@ -371,14 +371,14 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // A fresh AppSettings carries the type's defaults. It is written through the same update
         // path as the individual toggles, and the session is recorded afterwards.
         var capture = new AudioCapture { Chunk = new AppSettings() };
-        await AppEvents.UpdateAsync(capture.Apply, default);
-        await SessionSource.ReloadAsync(default);
+        await Settings.UpdateAsync(capture.Apply, default);
+        await Privacy.ReloadAsync(default);
         NotifyStateChanged();
     }
 
     private async Task RemoveAccountKeyAsync()
     {
-        await ConnectionProbe.RemoveAsync(ResourceStrings.Get(1651111906), default);
+        await Keys.RemoveAsync(ResourceStrings.Get(1651111906), default);
         _sessionToken = null;
         await RefreshAccountsAsync();
         NotifyStateChanged();
@@ -411,7 +411,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private async Task SaveChatKeyAsync()
     {
         // The test result is cleared because it was obtained with the previous key.
-        await ConnectionProbe.WriteAsync(ResourceStrings.Get(1651076003), _chatKeyInput, default);
+        await Keys.WriteAsync(ResourceStrings.Get(1651076003), _chatKeyInput, default);
         _chatKeyInput = string.Empty;
         _chatTestResult = null;
         await RefreshAccountsAsync();
@@ -448,12 +448,12 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         // The raw select value is passed through Find, and only the returned id is stored, so the
         // setting always holds an id that the catalog resolved.
         var modelId = ModelCatalog.Find(e.Value?.ToString()).GetId();
-        AppEvents.GetSettings().Transcription.VoskModelId = modelId;
+        Settings.GetSettings().Transcription.VoskModelId = modelId;
         var model = ModelCatalog.Find(modelId);
         // The transcription language is overwritten only when the chosen model declares one.
         // Otherwise the user's language setting is left untouched.
         if (!string.IsNullOrWhiteSpace(model.GetLanguage()))
-            AppEvents.GetSettings().Transcription.Language = model.GetLanguage();
+            Settings.GetSettings().Transcription.Language = model.GetLanguage();
         _modelCheckResult = null;
         _downloadMessage = null;
 
@@ -467,7 +467,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            _chatTestResult = await StreamingClient.TestAsync(default);
+            _chatTestResult = await Chat.TestAsync(default);
         }
         finally
         {
@@ -499,7 +499,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             _keyStatusMessage = result.GetMessage();
             _keyStatusIsError = !result.IsValid();
             if (result.IsValid())
-                await SessionSource.ReloadAsync(default);
+                await Privacy.ReloadAsync(default);
         }
         finally
         {
@@ -509,7 +509,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task ClearHistoryAsync()
     {
-        await RequestSender.ClearAsync(default);
+        await History.ClearAsync(default);
         // After a clear the count is set to zero directly instead of listing again.
         _historyCount = 0;
         NotifyStateChanged();
@@ -523,7 +523,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task SwitchProviderAsync(TranscriptionProvider newProvider)
     {
-        AppEvents.GetSettings().Transcription.Provider = newProvider;
+        Settings.GetSettings().Transcription.Provider = newProvider;
         // Session, model-check and download results belong to the previous provider, so they are
         // cleared before the new provider is set up.
         _sessionToken = null;
@@ -532,13 +532,13 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
         if (newProvider == TranscriptionProvider.Vosk)
         {
-            var voskModel = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
-            var language = AppEvents.GetSettings().Transcription.Language;
+            var voskModel = ModelCatalog.Find(Settings.GetSettings().Transcription.VoskModelId);
+            var language = Settings.GetSettings().Transcription.Language;
             // The model is swapped for the language's default only when the current one is not
             // installed and a language is set. An installed model is kept even if its language
             // differs.
             if (!FileDownloader.IsInstalled(voskModel.GetId()) && !string.IsNullOrWhiteSpace(language))
-                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
+                Settings.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
         }
 
         await ReinitializeSpeechToTextProviderAsync();
@@ -550,7 +550,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         await SaveSettingsAsync(capture.Apply, false);
         // The current track is read back after saving, because the stored selection may not match
         // the raw text the user picked.
-        _selectedTrack = ChatSession.GetCurrentTrack();
+        _selectedTrack = Capture.GetCurrentTrack();
     }
 
     private async Task ApplyCaptureFlagAsync(bool flag)
@@ -589,16 +589,16 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     /// </summary>
     private async Task PurgeHistoryAsync()
     {
-        await RequestSender.PurgeAsync(AppEvents.GetSettings().Session.RetentionDays, default);
-        var entries = await RequestSender.ListAsync(default);
+        await History.PurgeAsync(Settings.GetSettings().Session.RetentionDays, default);
+        var entries = await History.ListAsync(default);
         _historyCount = entries.Count;
         NotifyStateChanged();
     }
 
     private async Task RestoreDefaultsAsync()
     {
-        await AppEvents.ReloadAsync(default);
-        await SessionSource.ReloadAsync(default);
+        await Settings.ReloadAsync(default);
+        await Privacy.ReloadAsync(default);
         NotifyStateChanged();
     }
 
@@ -612,7 +612,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     {
         // The entered key is cleared right after it is stored, so it is not kept in page state.
         // The session token is reset so the next load uses the new key.
-        await ConnectionProbe.WriteAsync(ResourceStrings.Get(1651111906), _accountKeyInput, default);
+        await Keys.WriteAsync(ResourceStrings.Get(1651111906), _accountKeyInput, default);
         _accountKeyInput = string.Empty;
         _sessionToken = null;
         await RefreshAccountsAsync();
@@ -626,27 +626,27 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Single path for settings edits. The update delegate is applied through AppEvents first.
+    /// Single path for settings edits. The update delegate is applied through the settings store first.
     /// record=true then also records the session, which the callers use for options that affect it.
     /// A re-render is requested in every case.
     /// </summary>
     private async Task SaveSettingsAsync(Action<AppSettings> update, bool record)
     {
-        await AppEvents.UpdateAsync(update, default);
+        await Settings.UpdateAsync(update, default);
         if (record)
-            await SessionSource.ReloadAsync(default);
+            await Privacy.ReloadAsync(default);
         NotifyStateChanged();
     }
 
     private async Task LoadKeyFlagsAsync()
     {
-        _hasChatKey = await ConnectionProbe.ExistsAsync(ResourceStrings.Get(1651076003), default);
-        _hasAccountKey = await ConnectionProbe.ExistsAsync(ResourceStrings.Get(1651111906), default);
+        _hasChatKey = await Keys.ExistsAsync(ResourceStrings.Get(1651076003), default);
+        _hasAccountKey = await Keys.ExistsAsync(ResourceStrings.Get(1651111906), default);
     }
 
     private async Task RemoveChatKeyAsync()
     {
-        await ConnectionProbe.RemoveAsync(ResourceStrings.Get(1651076003), default);
+        await Keys.RemoveAsync(ResourceStrings.Get(1651076003), default);
         _chatTestResult = null;
         await RefreshAccountsAsync();
         NotifyStateChanged();
@@ -666,10 +666,10 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task SyncProviderAsync()
     {
-        if (AppEvents.GetSettings().Transcription.Provider == TranscriptionProvider.Vosk)
+        if (Settings.GetSettings().Transcription.Provider == TranscriptionProvider.Vosk)
         {
-            var language = AppEvents.GetSettings().Transcription.Language;
-            var model = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+            var language = Settings.GetSettings().Transcription.Language;
+            var model = ModelCatalog.Find(Settings.GetSettings().Transcription.VoskModelId);
             // Only the first two characters of the language are compared with the model language,
             // so "en-US" is checked as "en". Math.Min keeps a one-character value such as "e" from
             // making Substring throw. An empty or whitespace language skips the check entirely.
@@ -677,7 +677,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             {
                 // The model is replaced only when its language differs, and the cached check and
                 // download results are cleared with it, because they described the previous model.
-                AppEvents.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
+                Settings.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
                 _modelCheckResult = null;
                 _downloadMessage = null;
             }
@@ -714,7 +714,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task DownloadSelectedModelAsync()
     {
-        var model = ModelCatalog.Find(AppEvents.GetSettings().Transcription.VoskModelId);
+        var model = ModelCatalog.Find(Settings.GetSettings().Transcription.VoskModelId);
         await FileDownloader.DownloadAsync(model.GetId(), default);
         _modelCheckResult = null;
         _downloadFailed = false;
@@ -731,7 +731,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private async Task InitializeLicenseAsync()
     {
         await ConversationClient.InitializeAsync(default);
-        await SessionSource.ReloadAsync(default);
+        await Privacy.ReloadAsync(default);
         _keyStatusMessage = ResourceStrings.Get(1651092813);
         _keyStatusIsError = false;
     }

@@ -6,15 +6,15 @@ using Microsoft.Maui.Storage;
 public sealed partial class SettingsPage
 {
     [Inject] private IConversationClient ConversationClient { get; set; } = default!;
-    [Inject] private ISettingsStore AppEvents { get; set; } = default!;
-    [Inject] private IAudioCaptureService ChatSession { get; set; } = default!;
-    [Inject] private IHistoryStore RequestSender { get; set; } = default!;
-    [Inject] private SpeechEngineSelector AccountProvider { get; set; } = default!;
-    [Inject] private IKeyStore ConnectionProbe { get; set; } = default!;
-    [Inject] private IChatClient StreamingClient { get; set; } = default!;
+    [Inject] private ISettingsStore Settings { get; set; } = default!;
+    [Inject] private IAudioCaptureService Capture { get; set; } = default!;
+    [Inject] private IHistoryStore History { get; set; } = default!;
+    [Inject] private SpeechEngineSelector EngineSelector { get; set; } = default!;
+    [Inject] private IKeyStore Keys { get; set; } = default!;
+    [Inject] private IChatClient Chat { get; set; } = default!;
     [Inject] private VoskTranscriber Transcriber { get; set; } = default!;
     [Inject] private IModelDownloader FileDownloader { get; set; } = default!;
-    [Inject] private IPrivacyStore SessionSource { get; set; } = default!;
+    [Inject] private IPrivacyStore Privacy { get; set; } = default!;
 
     /// <summary>The tab to open on, from the query string (?tab=...).</summary>
     [Parameter, SupplyParameterFromQuery]
@@ -36,7 +36,7 @@ public sealed partial class SettingsPage
     /// </summary>
     private async Task ReinitializeSpeechToTextProviderAsync()
     {
-        await AppEvents.UpdateAsync(_ => { }, default);
+        await Settings.UpdateAsync(_ => { }, default);
         _sessionToken = null;
         NotifyStateChanged();
     }
@@ -49,7 +49,7 @@ public sealed partial class SettingsPage
 
     private void RenderTab1(RenderTreeBuilder builder)
     {
-        var ai = AppEvents.GetSettings().Ai;
+        var ai = Settings.GetSettings().Ai;
         builder.AddContent(0, Line("h3", "Chat key"));
         builder.AddContent(1, Line("p", _hasChatKey ? "A chat key is saved." : "No chat key is saved."));
         builder.AddContent(2, Input(_showChatKey ? "text" : "password", _chatKeyInput, value => _chatKeyInput = value ?? string.Empty));
@@ -77,7 +77,7 @@ public sealed partial class SettingsPage
 
     private void RenderTab2(RenderTreeBuilder builder)
     {
-        var transcription = AppEvents.GetSettings().Transcription;
+        var transcription = Settings.GetSettings().Transcription;
         builder.AddContent(0, Line("h3", "Provider"));
         foreach (var provider in Enum.GetValues<TranscriptionProvider>())
             builder.AddContent(1, Button(provider.ToString(), () => SwitchProviderAsync(provider), transcription.Provider == provider));
@@ -124,7 +124,7 @@ public sealed partial class SettingsPage
 
     private void RenderTab3(RenderTreeBuilder builder)
     {
-        var audio = AppEvents.GetSettings().Audio;
+        var audio = Settings.GetSettings().Audio;
         builder.AddContent(0, Line("h3", "Microphone"));
         builder.OpenElement(1, "select");
         builder.AddAttribute(2, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleTrackChangedAsync));
@@ -152,7 +152,7 @@ public sealed partial class SettingsPage
 
     private void RenderTab4(RenderTreeBuilder builder)
     {
-        var session = AppEvents.GetSettings().Session;
+        var session = Settings.GetSettings().Session;
         builder.AddContent(0, Toggle("Answer automatically", session.AutoRespond, ToggleAsync));
         builder.AddContent(1, Toggle("Save sessions to the history", session.PersistSessions, ToggleOptionAsync));
         builder.AddContent(2, Line("p", $"{_historyCount} saved sessions"));
@@ -162,7 +162,7 @@ public sealed partial class SettingsPage
 
     private void RenderTab5(RenderTreeBuilder builder)
     {
-        var settings = AppEvents.GetSettings();
+        var settings = Settings.GetSettings();
         builder.AddContent(0, Toggle("Record speech into the transcript", settings.RecordingEnabled, ApplyForcedFlagAsync));
         builder.AddContent(1, Toggle("Keep speech on this machine", settings.Privacy.LocalOnly, ApplyForcedProviderAsync));
         builder.AddContent(2, Toggle("Record the microphone", settings.Privacy.RecordMicrophone, ApplyEnabledAsync));
@@ -173,7 +173,7 @@ public sealed partial class SettingsPage
 
     private void RenderTab6(RenderTreeBuilder builder)
     {
-        var appearance = AppEvents.GetSettings().Appearance;
+        var appearance = Settings.GetSettings().Appearance;
         builder.AddContent(0, Toggle("Show audio meters", appearance.ShowAudioMeters, ToggleFlagAsync));
         builder.AddContent(1, Toggle("Compact navigation", appearance.CompactNavigation, ApplyFlagAsync));
         builder.AddContent(2, Line("h3", "Density"));

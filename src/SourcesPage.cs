@@ -338,9 +338,9 @@ public sealed partial class SourcesPage : ComponentBase
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        await AppEvents.LoadAsync();
-        await FileCatalog.RefreshAsync();
-        playbooks = FileCatalog.GetItems();
+        await Settings.LoadAsync();
+        await Playbooks.RefreshAsync();
+        playbooks = Playbooks.GetItems();
         await RefreshSourcesAsync();
     }
 

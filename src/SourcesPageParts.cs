@@ -3,8 +3,8 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 public sealed partial class SourcesPage
 {
-    [Inject] private ISettingsStore AppEvents { get; set; } = default!;
-    [Inject] private IPlaybookCatalog FileCatalog { get; set; } = default!;
+    [Inject] private ISettingsStore Settings { get; set; } = default!;
+    [Inject] private IPlaybookCatalog Playbooks { get; set; } = default!;
     [Inject] private MemoryRepository MemoryRepository { get; set; } = default!;
     [Inject] private ContentSource ContentSource { get; set; } = default!;
 

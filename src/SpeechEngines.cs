@@ -23,8 +23,8 @@ public sealed partial class VoskTranscriber
     /// </summary>
     public bool IsModelReady(out string? reason)
     {
-        var model = ModelCatalog.Find(_appState.Current.Transcription.VoskModelId);
-        var folder = _modelService.GetPathForModel(model.Id);
+        var model = ModelCatalog.Find(_settings.Current.Transcription.VoskModelId);
+        var folder = _modelDownloader.GetPathForModel(model.Id);
         reason = folder is null
             ? "The speech model '" + model.DisplayName + "' isn't downloaded yet."
             : File.Exists(Path.Combine(folder, "am", "final.mdl")) && File.Exists(Path.Combine(folder, "conf", "mfcc.conf")) && Directory.Exists(Path.Combine(folder, "graph"))

@@ -10,8 +10,8 @@ using Vosk;
 /// </summary>
 public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
 {
-    private readonly ISettingsStore _appState;
-    private readonly IModelDownloader _modelService;
+    private readonly ISettingsStore _settings;
+    private readonly IModelDownloader _modelDownloader;
     private readonly ILogger<VoskTranscriber> _logger;
     private readonly SemaphoreSlim _modelGate = new(1, 1);
     private readonly ConcurrentDictionary<VoskRecognizer, byte> _activeRecognizers = new();
@@ -20,10 +20,10 @@ public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
     private bool _disposed;
     private bool _deinitNoticeShown;
 
-    public VoskTranscriber(ISettingsStore appState, IModelDownloader modelService, ILogger<VoskTranscriber> logger)
+    public VoskTranscriber(ISettingsStore settings, IModelDownloader modelDownloader, ILogger<VoskTranscriber> logger)
     {
-        _appState = appState;
-        _modelService = modelService;
+        _settings = settings;
+        _modelDownloader = modelDownloader;
         _logger = logger;
     }
 
@@ -97,9 +97,9 @@ public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
     /// <summary>Loads (or returns the cached) model for the configured Vosk model id. Returns null if the selected model isn't installed.</summary>
     private async Task<Model?> EnsureModelAsync(CancellationToken cancellationToken)
     {
-        var modelInfo = ModelCatalog.Find(_appState.Current.Transcription.VoskModelId);
+        var modelInfo = ModelCatalog.Find(_settings.Current.Transcription.VoskModelId);
         var modelId = modelInfo.Id;
-        var modelDir = _modelService.GetPathForModel(modelId);
+        var modelDir = _modelDownloader.GetPathForModel(modelId);
         // A model that isn't on disk yields null instead of throwing, so the caller can report it
         // as not ready.
         if (modelDir is null) return null;
