@@ -74,8 +74,6 @@ public interface ISpeechEngine
 /// <summary>A speech-to-text result: success, the recognised text, the error, the audio length and the time taken.</summary>
 public sealed record TranscriptionResult(bool IsSuccess, string Text, string? Error, int AudioMs, int ElapsedMs)
 {
-    public string DisplayText { get => Text; init => Text = value; }
-
     public static TranscriptionResult Empty() => new(true, string.Empty, null, 0, 0);
 
     public static TranscriptionResult NoSpeech() => Empty();

@@ -3,11 +3,11 @@ using Microsoft.Extensions.Logging;
 public sealed partial class FileDownloadService
 {
     /// <summary>The folder that holds the installed models, one subfolder per model id.</summary>
-    public string GetName() => _modelsRoot;
+    public string GetModelsRoot() => _modelsRoot;
 
     public string? GetPathForModel(string modelId)
     {
-        var path = Path.Combine(GetName(), modelId);
+        var path = Path.Combine(GetModelsRoot(), modelId);
         return Directory.Exists(path) ? path : null;
     }
 

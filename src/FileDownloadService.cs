@@ -11,7 +11,7 @@ public sealed partial class FileDownloadService : IModelDownloader
     private const string HttpClientName = "ModelDownloads";
     private const string ModelsFolderName = "models";
     private const string ArchiveSuffix = ".zip";
-    private const string BackupSuffix = ".tmp";
+    private const string ExtractSuffix = ".tmp";
     private const int BufferSize = 131072;
     private const long ProgressReportInterval = 524288L;
 
@@ -29,23 +29,23 @@ public sealed partial class FileDownloadService : IModelDownloader
     public async Task DownloadAsync(string archiveId, IProgress<DownloadProgress>? progress, CancellationToken cancellationToken)
     {
         var model = ModelCatalog.Find(archiveId);
-        Directory.CreateDirectory(GetName());
-        var extractPath = Path.Combine(GetName(), model.Id + ArchiveSuffix);
-        var backupPath = Path.Combine(GetName(), model.Id + BackupSuffix);
-        var targetPath = Path.Combine(GetName(), model.Id);
+        Directory.CreateDirectory(GetModelsRoot());
+        var archivePath = Path.Combine(GetModelsRoot(), model.Id + ArchiveSuffix);
+        var extractPath = Path.Combine(GetModelsRoot(), model.Id + ExtractSuffix);
+        var targetPath = Path.Combine(GetModelsRoot(), model.Id);
 
         try
         {
-            await DownloadArchiveAsync(model, extractPath, progress, cancellationToken).ConfigureAwait(false);
+            await DownloadArchiveAsync(model, archivePath, progress, cancellationToken).ConfigureAwait(false);
 
             progress?.Report(new DownloadProgress(DownloadPhase.Extracting, 0L, 0L));
 
             await Task.Run(() =>
             {
-                System.IO.Compression.ZipFile.ExtractToDirectory(extractPath, backupPath, true);
+                System.IO.Compression.ZipFile.ExtractToDirectory(archivePath, extractPath, true);
                 // The archive's top folder becomes the model folder, replacing an older copy.
                 TryDeleteDirectory(targetPath);
-                Directory.Move(Path.Combine(backupPath, model.FolderName), targetPath);
+                Directory.Move(Path.Combine(extractPath, model.FolderName), targetPath);
             }, cancellationToken).ConfigureAwait(false);
 
             progress?.Report(new DownloadProgress(DownloadPhase.Complete, 0L, 0L));
@@ -54,8 +54,8 @@ public sealed partial class FileDownloadService : IModelDownloader
         }
         finally
         {
-            TryDelete(extractPath);
-            TryDeleteDirectory(backupPath);
+            TryDelete(archivePath);
+            TryDeleteDirectory(extractPath);
         }
     }
 

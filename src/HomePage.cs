@@ -14,7 +14,7 @@ public sealed partial class HomePage : ComponentBase
 
     private bool _hasAnyGrammar;
 
-    private bool _hasAnyTool;
+    private bool _isSpeechModelReady;
 
     private bool _canAnalyze;
 
@@ -42,11 +42,11 @@ public sealed partial class HomePage : ComponentBase
     [Inject]
     private ISettingsStore Settings { get; set; } = default!;
 
-    private IReadOnlyList<PersonaPreset> _grammarList = Array.Empty<PersonaPreset>();
+    private IReadOnlyList<PersonaPreset> _playbooks = Array.Empty<PersonaPreset>();
 
-    private IReadOnlyList<SessionSummary> _grammarSources = Array.Empty<SessionSummary>();
+    private IReadOnlyList<SessionSummary> _recentSessions = Array.Empty<SessionSummary>();
 
-    private List<SummaryRow> _recentRuns = new();
+    private List<SummaryRow> _summaryCards = new();
 
     /// <summary>
     /// Loads everything the page shows, once per component instance. Each await passes
@@ -61,16 +61,16 @@ public sealed partial class HomePage : ComponentBase
         await Playbooks.RefreshAsync(CancellationToken.None);
         _hasSourceUrl = await Keys.ProbeAsync("source", CancellationToken.None);
         _hasAnyGrammar = await Keys.ProbeAsync("grammar", CancellationToken.None);
-        // Only the boolean result of TryGetToken is kept; the token itself is discarded.
-        _hasAnyTool = Transcriber.IsModelReady(out _);
+        // Only the boolean result of IsModelReady is kept; the reason itself is discarded.
+        _isSpeechModelReady = Transcriber.IsModelReady(out _);
         // Analyze needs both the "source" probe and a ready chat session. The "grammar" probe and
         // the token check only change what the checklist shows; they never enable or disable the
         // button.
         _canAnalyze = _hasSourceUrl && Capture.IsReady();
-        // Filtered before taking, so the page shows up to six items that pass ItemFilter, not
+        // Filtered before taking, so the page shows up to six items that pass HasName, not
         // whichever six come first in the catalog.
-        _grammarList = Playbooks.GetItems()
-            .Where(ItemFilter)
+        _playbooks = Playbooks.GetItems()
+            .Where(HasName)
             .Take(6)
             .ToList();
 
@@ -79,15 +79,15 @@ public sealed partial class HomePage : ComponentBase
         var runs = await History.ListRecentAsync(CancellationToken.None);
         // Only four runs are listed, but the totals below use every run returned. With 10 runs,
         // "Sessions" shows 10 while the recent list shows 4.
-        _grammarSources = runs.Take(4).ToList();
-        var words = runs.Sum(ResultCount);
+        _recentSessions = runs.Take(4).ToList();
+        var words = runs.Sum(WordCountOf);
         // Starts from TimeSpan.Zero, so an empty run list yields a zero duration rather than an
         // exception.
         var duration = runs.Aggregate(TimeSpan.Zero, TotalDuration);
-        var cues = runs.Sum(ResultTotal);
+        var cues = runs.Sum(ExchangeCountOf);
 
         // The capacity of 4 matches the four summary cards. The grid renders them in this order.
-        _recentRuns = new List<SummaryRow>(4)
+        _summaryCards = new List<SummaryRow>(4)
         {
             new SummaryRow("Sessions", runs.Count.ToString(), "Recent output logs", "history"),
             new SummaryRow("Time analyzed", FormatDuration(duration), "Across recent sessions", "schedule"),
@@ -125,13 +125,13 @@ __builder2.AddContent(2, "CoderCue Desktop");
         __builder.AddMarkupContent(13, "\r\n    ");
         __builder.OpenElement(14, "button");
         __builder.AddAttribute(15, "class", "btn-danger-action home-command-link");
-        __builder.AddAttribute(16, "onclick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, OnOpenPickerRequested)));
+        __builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenSessions));
         // Disabled from the value captured during initialization. It does not change again until
         // the component is initialized anew.
         __builder.AddAttribute(17, "disabled", !_canAnalyze);
         __builder.OpenComponent<IconComponent>(18);
-        __builder.AddComponentParameter(19, "IconName", (object)"library_add_check");
-        __builder.AddComponentParameter(20, "Size", (object)15);
+        __builder.AddComponentParameter(19, "IconName", "library_add_check");
+        __builder.AddComponentParameter(20, "Size", 15);
         __builder.CloseComponent();
         __builder.AddMarkupContent(21, "\r\n      Output Logs\r\n    ");
         __builder.CloseElement();
@@ -149,9 +149,9 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.OpenElement(27, "div");
             __builder.AddAttribute(28, "class", "home-v2-head");
             __builder.OpenComponent<IconComponent>(29);
-            __builder.AddComponentParameter(30, "IconName", (object)"checklist");
-            __builder.AddComponentParameter(31, "Size", (object)17);
-            __builder.AddComponentParameter(32, "ExtraClass", (object)"app-material-icon--btn");
+            __builder.AddComponentParameter(30, "IconName", "checklist");
+            __builder.AddComponentParameter(31, "Size", 17);
+            __builder.AddComponentParameter(32, "ExtraClass", "app-material-icon--btn");
             __builder.CloseComponent();
             __builder.AddMarkupContent(33, "\r\n        ");
             __builder.AddMarkupContent(34, "<span class=\"home-v2-eyebrow\">Start here</span>\r\n        <h2>Two things are missing</h2>\r\n        <p class=\"text-muted small mb-0\">Analyze is disabled until both are set.</p>");
@@ -168,7 +168,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.AddMarkupContent(42, "<span class=\"home-gate-step-copy\"><span class=\"home-gate-step-label\">Choose a grammar library</span><span class=\"home-gate-step-sub\">One research library, TOC, and reader URL</span></span>");
             __builder.OpenElement(43, "button");
             __builder.AddAttribute(44, "class", "home-pill-link home-pill-secondary");
-            __builder.AddAttribute(45, "onclick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, OpenGrammarLibraries)));
+            __builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenPlaybooks));
             __builder.AddContent(46, _hasSourceUrl ? "✓" : "Choose Grammar Library");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -184,7 +184,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.AddAttribute(56, "class", "home-gate-step-sub");
             // The sub-caption depends on the token check, while the mark and the button depend on
             // the "grammar" probe. The two can differ.
-            if (_hasAnyTool)
+            if (_isSpeechModelReady)
             {
                 __builder.AddMarkupContent(57, "Ready — no transcript needed");
             }
@@ -197,7 +197,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.AddMarkupContent(59, "\r\n          ");
             __builder.OpenElement(60, "button");
             __builder.AddAttribute(61, "class", "home-pill-link home-pill-secondary");
-            __builder.AddAttribute(62, "onclick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, OpenSourcePicker)));
+            __builder.AddAttribute(62, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenSources));
             __builder.AddContent(63, _hasAnyGrammar ? "✓" : "Open URL");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -227,20 +227,20 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.CloseElement();
             __builder.CloseElement();
         }
-        // The stat grid is always rendered, with one card per row in _recentRuns (four after
+        // The stat grid is always rendered, with one card per row in _summaryCards (four after
         // initialization).
         __builder.OpenElement(79, "section");
         __builder.AddAttribute(80, "class", "home-v2-grid");
-        foreach (var row in _recentRuns)
+        foreach (var row in _summaryCards)
         {
             __builder.OpenElement(81, "div");
             __builder.AddAttribute(82, "class", "home-v2-card");
             __builder.OpenElement(83, "div");
             __builder.AddAttribute(84, "class", "home-v2-stat-head");
             __builder.OpenComponent<IconComponent>(85);
-            __builder.AddComponentParameter(86, "IconName", (object)row.Icon);
-            __builder.AddComponentParameter(87, "Size", (object)13);
-            __builder.AddComponentParameter(88, "ExtraClass", (object)"app-material-icon--home-library");
+            __builder.AddComponentParameter(86, "IconName", row.Icon);
+            __builder.AddComponentParameter(87, "Size", 13);
+            __builder.AddComponentParameter(88, "ExtraClass", "app-material-icon--home-library");
             __builder.CloseComponent();
             __builder.AddMarkupContent(89, "\r\n          ");
             __builder.OpenElement(90, "span");
@@ -271,30 +271,30 @@ __builder2.AddContent(2, "CoderCue Desktop");
         __builder.AddAttribute(108, "class", "home-v2-link");
         __builder.AddMarkupContent(109, "Open archives");
         __builder.OpenComponent<IconComponent>(110);
-        __builder.AddComponentParameter(111, "IconName", (object)"chevron_right");
-        __builder.AddComponentParameter(112, "Size", (object)14);
+        __builder.AddComponentParameter(111, "IconName", "chevron_right");
+        __builder.AddComponentParameter(112, "Size", 14);
         __builder.CloseComponent();
         __builder.CloseElement();
         __builder.CloseElement();
         __builder.AddMarkupContent(113, "\r\n\r\n      ");
         __builder.OpenElement(114, "div");
         __builder.AddAttribute(115, "class", "home-v2-library-list");
-        // Renders at most six rows, because _grammarList was capped by Take(6). An empty catalog
+        // Renders at most six rows, because _playbooks was capped by Take(6). An empty catalog
         // leaves the list container empty but still shown.
-        foreach (var entry in _grammarList)
+        foreach (var entry in _playbooks)
         {
             __builder.OpenElement(116, "button");
             __builder.AddAttribute(117, "class", "home-v2-library-row");
             // Each lambda captures its own entry, because foreach declares a new variable per
             // iteration. Every row therefore opens its own library.
-            __builder.AddAttribute(118, "onclick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenGrammarSequence(entry.Library.Id))));
+            __builder.AddAttribute(118, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenLiveSession(entry.Id)));
             __builder.OpenElement(119, "div");
             __builder.AddAttribute(120, "class", "home-v2-library-title");
             __builder.OpenElement(121, "span");
             __builder.AddAttribute(122, "class", "home-v2-library-glyph");
             __builder.OpenComponent<IconComponent>(123);
-            __builder.AddComponentParameter(124, "IconName", (object)entry.Icon);
-            __builder.AddComponentParameter(125, "Size", (object)16);
+            __builder.AddComponentParameter(124, "IconName", entry.Icon);
+            __builder.AddComponentParameter(125, "Size", 16);
             __builder.CloseComponent();
             __builder.CloseElement();
             __builder.AddMarkupContent(126, "\r\n            ");
@@ -312,9 +312,9 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.CloseElement();
             __builder.AddMarkupContent(136, "\r\n            ");
             __builder.OpenComponent<IconComponent>(137);
-            __builder.AddComponentParameter(138, "IconName", (object)"arrow_forward");
-            __builder.AddComponentParameter(139, "Size", (object)15);
-            __builder.AddComponentParameter(140, "ExtraClass", (object)"home-v2-library-go");
+            __builder.AddComponentParameter(138, "IconName", "arrow_forward");
+            __builder.AddComponentParameter(139, "Size", 15);
+            __builder.AddComponentParameter(140, "ExtraClass", "home-v2-library-go");
             __builder.CloseComponent();
             __builder.CloseElement();
             __builder.CloseElement();
@@ -323,7 +323,7 @@ __builder2.AddContent(2, "CoderCue Desktop");
         __builder.CloseElement();
         // The recent-activity section is omitted entirely when no runs came back, whereas the
         // summary cards still show zero totals.
-        if (_grammarSources.Count > 0)
+        if (_recentSessions.Count > 0)
         {
             __builder.OpenElement(141, "section");
             __builder.OpenElement(142, "div");
@@ -334,15 +334,15 @@ __builder2.AddContent(2, "CoderCue Desktop");
             __builder.AddAttribute(147, "class", "home-v2-link");
             __builder.AddMarkupContent(148, "Output Logs");
             __builder.OpenComponent<IconComponent>(149);
-            __builder.AddComponentParameter(150, "IconName", (object)"chevron_right");
-            __builder.AddComponentParameter(151, "Size", (object)14);
+            __builder.AddComponentParameter(150, "IconName", "chevron_right");
+            __builder.AddComponentParameter(151, "Size", 14);
             __builder.CloseComponent();
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(152, "\r\n\r\n      ");
             __builder.OpenElement(153, "div");
             __builder.AddAttribute(154, "class", "home-v2-recent-runs");
-            foreach (var run in _grammarSources)
+            foreach (var run in _recentSessions)
             {
                 __builder.OpenElement(155, "a");
                 // The detail link is built by appending GetId() directly to the path with no
@@ -352,8 +352,8 @@ __builder2.AddContent(2, "CoderCue Desktop");
                 __builder.OpenElement(158, "span");
                 __builder.AddAttribute(159, "class", "home-v2-recent-glyph");
                 __builder.OpenComponent<IconComponent>(160);
-                __builder.AddComponentParameter(161, "IconName", (object)"history");
-                __builder.AddComponentParameter(162, "Size", (object)14);
+                __builder.AddComponentParameter(161, "IconName", "history");
+                __builder.AddComponentParameter(162, "Size", 14);
                 __builder.CloseComponent();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(163, "\r\n            ");
@@ -368,11 +368,11 @@ __builder2.AddContent(2, "CoderCue Desktop");
                 __builder.AddAttribute(171, "class", "home-v2-recent-meta");
                 __builder.AddContent(172, run.GetPlaybookName());
                 __builder.AddMarkupContent(173, " · ");
-                // The counts are passed as objects and rendered with default formatting, without
-                // the "N0" grouping used in the summary cards.
-                __builder.AddContent(174, (object)run.GetExchangeCount());
+                // The counts are rendered with default formatting, without the "N0" grouping used
+                // in the summary cards.
+                __builder.AddContent(174, run.GetExchangeCount());
                 __builder.AddMarkupContent(175, " cues · ");
-                __builder.AddContent(176, (object)run.GetWordCount());
+                __builder.AddContent(176, run.GetWordCount());
                 __builder.AddMarkupContent(177, " words");
                 __builder.CloseElement();
                 __builder.CloseElement();

@@ -1,13 +1,13 @@
 public sealed partial class HomePage
 {
     /// <summary>The playbooks the home page lists: every named one, built-in or custom.</summary>
-    private static bool ItemFilter(PersonaPreset preset) => !string.IsNullOrWhiteSpace(preset.Name);
+    private static bool HasName(PersonaPreset preset) => !string.IsNullOrWhiteSpace(preset.Name);
 
     /// <summary>A session's transcribed words.</summary>
-    private static int ResultCount(SessionSummary run) => run.WordCount;
+    private static int WordCountOf(SessionSummary run) => run.WordCount;
 
     /// <summary>A session's AI exchanges.</summary>
-    private static int ResultTotal(SessionSummary run) => run.ExchangeCount;
+    private static int ExchangeCountOf(SessionSummary run) => run.ExchangeCount;
 
     private static TimeSpan TotalDuration(TimeSpan total, SessionSummary run) => total + run.Duration;
 
@@ -17,12 +17,12 @@ public sealed partial class HomePage
     private static string GateMark(bool done) => done ? "✓" : "•";
 
     /// <summary>Opens the session history.</summary>
-    private void OnOpenPickerRequested() => NavigationManager.NavigateTo("/sessions");
+    private void OpenSessions() => NavigationManager.NavigateTo("/sessions");
 
-    private void OpenGrammarLibraries() => NavigationManager.NavigateTo("/playbooks");
+    private void OpenPlaybooks() => NavigationManager.NavigateTo("/playbooks");
 
-    private void OpenSourcePicker() => NavigationManager.NavigateTo("/sources");
+    private void OpenSources() => NavigationManager.NavigateTo("/sources");
 
     /// <summary>Opens the live page on the playbook.</summary>
-    private void OpenGrammarSequence(string playbookId) => NavigationManager.NavigateTo("/live?playbook=" + Uri.EscapeDataString(playbookId));
+    private void OpenLiveSession(string playbookId) => NavigationManager.NavigateTo("/live?playbook=" + Uri.EscapeDataString(playbookId));
 }

@@ -18,9 +18,9 @@ public sealed partial class LiveSessionPage : ComponentBase,
     private bool isPaused;
     private string? initError;
     private bool showFullTranscript;
-    private bool isPrimaryServiceAvailable;
-    private bool isSecondaryServiceAvailable;
-    private bool hasAuthToken;
+    private bool hasChatKey;
+    private bool hasTranscriptionKey;
+    private bool isSpeechModelReady;
     private ElementReference exchangeListElement;
     private ElementReference transcriptElement;
     private bool scrollExchangesPending;
@@ -255,7 +255,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
         builder.AddMarkupContent(114, ResourceStrings.Get(1651108361));
         builder.AddMarkupContent(115, ResourceStrings.Get(1651109630));
         builder.OpenComponent<TimerDisplay>(116);
-        builder.AddComponentParameter(117, ResourceStrings.Get(1651109182), (DateTimeOffset?)record.StartedAt);
+        builder.AddComponentParameter(117, ResourceStrings.Get(1651109182), record.StartedAt);
         builder.AddComponentParameter(118, ResourceStrings.Get(1651109166), record.EndedAt);
         builder.CloseComponent();
         builder.AddMarkupContent(119, ResourceStrings.Get(1651108361));
@@ -764,7 +764,7 @@ public sealed partial class LiveSessionPage : ComponentBase,
                 builder.OpenElement(396, ResourceStrings.Get(1651055949));
                 builder.AddAttribute(397, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651081855));
                 builder.AddMarkupContent(398, ResourceStrings.Get(1651081904));
-                builder.AddContent(399, status.GetLastError());
+                builder.AddContent(399, lastError);
                 builder.CloseElement();
             }
             builder.CloseElement();
@@ -881,10 +881,10 @@ public sealed partial class LiveSessionPage : ComponentBase,
         // The catalog is refreshed before FindItem and GetItems are used, both here and during
         // rendering.
         await PlaybookCatalog.RefreshAsync(CancellationToken.None);
-        isPrimaryServiceAvailable = await Keys.IsAvailableAsync(ResourceStrings.Get(1651076003), CancellationToken.None);
-        isSecondaryServiceAvailable = await Keys.IsAvailableAsync(ResourceStrings.Get(1651111906), CancellationToken.None);
+        hasChatKey = await Keys.IsAvailableAsync(ResourceStrings.Get(1651076003), CancellationToken.None);
+        hasTranscriptionKey = await Keys.IsAvailableAsync(ResourceStrings.Get(1651111906), CancellationToken.None);
         // Only whether a token exists is kept. The token value itself is discarded.
-        hasAuthToken = Transcriber.IsModelReady(out _);
+        isSpeechModelReady = Transcriber.IsModelReady(out _);
         // An id requested through navigation wins over the saved default. The selection is then
         // normalized to whatever id FindItem returns.
         selectedPlaybookId = PlaybookCatalog.FindItem(RequestedPlaybookId ?? Settings.GetCurrent().DefaultPlaybookId).Id;

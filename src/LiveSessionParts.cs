@@ -11,8 +11,8 @@ public sealed partial class LiveSessionPage
     /// <summary>Why a session can't start yet: no chat key, or no speech engine ready. Null when nothing blocks.</summary>
     private string? BlockingNotice =>
         blockingNoticeDismissed ? null
-        : !isPrimaryServiceAvailable ? "Add an AI chat key in Settings to get answers."
-        : !hasAuthToken && !isSecondaryServiceAvailable ? "Download a speech model or add a transcription key in Settings."
+        : !hasChatKey ? "Add an AI chat key in Settings to get answers."
+        : !isSpeechModelReady && !hasTranscriptionKey ? "Download a speech model or add a transcription key in Settings."
         : null;
 
     private RenderFragment PageTitleContent => builder => builder.AddContent(0, "Live session");

@@ -262,10 +262,10 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        Settings.Changed += OnAppStateChanged;
-        VoiceSession.StatusChanged += OnInterviewStateChanged;
-        Privacy.StateChanged += OnInterviewStateChanged;
-        await InitializeLanguageAsync();
+        Settings.Changed += OnSettingsChanged;
+        VoiceSession.StatusChanged += OnSessionStateChanged;
+        Privacy.StateChanged += OnSessionStateChanged;
+        await LoadChatKeyStateAsync();
     }
     /// <summary>
     /// Language setup runs again on each parameter change, including the first, so it runs twice at
@@ -273,7 +273,7 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
-        await InitializeLanguageAsync();
+        await LoadChatKeyStateAsync();
     }
     #region Events
 
@@ -282,9 +282,9 @@ public sealed partial class NavigationMenu : ComponentBase, IDisposable
     /// </summary>
     public void Dispose()
     {
-        Settings.Changed -= OnAppStateChanged;
-        VoiceSession.StatusChanged -= OnInterviewStateChanged;
-        Privacy.StateChanged -= OnInterviewStateChanged;
+        Settings.Changed -= OnSettingsChanged;
+        VoiceSession.StatusChanged -= OnSessionStateChanged;
+        Privacy.StateChanged -= OnSessionStateChanged;
     }
     #endregion
 }

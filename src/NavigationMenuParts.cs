@@ -12,7 +12,7 @@ public sealed partial class NavigationMenu
     private string GetNavLinkClass() => Compact ? "nav-link nav-link-compact" : "nav-link";
 
     /// <summary>Loads the settings and reads whether the chat key is set, which the footer shows as connected.</summary>
-    private async Task InitializeLanguageAsync()
+    private async Task LoadChatKeyStateAsync()
     {
         await Settings.LoadAsync();
         _isConnected = await Keys.IsAvailableAsync(ResourceStrings.Get(1651076003));
@@ -41,11 +41,11 @@ public sealed partial class NavigationMenu
         if (!Compact) builder.AddContent(3, " " + label);
     }
 
-    private void OnAppStateChanged(object? sender, EventArgs e) => _ = InvokeAsync(async () =>
+    private void OnSettingsChanged(object? sender, EventArgs e) => _ = InvokeAsync(async () =>
     {
-        await InitializeLanguageAsync();
+        await LoadChatKeyStateAsync();
         StateHasChanged();
     });
 
-    private void OnInterviewStateChanged(object? sender, EventArgs e) => _ = InvokeAsync(StateHasChanged);
+    private void OnSessionStateChanged(object? sender, EventArgs e) => _ = InvokeAsync(StateHasChanged);
 }

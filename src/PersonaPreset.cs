@@ -43,10 +43,6 @@ public sealed record PersonaPreset
     this.IsBuiltIn = IsBuiltIn;
   }
 
-  /// <summary>The playbook a home-page row opens: the preset itself.</summary>
-  [System.Text.Json.Serialization.JsonIgnore]
-  public PersonaPreset Library => this;
-
   /// <summary>A copy with blank text trimmed or filled, a fresh id when none is set, and its own quick-action list.</summary>
   public PersonaPreset Normalize() => this with
   {

@@ -2,10 +2,10 @@
 public sealed class PlaybookEditorState
 {
     private bool isDirty;
-    private string title = string.Empty;
+    private string name = string.Empty;
     private string description = string.Empty;
     private string prompt = string.Empty;
-    private string notes = string.Empty;
+    private string tagline = string.Empty;
     /// <summary>
     /// Unlike the other text fields, the model starts as "default" rather than empty.
     /// </summary>
@@ -16,13 +16,13 @@ public sealed class PlaybookEditorState
     private List<QuickAction> quickActions = [];
     private string id = string.Empty;
     private string icon = "💬";
-    private bool isBuiltIn;
+    private bool isNew;
 
     public string Id { get => id; set => id = value; }
 
-    public string Name { get => title; set { title = value; isDirty = true; } }
+    public string Name { get => name; set { name = value; isDirty = true; } }
 
-    public string Tagline { get => notes; set { notes = value; isDirty = true; } }
+    public string Tagline { get => tagline; set { tagline = value; isDirty = true; } }
 
     public string Description { get => description; set { description = value; isDirty = true; } }
 
@@ -37,7 +37,7 @@ public sealed class PlaybookEditorState
     public List<QuickAction> QuickActions => quickActions;
 
     /// <summary>True while the form builds a playbook that isn't a saved custom one yet (new or duplicated).</summary>
-    public bool IsBuiltIn { get => isBuiltIn; set => isBuiltIn = value; }
+    public bool IsNew { get => isNew; set => isNew = value; }
 
     /// <summary>The editor's fields as a custom playbook, with its own copies of the quick actions.</summary>
     public PersonaPreset ToPreset() =>
@@ -48,14 +48,14 @@ public sealed class PlaybookEditorState
     public static PlaybookEditorState From(PersonaPreset playbook, bool asCopy) => new()
     {
         Id = asCopy ? "custom-" + Guid.NewGuid().ToString("N")[..8] : playbook.Id,
-        title = asCopy && playbook.IsBuiltIn ? playbook.Name + " (copy)" : playbook.Name,
-        notes = playbook.Tagline,
+        name = asCopy && playbook.IsBuiltIn ? playbook.Name + " (copy)" : playbook.Name,
+        tagline = playbook.Tagline,
         description = playbook.Description,
         icon = playbook.Icon,
         prompt = playbook.SystemPrompt,
         category = playbook.Category,
         responseTarget = playbook.AutoRespondOn,
         quickActions = playbook.QuickActions.Select(action => new QuickAction(action.Label, action.Prompt, action.Icon)).ToList(),
-        IsBuiltIn = asCopy,
+        IsNew = asCopy,
     };
 }

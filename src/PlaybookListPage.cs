@@ -144,7 +144,7 @@ public sealed partial class PlaybookListPage : ComponentBase
       builder.AddAttribute(78, "class", "section-title");
       // The heading depends on IsBuiltIn of the editor state, not on whether a playbook is
       // currently selected.
-      builder.AddContent(79, _editing.IsBuiltIn ? "Build your own playbook" : "Edit playbook");
+      builder.AddContent(79, _editing.IsNew ? "Build your own playbook" : "Edit playbook");
       builder.CloseElement();
       builder.AddMarkupContent(80, "\n");
       builder.AddMarkupContent(81, "<div class=\"mode-detail\">Changes are kept with your custom playbooks.</div>");
@@ -362,7 +362,7 @@ public sealed partial class PlaybookListPage : ComponentBase
       builder.CloseElement();
       // Delete appears only for custom playbooks. DeleteEditingAsync also returns early for
       // built-ins, so both checks keep built-ins from being removed.
-      if (!_editing.IsBuiltIn)
+      if (!_editing.IsNew)
       {
         builder.OpenElement(220, "button");
         builder.AddAttribute(221, "class", "btn btn-danger");
@@ -565,7 +565,7 @@ public sealed partial class PlaybookListPage : ComponentBase
     // Copy the id and the built-in flag before clearing _editing, because the rest of the method
     // needs them after the form is gone.
     var id = _editing.Id;
-    var isBuiltIn = _editing.IsBuiltIn;
+    var isBuiltIn = _editing.IsNew;
     // The editor closes first, so even a built-in playbook, which returns on the next line without
     // any removal, leaves the page in view mode.
     _editing = null;

@@ -287,7 +287,7 @@ public sealed partial class SessionsPage : ComponentBase
         // The value attribute and the change binder work as a pair: typing calls SetFilterValue,
         // and the formatted filterValue is written back on each render.
         builder.AddAttribute(141, Text(1651071671), BindConverter.FormatValue(filterValue));
-        builder.AddAttribute(142, Text(1651081398), EventCallback.Factory.CreateBinder(this, new Action<string>(SetFilterValue), filterValue));
+        builder.AddAttribute(142, Text(1651081398), EventCallback.Factory.CreateBinder(this, SetFilterValue, filterValue));
         // This tells the renderer which attribute the browser changes itself, so the next diff
         // compares against the typed value and does not overwrite the input.
         builder.SetUpdatesAttributeName(Text(1651071671));

@@ -108,12 +108,11 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         builder.AddAttribute(19, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651004415));
         builder.OpenElement(20, ResourceStrings.Get(1651075987));
         builder.AddAttribute(21, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651003963));
-        var tabs = Tabs;
-        for (var i = 0; i < tabs.Length; i++)
+        for (var i = 0; i < Tabs.Length; i++)
         {
             // Each iteration gets its own TabCapture, so every button's click callback selects its
             // own tab rather than the last one in the loop.
-            var tab = new TabCapture { Owner = this, Entry = tabs[i] };
+            var tab = new TabCapture { Owner = this, Entry = Tabs[i] };
             builder.OpenElement(22, ResourceStrings.Get(1651075815));
             builder.AddAttribute(23, ResourceStrings.Get(1651075993), ResourceStrings.Get(1651083080));
             builder.AddAttribute(24, ResourceStrings.Get(1651109352), _activeTab == tab.Entry.Key);
@@ -224,8 +223,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         _microphones = Capture.GetTracks(AudioSource.Microphone).ToList();
         _selectedTrack = Capture.GetCurrentTrack();
         _systemTracks = Capture.GetTracks(AudioSource.System).ToList();
-        var history = await History.ListAsync(default);
-        _historyCount = history.Count;
+        _historyCount = (await History.ListAsync(default)).Count;
     }
 
     public void Dispose()
@@ -311,9 +309,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         }
     }
 
-    private async Task ApplyProviderAsync(bool enabled)
+    private async Task ApplyUseSourcesAsync(bool enabled)
     {
-        var capture = new FlagCaptureF { Flag = enabled };
+        var capture = new UseSourcesChange { Flag = enabled };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -323,9 +321,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task ApplyForcedProviderAsync(bool forced)
+    private async Task ApplyLocalOnlyAsync(bool forced)
     {
-        var capture = new ForcedEnabledCapture { Forced = forced };
+        var capture = new LocalOnlyChange { Enabled = forced };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
@@ -370,7 +368,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     {
         // A fresh AppSettings carries the type's defaults. It is written through the same update
         // path as the individual toggles, and the session is recorded afterwards.
-        var capture = new AudioCapture { Chunk = new AppSettings() };
+        var capture = new ResetChange { Defaults = new AppSettings() };
         await Settings.UpdateAsync(capture.Apply, default);
         await Privacy.ReloadAsync(default);
         NotifyStateChanged();
@@ -386,25 +384,25 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task HandleModelChangeAsync(ChangeEventArgs args)
     {
-        var capture = new TextCapture2 { Text = args.Value?.ToString() };
+        var capture = new ChatModelChange { Text = args.Value?.ToString() };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
-    private async Task ApplyRecordingAsync(ResponseLength recording)
+    private async Task ApplyResponseLengthAsync(ResponseLength length)
     {
-        var capture = new RecordingCapture { Recording = recording };
+        var capture = new ResponseLengthChange { Length = length };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
-    private async Task ApplyFlagAsync(bool flag)
+    private async Task ApplyCompactNavigationAsync(bool flag)
     {
-        var capture = new FlagCaptureB { Flag = flag };
+        var capture = new CompactNavigationChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
-    private async Task ApplyForcedFlagAsync(bool forced)
+    private async Task ApplyRecordingEnabledAsync(bool forced)
     {
-        var capture = new ForcedCapture { Forced = forced };
+        var capture = new RecordingEnabledChange { Enabled = forced };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
@@ -475,15 +473,15 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         }
     }
 
-    private async Task ApplyEnabledAsync(bool flag)
+    private async Task ApplyRecordMicrophoneAsync(bool flag)
     {
-        var capture = new AsyncFlagCapture { Flag = flag };
+        var capture = new RecordMicrophoneChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
-    private async Task ApplyOverlayAsync(bool flag)
+    private async Task ApplyShowIndicatorAsync(bool flag)
     {
-        var capture = new OverlayCapture { Flag = flag };
+        var capture = new ShowIndicatorChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
@@ -515,9 +513,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task ApplySpeakerAsync(bool enabled)
+    private async Task ApplyCaptureSystemAsync(bool enabled)
     {
-        var capture = new EnabledCapture { Enabled = enabled };
+        var capture = new CaptureSystemChange { Enabled = enabled };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -546,16 +544,16 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task HandleTrackChangedAsync(ChangeEventArgs args)
     {
-        var capture = new TextCapture { Text = args.Value?.ToString() };
+        var capture = new MicrophoneChange { Text = args.Value?.ToString() };
         await SaveSettingsAsync(capture.Apply, false);
         // The current track is read back after saving, because the stored selection may not match
         // the raw text the user picked.
         _selectedTrack = Capture.GetCurrentTrack();
     }
 
-    private async Task ApplyCaptureFlagAsync(bool flag)
+    private async Task ApplyCaptureMicrophoneAsync(bool flag)
     {
-        var capture = new FlagCapture { Flag = flag };
+        var capture = new CaptureMicrophoneChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -590,8 +588,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private async Task PurgeHistoryAsync()
     {
         await History.PurgeAsync(Settings.GetSettings().Session.RetentionDays, default);
-        var entries = await History.ListAsync(default);
-        _historyCount = entries.Count;
+        _historyCount = (await History.ListAsync(default)).Count;
         NotifyStateChanged();
     }
 
@@ -602,9 +599,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task ToggleAsync(bool flag)
+    private async Task ApplyAutoRespondAsync(bool flag)
     {
-        var capture = new SwitchCapture { Flag = flag };
+        var capture = new AutoRespondChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -619,9 +616,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task ApplyPostProcessAsync(bool flag)
+    private async Task ApplySendTranscriptAsync(bool flag)
     {
-        var capture = new FlagCaptureE { Flag = flag };
+        var capture = new SendTranscriptChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
@@ -652,15 +649,15 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task ToggleFlagAsync(bool flag)
+    private async Task ApplyShowAudioMetersAsync(bool flag)
     {
-        var capture = new EnabledFlagCapture { Flag = flag };
+        var capture = new ShowAudioMetersChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
     private async Task ApplyDensityAsync(DensityMode mode)
     {
-        var capture = new ExportCapture { Record = mode };
+        var capture = new DensityChange { Mode = mode };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -686,9 +683,9 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         await ReinitializeSpeechToTextProviderAsync();
     }
 
-    private async Task ToggleOptionAsync(bool flag)
+    private async Task ApplyPersistSessionsAsync(bool flag)
     {
-        var capture = new FlagCaptureD { Flag = flag };
+        var capture = new PersistSessionsChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -724,7 +721,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task ApplyMuteAsync(bool flag)
     {
-        var capture = new MuteCapture { Flag = flag };
+        var capture = new MuteChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, false);
     }
 
@@ -738,52 +735,52 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
 
     private async Task ApplyVolumeAsync(double volume)
     {
-        var capture = new VolumeCapture { Volume = volume };
+        var capture = new VolumeChange { Volume = volume };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
-    private async Task ApplyOptionAsync(bool flag)
+    private async Task ApplyRecordSystemAudioAsync(bool flag)
     {
-        var capture = new FlagCaptureC { Flag = flag };
+        var capture = new RecordSystemAudioChange { Flag = flag };
         await SaveSettingsAsync(capture.Apply, true);
     }
 
-    private sealed partial class EnabledCapture
+    private sealed partial class CaptureSystemChange
     {
         public bool Enabled;
     }
 
-    private sealed partial class ForcedCapture
+    private sealed partial class RecordingEnabledChange
     {
-        public bool Forced;
+        public bool Enabled;
     }
 
-    private sealed partial class ForcedEnabledCapture
+    private sealed partial class LocalOnlyChange
     {
-        public bool Forced;
+        public bool Enabled;
     }
 
-    private sealed partial class TextCapture
+    private sealed partial class MicrophoneChange
     {
         public string? Text;
     }
 
-    private sealed partial class FlagCapture
+    private sealed partial class CaptureMicrophoneChange
     {
         public bool Flag;
     }
 
-    private sealed partial class VolumeCapture
+    private sealed partial class VolumeChange
     {
         public double Volume;
     }
 
-    private sealed partial class AudioCapture
+    private sealed partial class ResetChange
     {
-        public AppSettings Chunk = null!;
+        public AppSettings Defaults = null!;
     }
 
-    private sealed partial class EnabledFlagCapture
+    private sealed partial class ShowAudioMetersChange
     {
         public bool Flag;
     }
@@ -794,32 +791,32 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         public SettingsPage Owner = null!;
     }
 
-    private sealed partial class OverlayCapture
+    private sealed partial class ShowIndicatorChange
     {
         public bool Flag;
     }
 
-    private sealed partial class RecordingCapture
+    private sealed partial class ResponseLengthChange
     {
-        public ResponseLength Recording = null!;
+        public ResponseLength Length = null!;
     }
 
-    private sealed partial class MuteCapture
-    {
-        public bool Flag;
-    }
-
-    private sealed partial class SwitchCapture
+    private sealed partial class MuteChange
     {
         public bool Flag;
     }
 
-    private sealed partial class AsyncFlagCapture
+    private sealed partial class AutoRespondChange
     {
         public bool Flag;
     }
 
-    private sealed partial class FlagCaptureB
+    private sealed partial class RecordMicrophoneChange
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class CompactNavigationChange
     {
         public bool Flag;
     }
@@ -830,32 +827,32 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         public SettingsPage Owner = null!;
     }
 
-    private sealed partial class FlagCaptureC
+    private sealed partial class RecordSystemAudioChange
     {
         public bool Flag;
     }
 
-    private sealed partial class ExportCapture
+    private sealed partial class DensityChange
     {
-        public DensityMode Record;
+        public DensityMode Mode;
     }
 
-    private sealed partial class FlagCaptureD
-    {
-        public bool Flag;
-    }
-
-    private sealed partial class FlagCaptureE
+    private sealed partial class PersistSessionsChange
     {
         public bool Flag;
     }
 
-    private sealed partial class TextCapture2
+    private sealed partial class SendTranscriptChange
+    {
+        public bool Flag;
+    }
+
+    private sealed partial class ChatModelChange
     {
         public string? Text;
     }
 
-    private sealed partial class FlagCaptureF
+    private sealed partial class UseSourcesChange
     {
         public bool Flag;
     }

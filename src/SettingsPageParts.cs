@@ -68,8 +68,8 @@ public sealed partial class SettingsPage
         builder.CloseElement();
         builder.AddContent(11, Line("h3", "Answer length"));
         foreach (var length in ResponseLength.All)
-            builder.AddContent(12, Button($"{length.Name} ({length.MaxTokens} tokens)", () => ApplyRecordingAsync(length), ai.Length == length));
-        builder.AddContent(13, Toggle("Send the Sources documents as context", ai.UseSources, ApplyProviderAsync));
+            builder.AddContent(12, Button($"{length.Name} ({length.MaxTokens} tokens)", () => ApplyResponseLengthAsync(length), ai.Length == length));
+        builder.AddContent(13, Toggle("Send the Sources documents as context", ai.UseSources, ApplyUseSourcesAsync));
         builder.AddContent(14, Button(_isTestingChat ? "Testing…" : "Test chat", TestChatAsync, _isTestingChat));
         if (_chatTestResult is { } result)
             builder.AddContent(15, Line("p", (result.Success ? "OK: " : "Failed: ") + result.Message + $" ({result.ElapsedMs} ms)"));
@@ -145,16 +145,16 @@ public sealed partial class SettingsPage
         builder.AddContent(10, Line("h3", "Volume"));
         foreach (var level in VolumeLevels)
             builder.AddContent(11, Button($"{level.Value * 100:0}%", () => ApplyVolumeAsync(level.Value), audio.Volume == level.Value));
-        builder.AddContent(12, Toggle("Capture the microphone", audio.CaptureMicrophone, ApplyCaptureFlagAsync));
-        builder.AddContent(13, Toggle("Capture the system audio", audio.CaptureSystem, ApplySpeakerAsync));
+        builder.AddContent(12, Toggle("Capture the microphone", audio.CaptureMicrophone, ApplyCaptureMicrophoneAsync));
+        builder.AddContent(13, Toggle("Capture the system audio", audio.CaptureSystem, ApplyCaptureSystemAsync));
         builder.AddContent(14, Toggle("Mute the microphone", audio.MuteMicrophone, ApplyMuteAsync));
     }
 
     private void RenderTab4(RenderTreeBuilder builder)
     {
         var session = Settings.GetSettings().Session;
-        builder.AddContent(0, Toggle("Answer automatically", session.AutoRespond, ToggleAsync));
-        builder.AddContent(1, Toggle("Save sessions to the history", session.PersistSessions, ToggleOptionAsync));
+        builder.AddContent(0, Toggle("Answer automatically", session.AutoRespond, ApplyAutoRespondAsync));
+        builder.AddContent(1, Toggle("Save sessions to the history", session.PersistSessions, ApplyPersistSessionsAsync));
         builder.AddContent(2, Line("p", $"{_historyCount} saved sessions"));
         builder.AddContent(3, Button($"Remove sessions older than {session.RetentionDays} days", PurgeHistoryAsync));
         builder.AddContent(4, Button("Delete all sessions", ClearHistoryAsync, _historyCount == 0));
@@ -163,19 +163,19 @@ public sealed partial class SettingsPage
     private void RenderTab5(RenderTreeBuilder builder)
     {
         var settings = Settings.GetSettings();
-        builder.AddContent(0, Toggle("Record speech into the transcript", settings.RecordingEnabled, ApplyForcedFlagAsync));
-        builder.AddContent(1, Toggle("Keep speech on this machine", settings.Privacy.LocalOnly, ApplyForcedProviderAsync));
-        builder.AddContent(2, Toggle("Record the microphone", settings.Privacy.RecordMicrophone, ApplyEnabledAsync));
-        builder.AddContent(3, Toggle("Record the system audio", settings.Privacy.RecordSystemAudio, ApplyOptionAsync));
-        builder.AddContent(4, Toggle("Show the recording indicator", settings.Privacy.ShowIndicator, ApplyOverlayAsync));
-        builder.AddContent(5, Toggle("Send the transcript with chat requests", settings.Privacy.SendTranscript, ApplyPostProcessAsync));
+        builder.AddContent(0, Toggle("Record speech into the transcript", settings.RecordingEnabled, ApplyRecordingEnabledAsync));
+        builder.AddContent(1, Toggle("Keep speech on this machine", settings.Privacy.LocalOnly, ApplyLocalOnlyAsync));
+        builder.AddContent(2, Toggle("Record the microphone", settings.Privacy.RecordMicrophone, ApplyRecordMicrophoneAsync));
+        builder.AddContent(3, Toggle("Record the system audio", settings.Privacy.RecordSystemAudio, ApplyRecordSystemAudioAsync));
+        builder.AddContent(4, Toggle("Show the recording indicator", settings.Privacy.ShowIndicator, ApplyShowIndicatorAsync));
+        builder.AddContent(5, Toggle("Send the transcript with chat requests", settings.Privacy.SendTranscript, ApplySendTranscriptAsync));
     }
 
     private void RenderTab6(RenderTreeBuilder builder)
     {
         var appearance = Settings.GetSettings().Appearance;
-        builder.AddContent(0, Toggle("Show audio meters", appearance.ShowAudioMeters, ToggleFlagAsync));
-        builder.AddContent(1, Toggle("Compact navigation", appearance.CompactNavigation, ApplyFlagAsync));
+        builder.AddContent(0, Toggle("Show audio meters", appearance.ShowAudioMeters, ApplyShowAudioMetersAsync));
+        builder.AddContent(1, Toggle("Compact navigation", appearance.CompactNavigation, ApplyCompactNavigationAsync));
         builder.AddContent(2, Line("h3", "Density"));
         foreach (var mode in Enum.GetValues<DensityMode>())
             builder.AddContent(3, Button(mode.ToString(), () => ApplyDensityAsync(mode), appearance.Density == mode));
@@ -231,57 +231,57 @@ public sealed partial class SettingsPage
         public void Select() => Owner._activeTab = Entry.Key;
     }
 
-    private sealed partial class EnabledCapture
+    private sealed partial class CaptureSystemChange
     {
         public void Apply(AppSettings settings) => settings.Audio.CaptureSystem = Enabled;
     }
 
-    private sealed partial class FlagCapture
+    private sealed partial class CaptureMicrophoneChange
     {
         public void Apply(AppSettings settings) => settings.Audio.CaptureMicrophone = Flag;
     }
 
-    private sealed partial class TextCapture
+    private sealed partial class MicrophoneChange
     {
         public void Apply(AppSettings settings) => settings.Audio.MicrophoneId = Text;
     }
 
-    private sealed partial class VolumeCapture
+    private sealed partial class VolumeChange
     {
         public void Apply(AppSettings settings) => settings.Audio.Volume = Volume;
     }
 
-    private sealed partial class MuteCapture
+    private sealed partial class MuteChange
     {
         public void Apply(AppSettings settings) => settings.Audio.MuteMicrophone = Flag;
     }
 
-    private sealed partial class SwitchCapture
+    private sealed partial class AutoRespondChange
     {
         public void Apply(AppSettings settings) => settings.Session.AutoRespond = Flag;
     }
 
-    private sealed partial class FlagCaptureD
+    private sealed partial class PersistSessionsChange
     {
         public void Apply(AppSettings settings) => settings.Session.PersistSessions = Flag;
     }
 
-    private sealed partial class EnabledFlagCapture
+    private sealed partial class ShowAudioMetersChange
     {
         public void Apply(AppSettings settings) => settings.Appearance.ShowAudioMeters = Flag;
     }
 
-    private sealed partial class FlagCaptureB
+    private sealed partial class CompactNavigationChange
     {
         public void Apply(AppSettings settings) => settings.Appearance.CompactNavigation = Flag;
     }
 
-    private sealed partial class ExportCapture
+    private sealed partial class DensityChange
     {
-        public void Apply(AppSettings settings) => settings.Appearance.Density = Record;
+        public void Apply(AppSettings settings) => settings.Appearance.Density = Mode;
     }
 
-    private sealed partial class TextCapture2
+    private sealed partial class ChatModelChange
     {
         /// <summary>A blank model name is ignored, so the chat keeps a usable model.</summary>
         public void Apply(AppSettings settings)
@@ -291,59 +291,59 @@ public sealed partial class SettingsPage
         }
     }
 
-    private sealed partial class RecordingCapture
+    private sealed partial class ResponseLengthChange
     {
-        public void Apply(AppSettings settings) => settings.Ai.Length = Recording;
+        public void Apply(AppSettings settings) => settings.Ai.Length = Length;
     }
 
-    private sealed partial class FlagCaptureF
+    private sealed partial class UseSourcesChange
     {
         public void Apply(AppSettings settings) => settings.Ai.UseSources = Flag;
     }
 
-    private sealed partial class ForcedCapture
+    private sealed partial class RecordingEnabledChange
     {
-        public void Apply(AppSettings settings) => settings.RecordingEnabled = Forced;
+        public void Apply(AppSettings settings) => settings.RecordingEnabled = Enabled;
     }
 
-    private sealed partial class ForcedEnabledCapture
+    private sealed partial class LocalOnlyChange
     {
-        public void Apply(AppSettings settings) => settings.Privacy.LocalOnly = Forced;
+        public void Apply(AppSettings settings) => settings.Privacy.LocalOnly = Enabled;
     }
 
-    private sealed partial class AsyncFlagCapture
+    private sealed partial class RecordMicrophoneChange
     {
         public void Apply(AppSettings settings) => settings.Privacy.RecordMicrophone = Flag;
     }
 
-    private sealed partial class FlagCaptureC
+    private sealed partial class RecordSystemAudioChange
     {
         public void Apply(AppSettings settings) => settings.Privacy.RecordSystemAudio = Flag;
     }
 
-    private sealed partial class OverlayCapture
+    private sealed partial class ShowIndicatorChange
     {
         public void Apply(AppSettings settings) => settings.Privacy.ShowIndicator = Flag;
     }
 
-    private sealed partial class FlagCaptureE
+    private sealed partial class SendTranscriptChange
     {
         public void Apply(AppSettings settings) => settings.Privacy.SendTranscript = Flag;
     }
 
     /// <summary>The reset: every top-level member of Chunk replaces the current one.</summary>
-    private sealed partial class AudioCapture
+    private sealed partial class ResetChange
     {
         public void Apply(AppSettings settings)
         {
-            settings.Transcription = Chunk.Transcription;
-            settings.Session = Chunk.Session;
-            settings.Ai = Chunk.Ai;
-            settings.Appearance = Chunk.Appearance;
-            settings.Audio = Chunk.Audio;
-            settings.Privacy = Chunk.Privacy;
-            settings.DefaultPlaybookId = Chunk.DefaultPlaybookId;
-            settings.RecordingEnabled = Chunk.RecordingEnabled;
+            settings.Transcription = Defaults.Transcription;
+            settings.Session = Defaults.Session;
+            settings.Ai = Defaults.Ai;
+            settings.Appearance = Defaults.Appearance;
+            settings.Audio = Defaults.Audio;
+            settings.Privacy = Defaults.Privacy;
+            settings.DefaultPlaybookId = Defaults.DefaultPlaybookId;
+            settings.RecordingEnabled = Defaults.RecordingEnabled;
         }
     }
 }

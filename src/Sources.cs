@@ -108,12 +108,12 @@ public sealed class MemoryRepository(ILogger<MemoryRepository> logger)
             entry.ImportError = exception.Message;
         }
 
-        await SendSpeechAsync(entry).ConfigureAwait(false);
+        await SaveSourceAsync(entry).ConfigureAwait(false);
         return entry;
     }
 
     /// <summary>Saves an entry, replacing the stored one with the same id or adding it at the end.</summary>
-    public Task SendSpeechAsync(DocumentEntry entry) => ChangeAsync(entries =>
+    public Task SaveSourceAsync(DocumentEntry entry) => ChangeAsync(entries =>
     {
         var index = entries.FindIndex(stored => stored.Id == entry.Id);
         if (index >= 0)

@@ -416,7 +416,7 @@ public sealed partial class SourcesPage : ComponentBase
     private async Task ToggleSourceAsync(DocumentEntry source)
     {
         source.Enabled = !source.Enabled;
-        await MemoryRepository.SendSpeechAsync(source);
+        await MemoryRepository.SaveSourceAsync(source);
         await RefreshSourcesAsync();
     }
 
@@ -433,7 +433,7 @@ public sealed partial class SourcesPage : ComponentBase
             source.PlaybookIds.Clear();
         }
 
-        await MemoryRepository.SendSpeechAsync(source);
+        await MemoryRepository.SaveSourceAsync(source);
         await RefreshSourcesAsync();
     }
 
@@ -455,7 +455,7 @@ public sealed partial class SourcesPage : ComponentBase
             source.PlaybookIds.Add(playbookId);
         }
 
-        await MemoryRepository.SendSpeechAsync(source);
+        await MemoryRepository.SaveSourceAsync(source);
         await RefreshSourcesAsync();
     }
 
@@ -465,7 +465,7 @@ public sealed partial class SourcesPage : ComponentBase
     private async Task ClearSourcePlaybooksAsync(DocumentEntry source)
     {
         source.PlaybookIds.Clear();
-        await MemoryRepository.SendSpeechAsync(source);
+        await MemoryRepository.SaveSourceAsync(source);
         await RefreshSourcesAsync();
     }
 
@@ -484,8 +484,7 @@ public sealed partial class SourcesPage : ComponentBase
     /// </summary>
     private async Task RefreshSourcesAsync()
     {
-        var loaded = await MemoryRepository.GetSourcesAsync();
-        SetSources(loaded);
+        SetSources(await MemoryRepository.GetSourcesAsync());
         ContentSource.Invalidate();
     }
 }

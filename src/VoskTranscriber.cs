@@ -91,7 +91,7 @@ public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
         var capture = new Utterance(pcm, 16_000, null, null, 0.5);
         var result = await TranscribeAsync(capture, cancellationToken).ConfigureAwait(false);
         // The probe only cares that decoding ran, so any text recognised from silence is dropped.
-        return result.IsSuccess ? result with { DisplayText = "" } : result;
+        return result.IsSuccess ? result with { Text = "" } : result;
     }
 
     /// <summary>Loads (or returns the cached) model for the configured Vosk model id. Returns null if the selected model isn't installed.</summary>
@@ -120,8 +120,7 @@ public sealed partial class VoskTranscriber : ISpeechEngine, IDisposable
             PruneDisposedRecognizers();
 
             // Loading reads the whole model directory, so it runs off the calling thread.
-            var loaded = await Task.Run(() => new Model(modelDir), cancellationToken).ConfigureAwait(false);
-            _cachedModel = loaded;
+            _cachedModel = await Task.Run(() => new Model(modelDir), cancellationToken).ConfigureAwait(false);
             _cachedModelId = modelId;
             _logger.LogInformation("Loaded Vosk model '{ModelId}' from {Dir}", modelId, modelDir);
             return _cachedModel;

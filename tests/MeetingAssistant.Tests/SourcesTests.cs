@@ -108,11 +108,11 @@ public sealed class SourcesTests : IDisposable
         ];
         foreach (var (title, purpose, links) in documents)
         {
-            await repository.SendSpeechAsync(new DocumentEntry { Title = title, Text = title, Purpose = purpose, PlaybookIds = [.. links] });
+            await repository.SaveSourceAsync(new DocumentEntry { Title = title, Text = title, Purpose = purpose, PlaybookIds = [.. links] });
         }
 
-        await repository.SendSpeechAsync(new DocumentEntry { Title = "disabled", Purpose = SourcePurpose.Context, Enabled = false });
-        await repository.SendSpeechAsync(new DocumentEntry { Title = "failed", Purpose = SourcePurpose.Context, ImportError = "unreadable" });
+        await repository.SaveSourceAsync(new DocumentEntry { Title = "disabled", Purpose = SourcePurpose.Context, Enabled = false });
+        await repository.SaveSourceAsync(new DocumentEntry { Title = "failed", Purpose = SourcePurpose.Context, ImportError = "unreadable" });
         var content = host.Get<ContentSource>();
 
         Assert.Equal(["context", "auto"], (await content.LoadProfileAsync())!.Documents.Select(document => document.Title));
