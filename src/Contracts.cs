@@ -17,11 +17,11 @@ public enum SpeakerRole
 public sealed record AudioTrack(string Id, string Name, AudioSource Source);
 
 /// <summary>One utterance of speech cut from a capture, handed from the capture service to the engine.</summary>
-public sealed class UtteranceEventArgs(AudioSource source, Utterance chunk) : EventArgs
+public sealed class UtteranceEventArgs(AudioSource source, Utterance utterance) : EventArgs
 {
     public AudioSource Source { get; } = source;
 
-    public Utterance Chunk { get; } = chunk;
+    public Utterance Utterance { get; } = utterance;
 }
 
 /// <summary>

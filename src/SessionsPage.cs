@@ -270,7 +270,7 @@ public sealed partial class SessionsPage : ComponentBase
             builder.OpenElement(123, Text(1651076514));
             builder.AddContent(124, sessions.Count);
             builder.AddMarkupContent(125, Text(1651089717));
-            builder.AddContent(126, TotalCount.ToString(Text(1651111546)));
+            builder.AddContent(126, TotalWordCount.ToString(Text(1651111546)));
             builder.AddContent(127, Text(1651089704));
             builder.CloseElement();
         }

@@ -9,7 +9,7 @@ public sealed partial class SessionsPage
         entry.PlaybookName.Contains(filterValue, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The words transcribed across the listed sessions.</summary>
-    private int TotalCount => sessions.Sum(entry => entry.WordCount);
+    private int TotalWordCount => sessions.Sum(entry => entry.WordCount);
 
     private void BuildPageTitle(RenderTreeBuilder builder) => builder.AddContent(0, session?.Title ?? "Sessions");
 

@@ -51,15 +51,15 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private string? _keyStatusMessage;
     private bool _keyStatusIsError;
     private string _chatKeyInput = string.Empty;
-    private string _accountKeyInput = string.Empty;
+    private string _transcriptionKeyInput = string.Empty;
     private bool _showChatKey;
-    private bool _showAccountKey;
+    private bool _showTranscriptionKey;
     private bool _hasChatKey;
-    private bool _hasAccountKey;
+    private bool _hasTranscriptionKey;
     private bool _isTestingChat;
-    private bool _isLoadingSession;
+    private bool _isTestingTranscription;
     private ChatResult? _chatTestResult;
-    private TranscriptionResult? _sessionToken;
+    private TranscriptionResult? _transcriptionTestResult;
     private bool _isDownloading;
     private bool _isCheckingModel;
     private bool _downloadFailed;
@@ -67,7 +67,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private DownloadProgress? _downloadProgress;
     private TranscriptionResult? _modelCheckResult;
     private List<AudioTrack> _microphones = new List<AudioTrack>();
-    private AudioTrack? _selectedTrack;
+    private AudioTrack? _selectedMicrophone;
     private List<AudioTrack> _systemTracks = new List<AudioTrack>();
     private bool _showHeaderBadge;
     private System.Threading.Timer? _pollTimer;
@@ -216,12 +216,12 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         ConversationClient.Updated += OnLicenseUpdated;
         Settings.Changed += OnSettingsChanged;
         await Settings.LoadAsync(default);
-        await RefreshAccountsAsync();
+        await LoadKeyFlagsAsync();
         await ConversationClient.RefreshAsync(default);
         // The device lists are copied into Lists once at startup. Devices added later do not
         // appear until the page is rebuilt.
         _microphones = Capture.GetTracks(AudioSource.Microphone).ToList();
-        _selectedTrack = Capture.GetCurrentTrack();
+        _selectedMicrophone = Capture.GetCurrentTrack();
         _systemTracks = Capture.GetTracks(AudioSource.System).ToList();
         _historyCount = (await History.ListAsync(default)).Count;
     }
@@ -247,21 +247,21 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     /// The token is cleared and a render is forced before the await, so the old session is not
     /// shown while the new one loads.
     /// </summary>
-    private async Task LoadSessionAsync()
+    private async Task TestTranscriptionAsync()
     {
-        _isLoadingSession = true;
-        _sessionToken = null;
+        _isTestingTranscription = true;
+        _transcriptionTestResult = null;
         StateHasChanged();
         try
         {
-            var session = await EngineSelector.GetEngineAsync(default);
-            _sessionToken = await session.CheckAsync(default);
+            var engine = await EngineSelector.GetEngineAsync(default);
+            _transcriptionTestResult = await engine.CheckAsync(default);
         }
         finally
         {
             // Reset in finally, so an exception from the provider does not leave the page stuck in
             // the loading state.
-            _isLoadingSession = false;
+            _isTestingTranscription = false;
         }
     }
 
@@ -374,15 +374,15 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task RemoveAccountKeyAsync()
+    private async Task RemoveTranscriptionKeyAsync()
     {
         await Keys.RemoveAsync(ResourceStrings.Get(1651111906), default);
-        _sessionToken = null;
-        await RefreshAccountsAsync();
+        _transcriptionTestResult = null;
+        await LoadKeyFlagsAsync();
         NotifyStateChanged();
     }
 
-    private async Task HandleModelChangeAsync(ChangeEventArgs args)
+    private async Task HandleChatModelChangedAsync(ChangeEventArgs args)
     {
         var capture = new ChatModelChange { Text = args.Value?.ToString() };
         await SaveSettingsAsync(capture.Apply, false);
@@ -412,7 +412,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         await Keys.WriteAsync(ResourceStrings.Get(1651076003), _chatKeyInput, default);
         _chatKeyInput = string.Empty;
         _chatTestResult = null;
-        await RefreshAccountsAsync();
+        await LoadKeyFlagsAsync();
         NotifyStateChanged();
     }
 
@@ -455,7 +455,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         _modelCheckResult = null;
         _downloadMessage = null;
 
-        await ReinitializeSpeechToTextProviderAsync();
+        await SaveTranscriptionSettingsAsync();
     }
 
     private async Task TestChatAsync()
@@ -524,7 +524,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         Settings.GetSettings().Transcription.Provider = newProvider;
         // Session, model-check and download results belong to the previous provider, so they are
         // cleared before the new provider is set up.
-        _sessionToken = null;
+        _transcriptionTestResult = null;
         _modelCheckResult = null;
         _downloadMessage = null;
 
@@ -539,16 +539,16 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
                 Settings.GetSettings().Transcription.VoskModelId = ModelCatalog.ForLanguage(language).GetId();
         }
 
-        await ReinitializeSpeechToTextProviderAsync();
+        await SaveTranscriptionSettingsAsync();
     }
 
-    private async Task HandleTrackChangedAsync(ChangeEventArgs args)
+    private async Task HandleMicrophoneChangedAsync(ChangeEventArgs args)
     {
         var capture = new MicrophoneChange { Text = args.Value?.ToString() };
         await SaveSettingsAsync(capture.Apply, false);
         // The current track is read back after saving, because the stored selection may not match
         // the raw text the user picked.
-        _selectedTrack = Capture.GetCurrentTrack();
+        _selectedMicrophone = Capture.GetCurrentTrack();
     }
 
     private async Task ApplyCaptureMicrophoneAsync(bool flag)
@@ -592,7 +592,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         NotifyStateChanged();
     }
 
-    private async Task RestoreDefaultsAsync()
+    private async Task ReloadSettingsAndRecordingAsync()
     {
         await Settings.ReloadAsync(default);
         await Privacy.ReloadAsync(default);
@@ -605,14 +605,14 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         await SaveSettingsAsync(capture.Apply, false);
     }
 
-    private async Task SaveAccountKeyAsync()
+    private async Task SaveTranscriptionKeyAsync()
     {
         // The entered key is cleared right after it is stored, so it is not kept in page state.
         // The session token is reset so the next load uses the new key.
-        await Keys.WriteAsync(ResourceStrings.Get(1651111906), _accountKeyInput, default);
-        _accountKeyInput = string.Empty;
-        _sessionToken = null;
-        await RefreshAccountsAsync();
+        await Keys.WriteAsync(ResourceStrings.Get(1651111906), _transcriptionKeyInput, default);
+        _transcriptionKeyInput = string.Empty;
+        _transcriptionTestResult = null;
+        await LoadKeyFlagsAsync();
         NotifyStateChanged();
     }
 
@@ -638,14 +638,14 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
     private async Task LoadKeyFlagsAsync()
     {
         _hasChatKey = await Keys.ExistsAsync(ResourceStrings.Get(1651076003), default);
-        _hasAccountKey = await Keys.ExistsAsync(ResourceStrings.Get(1651111906), default);
+        _hasTranscriptionKey = await Keys.ExistsAsync(ResourceStrings.Get(1651111906), default);
     }
 
     private async Task RemoveChatKeyAsync()
     {
         await Keys.RemoveAsync(ResourceStrings.Get(1651076003), default);
         _chatTestResult = null;
-        await RefreshAccountsAsync();
+        await LoadKeyFlagsAsync();
         NotifyStateChanged();
     }
 
@@ -661,7 +661,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
         await SaveSettingsAsync(capture.Apply, false);
     }
 
-    private async Task SyncProviderAsync()
+    private async Task MatchModelToLanguageAsync()
     {
         if (Settings.GetSettings().Transcription.Provider == TranscriptionProvider.Vosk)
         {
@@ -680,7 +680,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             }
         }
 
-        await ReinitializeSpeechToTextProviderAsync();
+        await SaveTranscriptionSettingsAsync();
     }
 
     private async Task ApplyPersistSessionsAsync(bool flag)

@@ -28,16 +28,14 @@ public sealed partial class SettingsPage
     /// <summary>The tabs read the settings on each render, so a save or reload only needs a render.</summary>
     private void OnSettingsChanged(object? sender, EventArgs e) => RequestRender();
 
-    private Task RefreshAccountsAsync() => LoadKeyFlagsAsync();
-
     /// <summary>
     /// Saves the transcription settings that the caller changed in place, so the engine picks them up, and drops the
-    /// session of the previous engine.
+    /// previous engine's test result.
     /// </summary>
-    private async Task ReinitializeSpeechToTextProviderAsync()
+    private async Task SaveTranscriptionSettingsAsync()
     {
         await Settings.UpdateAsync(_ => { }, default);
-        _sessionToken = null;
+        _transcriptionTestResult = null;
         NotifyStateChanged();
     }
 
@@ -64,7 +62,7 @@ public sealed partial class SettingsPage
         builder.OpenElement(7, "input");
         builder.AddAttribute(8, "type", "text");
         builder.AddAttribute(9, "value", ai.Model);
-        builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleModelChangeAsync));
+        builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleChatModelChangedAsync));
         builder.CloseElement();
         builder.AddContent(11, Line("h3", "Answer length"));
         foreach (var length in ResponseLength.All)
@@ -82,17 +80,17 @@ public sealed partial class SettingsPage
         foreach (var provider in Enum.GetValues<TranscriptionProvider>())
             builder.AddContent(1, Button(provider.ToString(), () => SwitchProviderAsync(provider), transcription.Provider == provider));
         builder.AddContent(2, Line("h3", "Transcription key"));
-        builder.AddContent(3, Line("p", _hasAccountKey ? "A transcription key is saved." : "No transcription key is saved."));
-        builder.AddContent(4, Input(_showAccountKey ? "text" : "password", _accountKeyInput, value => _accountKeyInput = value ?? string.Empty));
-        builder.AddContent(5, Button("Save key", SaveAccountKeyAsync, string.IsNullOrWhiteSpace(_accountKeyInput)));
-        builder.AddContent(6, Button("Remove key", RemoveAccountKeyAsync, !_hasAccountKey));
-        builder.AddContent(7, Toggle("Show key", _showAccountKey, show =>
+        builder.AddContent(3, Line("p", _hasTranscriptionKey ? "A transcription key is saved." : "No transcription key is saved."));
+        builder.AddContent(4, Input(_showTranscriptionKey ? "text" : "password", _transcriptionKeyInput, value => _transcriptionKeyInput = value ?? string.Empty));
+        builder.AddContent(5, Button("Save key", SaveTranscriptionKeyAsync, string.IsNullOrWhiteSpace(_transcriptionKeyInput)));
+        builder.AddContent(6, Button("Remove key", RemoveTranscriptionKeyAsync, !_hasTranscriptionKey));
+        builder.AddContent(7, Toggle("Show key", _showTranscriptionKey, show =>
         {
-            _showAccountKey = show;
+            _showTranscriptionKey = show;
             return Task.CompletedTask;
         }));
-        builder.AddContent(8, Button(_isLoadingSession ? "Testing…" : "Test transcription", LoadSessionAsync, _isLoadingSession));
-        if (_sessionToken is { } token)
+        builder.AddContent(8, Button(_isTestingTranscription ? "Testing…" : "Test transcription", TestTranscriptionAsync, _isTestingTranscription));
+        if (_transcriptionTestResult is { } token)
             builder.AddContent(9, Line("p", token.IsSuccess ? $"OK ({token.ElapsedMs} ms) {token.Text}" : "Failed: " + token.Error));
 
         builder.AddContent(10, Line("h3", "Offline model"));
@@ -109,7 +107,7 @@ public sealed partial class SettingsPage
         }
         builder.CloseElement();
         builder.AddContent(17, Line("p", $"Language: {transcription.Language}"));
-        builder.AddContent(18, Button("Match the model to the language", SyncProviderAsync));
+        builder.AddContent(18, Button("Match the model to the language", MatchModelToLanguageAsync));
         if (FileDownloader.IsInstalled(model.Id))
             builder.AddContent(19, Button("Download again", DownloadSelectedModelAsync));
         else
@@ -127,12 +125,12 @@ public sealed partial class SettingsPage
         var audio = Settings.GetSettings().Audio;
         builder.AddContent(0, Line("h3", "Microphone"));
         builder.OpenElement(1, "select");
-        builder.AddAttribute(2, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleTrackChangedAsync));
+        builder.AddAttribute(2, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleMicrophoneChangedAsync));
         foreach (var track in _microphones)
         {
             builder.OpenElement(3, "option");
             builder.AddAttribute(4, "value", track.Id);
-            builder.AddAttribute(5, "selected", track.Id == _selectedTrack?.Id);
+            builder.AddAttribute(5, "selected", track.Id == _selectedMicrophone?.Id);
             builder.AddContent(6, track.Name);
             builder.CloseElement();
         }
@@ -187,7 +185,7 @@ public sealed partial class SettingsPage
         builder.AddContent(1, Button("Open the data folder", OpenDataFolderAsync));
         builder.AddContent(2, Button("Reload settings from disk", ReloadSettingsAsync));
         builder.AddContent(3, Button("Refresh", RefreshSettingsAsync));
-        builder.AddContent(4, Button("Reload settings and recording state", RestoreDefaultsAsync));
+        builder.AddContent(4, Button("Reload settings and recording state", ReloadSettingsAndRecordingAsync));
         builder.AddContent(5, Button("Reset all settings", ResetSettingsAsync));
     }
 

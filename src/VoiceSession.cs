@@ -144,7 +144,7 @@ public sealed class VoiceSession(
         try
         {
             var engine = await engines.GetEngineAsync(CancellationToken.None).ConfigureAwait(false);
-            var result = await engine.TranscribeAsync(e.Chunk, CancellationToken.None).ConfigureAwait(false);
+            var result = await engine.TranscribeAsync(e.Utterance, CancellationToken.None).ConfigureAwait(false);
             status.Processed++;
             if (!result.IsSuccess)
             {
@@ -156,7 +156,7 @@ public sealed class VoiceSession(
                 if (_controller.Status == ExchangeStatus.Reconnecting) _controller.Status = ExchangeStatus.Listening;
                 var speaker = e.Source == AudioSource.Microphone ? SpeakerRole.Microphone : SpeakerRole.SystemAudio;
                 lock (_lock)
-                    record.Transcript.Add(new TranscriptSegment { Speaker = speaker, Text = result.Text.Trim(), DurationSeconds = e.Chunk.DurationSeconds });
+                    record.Transcript.Add(new TranscriptSegment { Speaker = speaker, Text = result.Text.Trim(), DurationSeconds = e.Utterance.DurationSeconds });
                 if (ShouldAnswer(catalog.FindItem(record.PlaybookId).AutoRespondOn, speaker))
                     ScheduleAutoAnswer();
             }

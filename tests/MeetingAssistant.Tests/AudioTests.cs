@@ -13,11 +13,11 @@ public sealed class AudioTests
 
         var frame = await ListenAsync(host, TimeSpan.FromSeconds(15));
         Assert.NotNull(frame);
-        Assert.Equal((AudioSource.Microphone, 16_000), (frame.Source, frame.Chunk.SampleRate));
+        Assert.Equal((AudioSource.Microphone, 16_000), (frame.Source, frame.Utterance.SampleRate));
 
         await host.Get<IModelDownloader>().DownloadAsync(ModelCatalog.Find(null).Id, default);
         var engine = await host.Get<SpeechEngineSelector>().GetEngineAsync(default);
-        var result = await Assert.IsType<VoskTranscriber>(engine).TranscribeAsync(frame.Chunk, default);
+        var result = await Assert.IsType<VoskTranscriber>(engine).TranscribeAsync(frame.Utterance, default);
         Assert.True(result.IsSuccess, result.Error);
         Assert.False(string.IsNullOrWhiteSpace(result.Text));
         Assert.DoesNotContain("{", result.Text);

@@ -41,7 +41,7 @@ public sealed class HistoryTests
         await page.InvokeAsync(() => Private.CallAsync(page.Instance, "SetFilterValue", "sYSTEM"));
 
         Assert.Equal(["Design review", "Standup"], Private.Get<IReadOnlyList<SessionSummary>>(page.Instance, "sessions").Select(entry => entry.Title));
-        Assert.Equal(4, Private.Get<int>(page.Instance, "TotalCount"));
+        Assert.Equal(4, Private.Get<int>(page.Instance, "TotalWordCount"));
         Assert.Equal(["Design review"], Private.Get<IEnumerable<SessionSummary>>(page.Instance, "FilteredSessions").Select(entry => entry.Title));
     }
 
