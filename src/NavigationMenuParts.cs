@@ -18,19 +18,19 @@ public sealed partial class NavigationMenu
         _isConnected = await Keys.IsAvailableAsync(ResourceStrings.Get(1651076003));
     }
 
-    private void LinkContent1(RenderTreeBuilder builder) => Link(builder, "home", "Home");
+    private void HomeLinkContent(RenderTreeBuilder builder) => Link(builder, "home", "Home");
 
-    private void LinkContent2(RenderTreeBuilder builder) => Link(builder, "mic", "Live session");
+    private void LiveLinkContent(RenderTreeBuilder builder) => Link(builder, "mic", "Live session");
 
-    private void LinkContent3(RenderTreeBuilder builder) => Link(builder, "menu_book", "Playbooks");
+    private void PlaybooksLinkContent(RenderTreeBuilder builder) => Link(builder, "menu_book", "Playbooks");
 
-    private void LinkContent4(RenderTreeBuilder builder) => Link(builder, "description", "Sources");
+    private void SourcesLinkContent(RenderTreeBuilder builder) => Link(builder, "description", "Sources");
 
-    private void LinkContent5(RenderTreeBuilder builder) => Link(builder, "history", "Sessions");
+    private void SessionsLinkContent(RenderTreeBuilder builder) => Link(builder, "history", "Sessions");
 
-    private void LinkContent6(RenderTreeBuilder builder) => Link(builder, "settings", "Settings");
+    private void SettingsLinkContent(RenderTreeBuilder builder) => Link(builder, "settings", "Settings");
 
-    private void LinkContent7(RenderTreeBuilder builder) => Link(builder, "key", "Licence");
+    private void LicenceLinkContent(RenderTreeBuilder builder) => Link(builder, "key", "Licence");
 
     private void Link(RenderTreeBuilder builder, string icon, string label)
     {

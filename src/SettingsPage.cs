@@ -150,7 +150,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(119);
             builder.AddComponentParameter(120, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651003719));
             builder.AddComponentParameter(121, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003833));
-            builder.AddAttribute(122, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab1));
+            builder.AddAttribute(122, ResourceStrings.Get(1651077023), new RenderFragment(RenderChatTab));
             builder.CloseComponent();
         }
         else if (_activeTab == ResourceStrings.Get(1651092967))
@@ -158,7 +158,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(283);
             builder.AddComponentParameter(284, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651003427));
             builder.AddComponentParameter(285, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003412));
-            builder.AddAttribute(286, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab2));
+            builder.AddAttribute(286, ResourceStrings.Get(1651077023), new RenderFragment(RenderTranscriptionTab));
             builder.CloseComponent();
         }
         else if (_activeTab == ResourceStrings.Get(1651092955))
@@ -166,7 +166,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(516);
             builder.AddComponentParameter(517, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651003522));
             builder.AddComponentParameter(518, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651003638));
-            builder.AddAttribute(519, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab3));
+            builder.AddAttribute(519, ResourceStrings.Get(1651077023), new RenderFragment(RenderAudioTab));
             builder.CloseComponent();
         }
         else if (_activeTab == ResourceStrings.Get(1651059224))
@@ -174,7 +174,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(704);
             builder.AddComponentParameter(705, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651103148));
             builder.AddComponentParameter(706, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651005209));
-            builder.AddAttribute(707, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab4));
+            builder.AddAttribute(707, ResourceStrings.Get(1651077023), new RenderFragment(RenderSessionTab));
             builder.CloseComponent();
         }
         else if (_activeTab == ResourceStrings.Get(1651092935))
@@ -182,7 +182,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(867);
             builder.AddComponentParameter(868, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651005338));
             builder.AddComponentParameter(869, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651005426));
-            builder.AddAttribute(870, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab5));
+            builder.AddAttribute(870, ResourceStrings.Get(1651077023), new RenderFragment(RenderPrivacyTab));
             builder.CloseComponent();
         }
         else if (_activeTab == ResourceStrings.Get(1651092529))
@@ -190,7 +190,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(922);
             builder.AddComponentParameter(923, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651104573));
             builder.AddComponentParameter(924, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651004979));
-            builder.AddAttribute(925, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab6));
+            builder.AddAttribute(925, ResourceStrings.Get(1651077023), new RenderFragment(RenderAppearanceTab));
             builder.CloseComponent();
         }
         else if (_activeTab == ResourceStrings.Get(1651071581))
@@ -198,7 +198,7 @@ public sealed partial class SettingsPage : ComponentBase, IDisposable
             builder.OpenComponent<SectionHeader>(970);
             builder.AddComponentParameter(971, ResourceStrings.Get(1651098867), ResourceStrings.Get(1651004929));
             builder.AddComponentParameter(972, ResourceStrings.Get(1651098818), ResourceStrings.Get(1651005054));
-            builder.AddAttribute(973, ResourceStrings.Get(1651077023), new RenderFragment(RenderTab7));
+            builder.AddAttribute(973, ResourceStrings.Get(1651077023), new RenderFragment(RenderDataTab));
             builder.CloseComponent();
         }
         builder.CloseElement();

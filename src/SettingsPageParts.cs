@@ -45,7 +45,7 @@ public sealed partial class SettingsPage
         RequestRender();
     }
 
-    private void RenderTab1(RenderTreeBuilder builder)
+    private void RenderChatTab(RenderTreeBuilder builder)
     {
         var ai = Settings.GetSettings().Ai;
         builder.AddContent(0, Line("h3", "Chat key"));
@@ -73,7 +73,7 @@ public sealed partial class SettingsPage
             builder.AddContent(15, Line("p", (result.Success ? "OK: " : "Failed: ") + result.Message + $" ({result.ElapsedMs} ms)"));
     }
 
-    private void RenderTab2(RenderTreeBuilder builder)
+    private void RenderTranscriptionTab(RenderTreeBuilder builder)
     {
         var transcription = Settings.GetSettings().Transcription;
         builder.AddContent(0, Line("h3", "Provider"));
@@ -120,7 +120,7 @@ public sealed partial class SettingsPage
             builder.AddContent(24, Line("p", check.IsSuccess ? $"The model works ({check.ElapsedMs} ms)." : "Failed: " + check.Error));
     }
 
-    private void RenderTab3(RenderTreeBuilder builder)
+    private void RenderAudioTab(RenderTreeBuilder builder)
     {
         var audio = Settings.GetSettings().Audio;
         builder.AddContent(0, Line("h3", "Microphone"));
@@ -148,7 +148,7 @@ public sealed partial class SettingsPage
         builder.AddContent(14, Toggle("Mute the microphone", audio.MuteMicrophone, ApplyMuteAsync));
     }
 
-    private void RenderTab4(RenderTreeBuilder builder)
+    private void RenderSessionTab(RenderTreeBuilder builder)
     {
         var session = Settings.GetSettings().Session;
         builder.AddContent(0, Toggle("Answer automatically", session.AutoRespond, ApplyAutoRespondAsync));
@@ -158,7 +158,7 @@ public sealed partial class SettingsPage
         builder.AddContent(4, Button("Delete all sessions", ClearHistoryAsync, _historyCount == 0));
     }
 
-    private void RenderTab5(RenderTreeBuilder builder)
+    private void RenderPrivacyTab(RenderTreeBuilder builder)
     {
         var settings = Settings.GetSettings();
         builder.AddContent(0, Toggle("Record speech into the transcript", settings.RecordingEnabled, ApplyRecordingEnabledAsync));
@@ -169,7 +169,7 @@ public sealed partial class SettingsPage
         builder.AddContent(5, Toggle("Send the transcript with chat requests", settings.Privacy.SendTranscript, ApplySendTranscriptAsync));
     }
 
-    private void RenderTab6(RenderTreeBuilder builder)
+    private void RenderAppearanceTab(RenderTreeBuilder builder)
     {
         var appearance = Settings.GetSettings().Appearance;
         builder.AddContent(0, Toggle("Show audio meters", appearance.ShowAudioMeters, ApplyShowAudioMetersAsync));
@@ -179,7 +179,7 @@ public sealed partial class SettingsPage
             builder.AddContent(3, Button(mode.ToString(), () => ApplyDensityAsync(mode), appearance.Density == mode));
     }
 
-    private void RenderTab7(RenderTreeBuilder builder)
+    private void RenderDataTab(RenderTreeBuilder builder)
     {
         builder.AddContent(0, Line("p", "Data folder: " + FileSystem.AppDataDirectory));
         builder.AddContent(1, Button("Open the data folder", OpenDataFolderAsync));

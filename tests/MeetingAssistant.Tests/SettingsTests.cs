@@ -21,12 +21,12 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
 
-        await Tab(context, page, 1).Find("input[type=password]").InputAsync(new ChangeEventArgs { Value = "sk-test" });
-        await Button(Tab(context, page, 1), "Save key").ClickAsync(new());
+        await Tab(context, page, "Chat").Find("input[type=password]").InputAsync(new ChangeEventArgs { Value = "sk-test" });
+        await Button(Tab(context, page, "Chat"), "Save key").ClickAsync(new());
         Assert.Equal("sk-test", await host.Get<IKeyStore>().ReadAsync(ChatKeyName));
-        Assert.Contains("A chat key is saved.", Tab(context, page, 1).Markup);
+        Assert.Contains("A chat key is saved.", Tab(context, page, "Chat").Markup);
 
-        await Button(Tab(context, page, 1), "Remove key").ClickAsync(new());
+        await Button(Tab(context, page, "Chat"), "Remove key").ClickAsync(new());
         Assert.False(await host.Get<IKeyStore>().ExistsAsync(ChatKeyName));
     }
 
@@ -37,7 +37,7 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
 
-        await Toggle(Tab(context, page, 3), "Capture the microphone").ClickAsync(new());
+        await Toggle(Tab(context, page, "Audio"), "Capture the microphone").ClickAsync(new());
 
         Assert.False(ReadFile(host)["Audio"]!["CaptureMicrophone"]!.GetValue<bool>());
         await host.Get<ISettingsStore>().LoadAsync();
@@ -55,11 +55,11 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
 
-        await Tab(context, page, 3).Find("select").ChangeAsync(new ChangeEventArgs { Value = second });
+        await Tab(context, page, "Audio").Find("select").ChangeAsync(new ChangeEventArgs { Value = second });
 
         Assert.Equal(second, ReadFile(host)["Audio"]!["MicrophoneId"]!.GetValue<string>());
         Assert.Equal(second, context.Services.GetRequiredService<IAudioCaptureService>().GetCurrentTrack()!.Id);
-        Assert.Equal("second", Tab(context, page, 3).Find("option[selected]").TextContent);
+        Assert.Equal("second", Tab(context, page, "Audio").Find("option[selected]").TextContent);
         Directory.Delete(devices, true);
     }
 
@@ -72,7 +72,7 @@ public sealed class SettingsTests
         var privacy = context.Services.GetRequiredService<IPrivacyStore>();
         await privacy.SetRecordingAsync(true);
 
-        await Toggle(Tab(context, page, 5), "Record speech into the transcript").ClickAsync(new());
+        await Toggle(Tab(context, page, "Privacy"), "Record speech into the transcript").ClickAsync(new());
 
         Assert.False(ReadFile(host)["RecordingEnabled"]!.GetValue<bool>());
         Assert.False(privacy.GetState().IsRecording());
@@ -87,13 +87,13 @@ public sealed class SettingsTests
         await history.SaveAsync(new SessionRecord { Title = "old", StartedAt = DateTimeOffset.Now.AddDays(-100) });
         await history.SaveAsync(new SessionRecord { Title = "recent" });
         var page = Open(context);
-        await TestHost.WaitAsync(() => Tab(context, page, 4).Markup.Contains("2 saved sessions"));
+        await TestHost.WaitAsync(() => Tab(context, page, "Session").Markup.Contains("2 saved sessions"));
 
-        await Button(Tab(context, page, 4), "Remove sessions older than 90 days").ClickAsync(new());
+        await Button(Tab(context, page, "Session"), "Remove sessions older than 90 days").ClickAsync(new());
         Assert.Equal("recent", Assert.Single(await history.ListAsync()).Title);
-        Assert.Contains("1 saved sessions", Tab(context, page, 4).Markup);
+        Assert.Contains("1 saved sessions", Tab(context, page, "Session").Markup);
 
-        await Button(Tab(context, page, 4), "Delete all sessions").ClickAsync(new());
+        await Button(Tab(context, page, "Session"), "Delete all sessions").ClickAsync(new());
         Assert.Empty(await history.ListAsync());
     }
 
@@ -104,11 +104,11 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
 
-        await Tab(context, page, 1).Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  local-model " });
-        await Tab(context, page, 1).Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  " });
+        await Tab(context, page, "Chat").Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  local-model " });
+        await Tab(context, page, "Chat").Find("input[type=text]").ChangeAsync(new ChangeEventArgs { Value = "  " });
         Assert.Equal("local-model", ReadFile(host)["Ai"]!["Model"]!.GetValue<string>());
 
-        await Button(Tab(context, page, 7), "Reset all settings").ClickAsync(new());
+        await Button(Tab(context, page, "Data"), "Reset all settings").ClickAsync(new());
         Assert.Equal(new AppSettings().Ai.Model, ReadFile(host)["Ai"]!["Model"]!.GetValue<string>());
     }
 
@@ -118,15 +118,15 @@ public sealed class SettingsTests
         await using var host = await TestHost.StartAsync();
         await using var context = host.CreateRenderer();
         var page = Open(context);
-        await Toggle(Tab(context, page, 6), "Compact navigation").ClickAsync(new());
+        await Toggle(Tab(context, page, "Appearance"), "Compact navigation").ClickAsync(new());
         var file = ReadFile(host);
         file["Ai"]!["Model"] = "edited-on-disk";
         File.WriteAllText(Path.Combine(host.DataDirectory, "settings.json"), file.ToJsonString());
 
-        await Button(Tab(context, page, 7), "Reload settings from disk").ClickAsync(new());
+        await Button(Tab(context, page, "Data"), "Reload settings from disk").ClickAsync(new());
 
         Assert.Equal("edited-on-disk", context.Services.GetRequiredService<ISettingsStore>().Current.Ai.Model);
-        Assert.Equal("edited-on-disk", Tab(context, page, 1).Find("input[type=text]").GetAttribute("value"));
+        Assert.Equal("edited-on-disk", Tab(context, page, "Chat").Find("input[type=text]").GetAttribute("value"));
     }
 
     [Fact]
@@ -136,7 +136,7 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
 
-        await Tab(context, page, 2).Find("select").ChangeAsync(new ChangeEventArgs { Value = "de-small" });
+        await Tab(context, page, "Transcription").Find("select").ChangeAsync(new ChangeEventArgs { Value = "de-small" });
 
         var transcription = ReadFile(host)["Transcription"]!;
         Assert.Equal("de-small", transcription["VoskModelId"]!.GetValue<string>());
@@ -150,9 +150,9 @@ public sealed class SettingsTests
         await using var context = host.CreateRenderer();
         var page = Open(context);
 
-        await Button(Tab(context, page, 1), "Test chat").ClickAsync(new());
+        await Button(Tab(context, page, "Chat"), "Test chat").ClickAsync(new());
 
-        Assert.Contains("OK: Stand-in answer to: Reply with OK.", Tab(context, page, 1).Markup);
+        Assert.Contains("OK: Stand-in answer to: Reply with OK.", Tab(context, page, "Chat").Markup);
     }
 
     [Fact]
@@ -171,12 +171,12 @@ public sealed class SettingsTests
         Assert.Equal(new ChatResult(false, "Chat request failed with HTTP 404 (NotFound).", 0), await chat.TestAsync() with { ElapsedMs = 0 });
 
         await settings.UpdateAsync(current => current.Ai.BaseUrl = "http://127.0.0.1:1/v1");
-        await Button(Tab(context, page, 1), "Test chat").ClickAsync(new());
-        Assert.Contains("Failed: ", Tab(context, page, 1).Markup);
+        await Button(Tab(context, page, "Chat"), "Test chat").ClickAsync(new());
+        Assert.Contains("Failed: ", Tab(context, page, "Chat").Markup);
     }
 
-    private static IRenderedComponent<ContainerFragment> Tab(BunitContext context, SettingsPage page, int number) =>
-        context.Render((RenderFragment)Delegate.CreateDelegate(typeof(RenderFragment), page, "RenderTab" + number));
+    private static IRenderedComponent<ContainerFragment> Tab(BunitContext context, SettingsPage page, string name) =>
+        context.Render((RenderFragment)Delegate.CreateDelegate(typeof(RenderFragment), page, "Render" + name + "Tab"));
 
     private static IElement Button(IRenderedComponent<ContainerFragment> tab, string text) =>
         tab.FindAll("button").Single(button => button.TextContent == text);
