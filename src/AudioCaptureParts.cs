@@ -100,14 +100,14 @@ public sealed partial class AudioCaptureService
 
   /// <summary>
   ///     One device's capture: each buffer (a frame, about 100 ms) becomes mono float with the gain applied,
-  ///     updates the level meter, and goes through the speech detection of <see cref="ChunkSource"/>; each
+  ///     updates the level meter, and goes through the speech detection of <see cref="SpeechThresholds"/>; each
   ///     utterance is raised as <see cref="UtteranceCaptured"/> in 16 kHz 16-bit mono PCM.
   /// </summary>
   private sealed partial class DeviceCapture
   {
     private readonly AudioCaptureService _owner;
     private readonly TranscriptionSettings _transcription;
-    private readonly ChunkSource _thresholds = ChunkSource.Default();
+    private readonly SpeechThresholds _thresholds = SpeechThresholds.Default();
     private int _speechRun;
     private int _silentRun;
 

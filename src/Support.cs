@@ -26,7 +26,7 @@ internal partial struct CompositeKey
     public bool Matches(CompositeKey other) => _value == other._value && _tag == other._tag;
 }
 
-internal sealed partial class ChunkSource
+internal sealed partial class SpeechThresholds
 {
     public int SilenceThreshold() => silenceThreshold;
 
@@ -38,11 +38,11 @@ internal sealed partial class ChunkSource
 
     public int MinSpeechRun() => minSpeechRun;
 
-    public static ChunkSource Default() => DefaultInstance;
+    public static SpeechThresholds Default() => DefaultInstance;
 
-    private Type EqualityContract() => typeof(ChunkSource);
+    private Type EqualityContract() => typeof(SpeechThresholds);
 
-    private static bool AreEqual(ChunkSource? left, ChunkSource? right) =>
+    private static bool AreEqual(SpeechThresholds? left, SpeechThresholds? right) =>
         ReferenceEquals(left, right) || left is not null && right is not null && left.EqualityContract() == right.EqualityContract() &&
         left.silenceThreshold == right.silenceThreshold && left.silenceChunks == right.silenceChunks &&
         left.maxChunkFrames == right.maxChunkFrames && left.minUtteranceFrames == right.minUtteranceFrames;

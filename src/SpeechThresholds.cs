@@ -1,7 +1,7 @@
 /// <summary>
 ///     Speech-detection thresholds used when splitting audio into chunks.
 /// </summary>
-internal sealed partial class ChunkSource : IEquatable<ChunkSource>
+internal sealed partial class SpeechThresholds : IEquatable<SpeechThresholds>
 {
     private int silenceThreshold = 255;
     private int silenceChunks = 12;
@@ -9,10 +9,10 @@ internal sealed partial class ChunkSource : IEquatable<ChunkSource>
     private int minUtteranceFrames = 10;
     private int minSpeechRun = 4;
 
-    private static readonly ChunkSource DefaultInstance = new();
+    private static readonly SpeechThresholds DefaultInstance = new();
 
     /// <inheritdoc />
-    public bool Equals(ChunkSource? other)
+    public bool Equals(SpeechThresholds? other)
     {
         // Both Equals overloads go through AreEqual, so typed and object equality agree.
         return AreEqual(this, other);
@@ -21,7 +21,7 @@ internal sealed partial class ChunkSource : IEquatable<ChunkSource>
     /// <inheritdoc />
     public override bool Equals(object? obj)
     {
-        return AreEqual(this, obj as ChunkSource);
+        return AreEqual(this, obj as SpeechThresholds);
     }
 
     /// <inheritdoc />
